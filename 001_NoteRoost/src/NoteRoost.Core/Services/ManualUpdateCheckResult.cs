@@ -1,0 +1,3 @@
+namespace NoteRoost.Services;
+
+public sealed record ManualUpdateCheckResult(ManualUpdateCheckState State, string Status, SignedUpdateManifest? Manifest = null);

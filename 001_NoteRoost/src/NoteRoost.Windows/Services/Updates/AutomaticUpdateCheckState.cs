@@ -1,0 +1,3 @@
+namespace NoteRoost.Services;
+
+public sealed record AutomaticUpdateCheckState(DateTimeOffset? LastCheckUtc = null);

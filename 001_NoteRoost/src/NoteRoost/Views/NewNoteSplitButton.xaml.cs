@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace NoteRoost.Views;
+
+public partial class NewNoteSplitButton
+{
+    public NewNoteSplitButton()
+    {
+        InitializeComponent();
+    }
+}

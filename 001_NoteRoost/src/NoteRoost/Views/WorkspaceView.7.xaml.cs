@@ -1,0 +1,264 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Threading;
+using NoteRoost.Services;
+using NoteRoost.ViewModels;
+using Roost.Core.Models;
+
+namespace NoteRoost.Views;
+
+public partial class WorkspaceView : UserControl
+{
+    private sealed partial class cc
+    {
+        internal void ate()
+        {
+            bool refreshSecondary = atc._primaryShellCallbackNeedsSecondaryRefresh;
+            if (primaryNotification)
+            {
+                atc._primaryShellCallbackQueued = false;
+                atc._primaryShellCallbackNeedsSecondaryRefresh = false;
+            }
+
+            if (coalescible)
+            {
+                lock (atc._pendingCoalescedShellProperties)
+                {
+                    atc._pendingCoalescedShellProperties.Remove(propertyName);
+                }
+            }
+
+            int pending = System.Math.Max(0, System.Threading.Interlocked.Decrement(ref atc._pendingShellNotifications));
+            System.Nullable<System.Guid> activeNoteId = atc._shell?.ActiveTab?.NoteId;
+            if (activeNoteId.HasValue)
+            {
+                NoteOpenTrace.BoundaryForNote(
+                    activeNoteId.GetValueOrDefault(),
+                    "dispatcher-callback-begin",
+                    System.Threading.Volatile.Read(in atc._primaryMaterializationGeneration));
+            }
+
+            long activeRevision = atc._shell?.ActiveTab?.Note.DocumentSession.Revision ?? -1L;
+            bool sameLoadedDocument = activeNoteId.HasValue
+                && atc._lastPrimaryDocumentNoteId == activeNoteId
+                && atc._lastPrimaryDocumentRevision == activeRevision;
+            long generation = primaryNotification
+                ? System.Threading.Volatile.Read(in atc._primaryMaterializationGeneration)
+                : primaryGeneration;
+            bool generationCurrent = generation == System.Threading.Volatile.Read(in atc._primaryMaterializationGeneration);
+            bool requiresPrimaryMaterialization = !sameLoadedDocument
+                && (propertyName == "ActiveContext"
+                    || propertyName == "ActiveTab"
+                    || propertyName == "SplitTab"
+                    || propertyName == "HasSplit");
+
+            CrashDiagnosticJournal.Record(
+                "workspace-shell-notification-executing",
+                ("propertyName", propertyName),
+                ("queuedNoteId", queuedNoteId),
+                ("queuedRevision", queuedRevision),
+                ("activeNoteId", activeNoteId),
+                ("activeRevision", activeRevision),
+                ("activeContextId", atc._shell?.ActiveContext?.ContextId),
+                ("sameLoadedDocument", sameLoadedDocument),
+                ("requiresPrimaryMaterialization", requiresPrimaryMaterialization),
+                ("generation", generation),
+                ("generationCurrent", generationCurrent),
+                ("pending", pending));
+            if (primaryNotification)
+            {
+                if (requiresPrimaryMaterialization && generationCurrent)
+                {
+                    atc.LoadPrimaryTab(true, generation);
+                }
+
+                if (refreshSecondary)
+                {
+                    atc.LoadSecondaryTab(true);
+                }
+
+                atc.ApplyPanelVisibility();
+                if (atc._shell?.ActiveTab?.Note.IsRenamingTitle != true
+                    && atc._shell?.SplitTab?.Note.IsRenamingTitle != true)
+                {
+                    atc.Dispatcher.BeginInvoke(new System.Action(FocusPrimaryEditor), DispatcherPriority.Input);
+                }
+            }
+            else if (propertyName == "OutlineVisible" || propertyName == "SidebarWidth")
+            {
+                atc.ApplyPanelVisibility();
+            }
+            else if (propertyName == "ZoomPercent" || propertyName == "WordWrap")
+            {
+                atc.ApplyEditorViewSettings();
+            }
+            else if (propertyName == "Theme")
+            {
+                atc.ApplyTheme();
+            }
+
+            CrashDiagnosticJournal.Record(
+                "workspace-shell-notification-complete",
+                ("propertyName", propertyName),
+                ("activeNoteId", atc._shell?.ActiveTab?.NoteId),
+                ("loadPrimaryOperationId", atc._lastLoadPrimaryOperationId),
+                ("sameLoadedDocument", sameLoadedDocument),
+                ("pending", pending),
+                ("requested", System.Threading.Volatile.Read(in atc._shellNotificationsRequested)),
+                ("coalesced", System.Threading.Volatile.Read(in atc._shellNotificationsCoalesced)));
+            if (pending == 0)
+            {
+                System.Nullable<System.DateTimeOffset> arg = atc._shellBacklogStartedUtc;
+                atc._shellBacklogStartedUtc = default(System.Nullable<System.DateTimeOffset>);
+                CrashDiagnosticJournal.Record(
+                    "workspace-shell-backlog-drained",
+                    ("drainMs", arg.HasValue ? (System.DateTimeOffset.UtcNow - arg.GetValueOrDefault()).TotalMilliseconds : 0.0),
+                    ("requested", System.Threading.Volatile.Read(in atc._shellNotificationsRequested)),
+                    ("coalesced", System.Threading.Volatile.Read(in atc._shellNotificationsCoalesced)));
+            }
+        }
+
+        internal void FocusPrimaryEditor()
+        {
+            if (atc._shell?.ActiveTab?.Note.IsRenamingTitle != true
+                && atc._shell?.SplitTab?.Note.IsRenamingTitle != true)
+            {
+                atc.PrimaryEditor.Focus();
+            }
+        }
+    }
+
+    private async void OnEditorRunMouseDown(object? sender, MouseButtonEventArgs e)
+    {
+        RichTextBox? editor = sender as RichTextBox;
+        if (editor == null)
+        {
+            return;
+        }
+
+        System.Nullable<Guid> embeddedNoteId = FindEmbeddedNoteId(e.OriginalSource as DependencyObject, editor);
+        if (embeddedNoteId.HasValue)
+        {
+            Guid childId = embeddedNoteId.GetValueOrDefault();
+            WorkspaceTabViewModel? embeddedHost = editor == SecondaryEditor ? _secondaryTab : _primaryTab;
+            WorkspaceSubnoteItemViewModel? child = embeddedHost?.Subnotes.FirstOrDefault(candidate => candidate.NoteId == childId);
+            if (child == null)
+            {
+                return;
+            }
+
+            _lastFocusedEditor = editor;
+            if (_shell is not null)
+            {
+                await _shell.FocusOrOpenEmbeddedAsync(child.Note).ConfigureAwait(true);
+            }
+
+            e.Handled = true;
+            return;
+        }
+
+        if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.None)
+        {
+            return;
+        }
+
+        DependencyObject? current = editor.GetPositionFromPoint(e.GetPosition(editor), snapToText: true)?.Parent;
+        while (current is FrameworkContentElement element)
+        {
+            if (element is Hyperlink hyperlink)
+            {
+                Uri? navigateUri = hyperlink.NavigateUri;
+                if (navigateUri != null && SafeLinkProtocols.IsSafe(navigateUri.AbsoluteUri))
+                {
+                    try
+                    {
+                        Process.Start(
+                            new ProcessStartInfo(navigateUri.AbsoluteUri)
+                            {
+                                UseShellExecute = true
+                            });
+                    }
+                    catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
+                    {
+                    }
+
+                    e.Handled = true;
+                    return;
+                }
+            }
+
+            current = element.Parent;
+        }
+    }
+
+    private async void OnEmbeddedNoteActionClick(object? sender, RoutedEventArgs e)
+    {
+        WorkspaceTabViewModel? tab = ActiveEditorTab;
+        if (tab == null)
+        {
+            return;
+        }
+
+        RichTextDocument document = RichTextDocumentAdapter.FromFlowDocument(ActiveEditor.Document);
+        int index = FindModelBlockIndex(ActiveEditor);
+        System.Nullable<Guid> embeddedNoteId = null;
+        if (index >= 0 && index < document.Blocks.Count && document.Blocks[index].Type == "subnoteReference")
+        {
+            embeddedNoteId = document.Blocks[index].Payload?.NoteId;
+        }
+
+        if (!embeddedNoteId.HasValue)
+        {
+            MessageBox.Show(Window.GetWindow(this), "Place the caret beside an Embedded Note reference first.", "Embedded Note", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            return;
+        }
+
+        Guid childId = embeddedNoteId.GetValueOrDefault();
+        WorkspaceSubnoteItemViewModel? child = tab.Subnotes.FirstOrDefault(candidate => candidate.NoteId == childId);
+        if (child == null)
+        {
+            return;
+        }
+
+        string action = (sender as FrameworkElement)?.Tag?.ToString() ?? string.Empty;
+        await ExecuteEmbeddedNoteActionAsync(tab, child, action).ConfigureAwait(true);
+    }
+
+    private async void OnEmbeddedHeadingActionClick(object? sender, RoutedEventArgs e)
+    {
+        if (_shell is null || ActiveEditorTab is null)
+        {
+            return;
+        }
+
+        RichTextDocument document = RichTextDocumentAdapter.FromFlowDocument(ActiveEditor.Document);
+        int index = FindModelBlockIndex(ActiveEditor);
+        if (index < 0 || index >= document.Blocks.Count || document.Blocks[index].Type != "heading")
+        {
+            MessageBox.Show(Window.GetWindow(this), "Place the caret in a heading first.", "Create Embedded Note", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            return;
+        }
+
+        FlushEditorChanges();
+        bool moveExistingHeading = string.Equals((sender as FrameworkElement)?.Tag?.ToString(), "Move", StringComparison.Ordinal);
+        await _shell.CreateSubnoteFromHeadingAsync(ActiveEditorTab, document.Blocks[index].Id, moveExistingHeading).ConfigureAwait(true);
+    }
+
+    private async void OnStructureEmbeddedNoteActionClick(object? sender, RoutedEventArgs e)
+    {
+        WorkspaceStructureItemViewModel? item = (sender as FrameworkElement)?.DataContext as WorkspaceStructureItemViewModel;
+        if (item?.EmbeddedNote is not WorkspaceSubnoteItemViewModel child
+            || ActiveEditorTab is not WorkspaceTabViewModel tab)
+        {
+            return;
+        }
+
+        string action = (sender as FrameworkElement)?.Tag?.ToString() ?? string.Empty;
+        await ExecuteEmbeddedNoteActionAsync(tab, child, action).ConfigureAwait(true);
+    }
+}
