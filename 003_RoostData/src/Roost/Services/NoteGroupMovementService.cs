@@ -1,6 +1,5 @@
 using Roost.Core.FileIdentity;
 using Roost.Core.Models;
-using Roost.Core.Paths;
 using Roost.Data;
 
 namespace Roost.Data.Services;

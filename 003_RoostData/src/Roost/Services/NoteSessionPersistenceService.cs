@@ -1,7 +1,6 @@
 using Roost.Core.FileIdentity;
 using Roost.Core.Matching;
 using Roost.Core.Models;
-using Roost.Core.Paths;
 using Roost.Data;
 
 namespace Roost.Data.Services;
