@@ -53,7 +53,7 @@ public sealed class SqliteRoostDataStore : IRoostDataStore
     }
 
     public async Task<IRoostDataSession> OpenSessionAsync(
-        bool beginTransaction = false,
+        bool writable = false,
         CancellationToken cancellationToken = default)
     {
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
@@ -61,14 +61,14 @@ public sealed class SqliteRoostDataStore : IRoostDataStore
         SqliteConnection? connection = null;
         try
         {
-            if (beginTransaction)
+            if (writable)
             {
                 await _writeSessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
                 ownsWriteLease = true;
             }
 
             connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-            var transaction = beginTransaction ? connection.BeginTransaction() : null;
+            var transaction = writable ? connection.BeginTransaction() : null;
             return new SqliteRoostDataSession(
                 connection,
                 transaction,

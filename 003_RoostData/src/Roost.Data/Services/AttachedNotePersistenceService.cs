@@ -111,7 +111,7 @@ public sealed class AttachedNotePersistenceService
                 displaySettings,
                 target.FileEvidence),
             target.Resolution,
-            RememberedResolution: remembered);
+            RememberedChange: remembered);
     }
 
     public async Task<AttachmentPersistenceOutcome> TryAttachAsync(
@@ -196,7 +196,7 @@ public sealed class AttachedNotePersistenceService
                 displaySettings,
                 target.FileEvidence),
             target.Resolution,
-            RememberedResolution: remembered);
+            RememberedChange: remembered);
     }
 
     public async Task<NoteContextMoveResult?> MoveToContextAsync(

@@ -51,7 +51,7 @@ public sealed class NoteDeepSearchService
             return Array.Empty<NoteSearchResult>();
         }
 
-        await using var session = await _store.OpenSessionAsync(readOnly: false, cancellationToken)
+        await using var session = await _store.OpenSessionAsync(writable: false, cancellationToken)
             .ConfigureAwait(false);
 
         var candidates = await session.SearchIndex.FindCandidatesAsync(
