@@ -29,7 +29,8 @@ public sealed record LicenseState(
     /// <summary>Whether <paramref name="entitlement"/> is currently granted.</summary>
     public bool HasEntitlement(LicenseEntitlement entitlement) => entitlement switch
     {
-        LicenseEntitlement.TextSizing => Mode is LicenseMode.Trial or LicenseMode.Pro,
+        LicenseEntitlement.TextSizing or LicenseEntitlement.ContextFollowing =>
+            Mode is LicenseMode.Trial or LicenseMode.Pro,
         _ => false
     };
 
