@@ -86,6 +86,8 @@ public interface INoteVersionRepository
 
     /// <summary>Keeps the newest <paramref name="retain"/> versions of a note.</summary>
     Task TrimAsync(Guid noteId, int retain, CancellationToken cancellationToken = default);
+
+    Task DeleteAsync(Guid versionId, CancellationToken cancellationToken = default);
 }
 
 public interface INoteRecoveryRepository
