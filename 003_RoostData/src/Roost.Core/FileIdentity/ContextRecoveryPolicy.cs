@@ -1,0 +1,157 @@
+using Roost.Core.Matching;
+
+namespace Roost.Core.FileIdentity;
+
+/// <summary>A Context the user chose to remember for a file, with the file evidence of that choice.</summary>
+public sealed record RememberedContextMapping(Guid ContextId, FileIdentitySnapshot Evidence);
+
+public enum ContextRecoveryCommitKind
+{
+    /// <summary>Attach to the selected existing Context.</summary>
+    AttachSelected = 0,
+    CreateNewContext = 1,
+    /// <summary>Undo a conditional temporary resolution.</summary>
+    TemporaryUndo = 2
+}
+
+public enum ContextRecoverySelectionScope
+{
+    /// <summary>Use the choice for this action only.</summary>
+    Once = 0,
+    /// <summary>Use the choice while the same window session lasts.</summary>
+    Session = 1,
+    /// <summary>Apply the choice and remember it for this file.</summary>
+    Remember = 2
+}
+
+/// <summary>
+/// An explicit recovery choice, with what the user saw when making it, so the data layer can
+/// refuse it when the window, the file or the saved Contexts changed in the meantime.
+/// </summary>
+public sealed record ContextRecoveryCommitRequest(
+    Guid RequestToken,
+    ContextRecoveryCommitKind Kind,
+    ContextRecoverySelectionScope Scope,
+    WindowContextCandidate Candidate,
+    FileIdentitySnapshot? FileObservation,
+    RuntimeContextResolutionKind ResolutionKind,
+    IReadOnlyList<RuntimeContextCandidate> Candidates,
+    Guid? SelectedContextId,
+    bool ConditionalReplacementConfirmed,
+    IReadOnlyList<Guid>? RecoveryCandidateContextIds);
+
+public enum ContextRecoveryValidationKind
+{
+    Valid = 0,
+    /// <summary>The observed file, or a Context's stored file evidence, changed since the request.</summary>
+    EvidenceChanged = 1,
+    /// <summary>The window changed or the selected Context is gone.</summary>
+    StaleRequest = 2,
+    /// <summary>Attaching over conflicting evidence needs the user's explicit confirmation.</summary>
+    ConfirmationRequired = 3
+}
+
+public sealed record ContextRecoveryValidationResult(bool IsValid, ContextRecoveryValidationKind Kind, string? Reason = null)
+{
+    public static ContextRecoveryValidationResult Valid { get; } = new(true, ContextRecoveryValidationKind.Valid);
+
+    internal static ContextRecoveryValidationResult Invalid(ContextRecoveryValidationKind kind, string reason)
+        => new(false, kind, reason);
+}
+
+/// <summary>Rules for remembered choices and for committing explicit recovery choices.</summary>
+public static class ContextRecoveryPolicy
+{
+    /// <summary>True for outcomes that need the user's explicit choice.</summary>
+    public static bool IsInteractive(RuntimeContextResolutionKind kind) => kind is
+        RuntimeContextResolutionKind.AmbiguousMatch
+        or RuntimeContextResolutionKind.MultipleCurrentContexts
+        or RuntimeContextResolutionKind.ConflictingEvidence
+        or RuntimeContextResolutionKind.IdentityConflict
+        or RuntimeContextResolutionKind.TemporarilyUnavailableNoEvidenceMatch
+        or RuntimeContextResolutionKind.UnsupportedTarget
+        or RuntimeContextResolutionKind.HiddenSwitchesContext;
+
+    /// <summary>
+    /// Turns an ambiguous or unmatched result into the remembered Context when exactly one
+    /// remembered choice holds evidence of the observed file.
+    /// </summary>
+    public static RuntimeContextResolutionResult ApplyRememberedChoice(
+        RuntimeContextResolutionResult baseResolution,
+        FileIdentitySnapshot? observation,
+        IEnumerable<RememberedContextMapping> rememberedMappings)
+    {
+        ArgumentNullException.ThrowIfNull(baseResolution);
+        if (observation is null || baseResolution.CanAttach || baseResolution.Kind is not (
+                RuntimeContextResolutionKind.AmbiguousMatch
+                or RuntimeContextResolutionKind.MultipleCurrentContexts
+                or RuntimeContextResolutionKind.NoMatchingContext))
+            return baseResolution;
+
+        var matches = rememberedMappings
+            .Select(mapping => (mapping.ContextId, Decision: FileIdentityPolicyEvaluator.Evaluate(mapping.Evidence, observation)))
+            .Where(match => match.Decision.Guidance == FileIdentityPolicyGuidance.Accept)
+            .ToArray();
+        if (matches.Select(match => match.ContextId).Distinct().Count() != 1)
+            return baseResolution;
+
+        return RuntimeContextResolutionResult.Resolve(
+                matches[0].ContextId,
+                $"Remembered choice applied to {baseResolution.Kind}.",
+                matches[0].Decision) with
+            {
+                DiagnosticCandidateContextIds = baseResolution.DiagnosticCandidateContextIds,
+            };
+    }
+
+    /// <summary>Checks that an explicit recovery choice still fits the current observation.</summary>
+    public static ContextRecoveryValidationResult Validate(
+        ContextRecoveryCommitRequest request,
+        WindowContextCandidate candidate,
+        FileIdentitySnapshot? fileObservation,
+        RuntimeContextResolutionResult resolution,
+        IReadOnlyList<RuntimeContextCandidate> runtimeCandidates)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(candidate);
+        ArgumentNullException.ThrowIfNull(resolution);
+        ArgumentNullException.ThrowIfNull(runtimeCandidates);
+
+        if (!SameWindow(request.Candidate, candidate))
+            return ContextRecoveryValidationResult.Invalid(
+                ContextRecoveryValidationKind.StaleRequest,
+                "The foreground window changed since the choice was offered.");
+        if (request.FileObservation?.Identity != fileObservation?.Identity)
+            return ContextRecoveryValidationResult.Invalid(
+                ContextRecoveryValidationKind.EvidenceChanged,
+                "The file evidence changed since the choice was offered.");
+
+        var current = runtimeCandidates.ToDictionary(runtime => runtime.ContextId);
+        foreach (var offered in request.Candidates)
+        {
+            if (current.TryGetValue(offered.ContextId, out var now) && now.FileEvidence != offered.FileEvidence)
+                return ContextRecoveryValidationResult.Invalid(
+                    ContextRecoveryValidationKind.EvidenceChanged,
+                    "A saved Context's file evidence changed since the choice was offered.");
+        }
+
+        if (request.Kind != ContextRecoveryCommitKind.AttachSelected)
+            return ContextRecoveryValidationResult.Valid;
+        if (request.SelectedContextId is not { } selectedId
+            || !current.ContainsKey(selectedId)
+            || request.Candidates.All(offered => offered.ContextId != selectedId))
+            return ContextRecoveryValidationResult.Invalid(
+                ContextRecoveryValidationKind.StaleRequest,
+                "The selected Context was not offered or no longer exists.");
+        if (resolution.Kind is RuntimeContextResolutionKind.ConflictingEvidence or RuntimeContextResolutionKind.IdentityConflict
+            && !request.ConditionalReplacementConfirmed)
+            return ContextRecoveryValidationResult.Invalid(
+                ContextRecoveryValidationKind.ConfirmationRequired,
+                "Attaching over conflicting file evidence needs confirmation.");
+        return ContextRecoveryValidationResult.Valid;
+    }
+
+    private static bool SameWindow(WindowContextCandidate left, WindowContextCandidate right)
+        => string.Equals(left.ProcessExecutableName, right.ProcessExecutableName, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(left.NormalizedWindowTitle, right.NormalizedWindowTitle, StringComparison.OrdinalIgnoreCase);
+}
