@@ -95,7 +95,7 @@ public static class ContextRecoveryPolicy
         if (matches.Select(match => match.ContextId).Distinct().Count() != 1)
             return baseResolution;
 
-        return RuntimeContextResolutionResult.Resolve(
+        return RuntimeContextResolutionResult.ResolvedTo(
                 matches[0].ContextId,
                 $"Remembered choice applied to {baseResolution.Kind}.",
                 matches[0].Decision) with

@@ -66,7 +66,7 @@ public sealed record RuntimeContextResolutionResult
     /// <summary>The file identity verdict that decided the outcome, when file evidence decided it.</summary>
     public FileIdentityPolicyDecision? DecisivePolicy { get; init; }
 
-    internal static RuntimeContextResolutionResult Resolve(
+    internal static RuntimeContextResolutionResult ResolvedTo(
         Guid contextId,
         string reason,
         FileIdentityPolicyDecision? policy = null) => new()
@@ -149,7 +149,7 @@ public static class RuntimeContextResolver
                     DiagnosticReason = "File evidence and window matchers name different Contexts.",
                     DecisivePolicy = decision,
                 };
-            return RuntimeContextResolutionResult.Resolve(
+            return RuntimeContextResolutionResult.ResolvedTo(
                 fileContextId,
                 $"File identity matched ({decision.Classification}).",
                 decision);
@@ -176,7 +176,7 @@ public static class RuntimeContextResolver
             };
 
         if (windowMatches.Length == 1)
-            return RuntimeContextResolutionResult.Resolve(windowMatches[0], "The required window matchers matched.");
+            return RuntimeContextResolutionResult.ResolvedTo(windowMatches[0], "The required window matchers matched.");
 
         if (windowMatches.Length > 1)
             return new RuntimeContextResolutionResult
