@@ -135,7 +135,7 @@ public sealed class DataStoreJobTests
         var request = new NoteSearchRequest("zucchini", NoteSearchScope.All, NoteSearchSortMode.Relevance, NoteSearchTimeFilter.AnyTime, false);
 
         Assert.Equal(note.Id, Assert.Single(await search.SearchAsync(request)).NoteId);
-        Assert.Empty(await search.SearchAsync(request with { Query = "zucchini \"market" }) is var hits && hits.Count == 1 ? [] : hits);
+        Assert.Equal(note.Id, Assert.Single(await search.SearchAsync(request with { Query = "zucchini \"market" })).NoteId);
 
         await using (var session = await profile.Store.OpenSessionAsync(writable: true))
         {

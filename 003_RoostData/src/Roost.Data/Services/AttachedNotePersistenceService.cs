@@ -667,7 +667,7 @@ public sealed class AttachedNotePersistenceService
     }
 
     private static ContextCreationIntent CreationIntentFor(RuntimeContextResolutionResult resolution)
-        => resolution.Kind is RuntimeContextResolutionKind.CreatedNew or RuntimeContextResolutionKind.NoMatch
+        => resolution.Kind is RuntimeContextResolutionKind.CreatedNew or RuntimeContextResolutionKind.NoMatchingContext
             ? ContextCreationIntent.OrdinaryAttachment
             : ContextCreationIntent.AmbiguityRecovery;
 
@@ -733,7 +733,7 @@ public sealed class AttachedNotePersistenceService
         FileIdentitySnapshot? fileObservation,
         CancellationToken cancellationToken)
     {
-        if (request?.Scope != ContextRecoverySelectionScope.AttachDecisionAndRemember || fileObservation is null)
+        if (request?.Scope != ContextRecoverySelectionScope.Remember || fileObservation is null)
             return null;
         ExternalContextLink[] existing = (await session.ExternalLinks.ListForContextAsync(
                     context.Id,
@@ -764,7 +764,7 @@ public sealed class AttachedNotePersistenceService
             return outcome.Record!;
         if (outcome.Status is AttachmentPersistenceStatus.MissingNoteOrContext)
             throw new InvalidOperationException(outcome.Reason ?? "The note or Context no longer exists.");
-        if (outcome.Resolution.Kind is RuntimeContextResolutionKind.Ambiguous)
+        if (outcome.Resolution.Kind is RuntimeContextResolutionKind.AmbiguousMatch)
             throw new AmbiguousContextMatchException(
                 candidate,
                 outcome.Resolution.DiagnosticCandidateContextIds);
