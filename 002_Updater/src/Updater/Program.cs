@@ -55,7 +55,7 @@ internal static class Program
                 new FileVersionInstallerReader(),
                 new WindowsAuthenticodeVerifier(),
                 installRoot).Revalidate(manifest);
-            if (readiness.State != InstallerReadyState.ReadyToInstall ||
+            if (readiness.State != InstallerReadinessState.Ready ||
                 !string.Equals(readiness.Path, update.InstallerPath, StringComparison.OrdinalIgnoreCase))
                 return WriteFailure(diagnosticPath, "installer-revalidation-failed");
             window.ShowVerified();

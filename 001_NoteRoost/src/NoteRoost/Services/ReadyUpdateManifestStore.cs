@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using Roost.Core.Services;
 
 namespace NoteRoost.Services;
 

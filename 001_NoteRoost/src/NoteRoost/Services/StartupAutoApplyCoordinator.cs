@@ -1,4 +1,3 @@
-using Roost.Core.Services;
 
 namespace NoteRoost.Services;
 
