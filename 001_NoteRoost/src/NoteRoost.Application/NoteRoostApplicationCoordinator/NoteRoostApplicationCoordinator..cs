@@ -71,7 +71,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
 
 	public async Task RecordAutomaticBackupResultAsync(AutomaticBackupResult result)
 	{
-		if (result.Outcome == AutomaticBackupOutcome.Disabled)
+		if (result.Outcome is AutomaticBackupOutcome.Disabled or AutomaticBackupOutcome.NotDue)
 		{
 			return;
 		}

@@ -9,7 +9,7 @@ public static class NoteFormatCapabilityPolicy
     /// True when the selected portion or future insertion should store semantic
     /// formatting. Never inspect visual default colors or sizes to approximate this.
     /// </summary>
-    public static bool FormattingAllowed(NoteFormatMode format) => format != NoteFormatMode.Plain;
+    public static bool FormattingAllowed(NoteFormatMode format) => format != NoteFormatMode.PlainText;
 
     public static bool UnderlineAllowed(NoteFormatMode format) => format != NoteFormatMode.Markdown;
 

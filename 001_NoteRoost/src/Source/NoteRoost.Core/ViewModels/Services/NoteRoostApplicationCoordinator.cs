@@ -446,7 +446,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
     {
         if (!note.IsExternalFileBacked) return false;
         var result = await ExternalMarkdownFileService.TryReadAsync(note.Model.ExternalFilePath!).ConfigureAwait(true);
-        if (result.Outcome != ExternalFileReadOutcome.Found)
+        if (result.Outcome != ExternalFileReadOutcome.Loaded)
         {
             _prompt.ShowMessage(result.Outcome == ExternalFileReadOutcome.Missing
                 ? "The file could not be found:\n" + note.Model.ExternalFilePath
