@@ -24,17 +24,12 @@ public static class CrashDiagnosticJournal
         }
     });
 
-    /// <summary>Test override of the journal file; null uses the profile's diagnostics folder.</summary>
-    internal static string? PathOverride;
-
-    public static string? JournalPath => PathOverride ?? DefaultPath.Value;
-
     /// <summary>Appends one event with its named fields (ids, counts, timings: never note text).</summary>
     public static void Record(string eventName, params (string Name, object? Value)[] fields)
     {
         try
         {
-            var path = JournalPath;
+            var path = DefaultPath.Value;
             if (path is null)
                 return;
 
