@@ -12,6 +12,16 @@ public sealed class RichTextDocument
 
     /// <summary>Document-level JSON properties this version does not know; written back unchanged.</summary>
     public Dictionary<string, JsonElement>? Extensions { get; set; }
+
+    /// <summary>The Markdown form of the document (<see cref="RichDocumentOperations.ToMarkdown"/>).</summary>
+    public string ToMarkdown() => RichDocumentOperations.ToMarkdown(this);
+}
+
+/// <summary>Block <see cref="RichTextBlock.Type"/> values named in code.</summary>
+public static class RichEditorBlockTypes
+{
+    /// <summary>A reference to an Embedded Note (the payload's NoteId).</summary>
+    public const string Embedded = "subnoteReference";
 }
 
 /// <summary>
