@@ -112,7 +112,6 @@ public static class RichDocumentOperations
         return new(title, child, parent);
     }
 
-    private const string MonoFont = "Cascadia Mono, Consolas";
     private static readonly string[] _headingStyles =
         ["title", "subtitle", "heading1", "heading2", "heading3", "heading4", "heading5", "heading6", "section", "subsection"];
 
@@ -143,7 +142,7 @@ public static class RichDocumentOperations
             return;
         }
 
-        block.Type = ListEditing.TypeFor(block.ListKind == RichListKind.None ? "paragraph" : null, block.ListKind) ?? "paragraph";
+        block.Type = ListEditing.TypeFor(null, block.ListKind)!;
     }
 
     /// <summary>The style picker id of a block, the inverse of <see cref="ApplyTextStyle"/>.</summary>
@@ -322,9 +321,11 @@ public static class RichDocumentOperations
         var numbers = new Dictionary<int, int>();
         foreach (var block in RichTextDocumentCodec.EnumerateBlocks(document))
         {
-            if (block.ListKind != RichListKind.Numbered)
+            // Numbering restarts after anything but a deeper list or a numbered item of the same level.
+            foreach (var level in numbers.Keys.Where(level => level > block.IndentLevel
+                || block.ListKind == RichListKind.None || level == block.IndentLevel && block.ListKind != RichListKind.Numbered).ToList())
             {
-                numbers.Clear();
+                numbers.Remove(level);
             }
 
             var indent = new string(' ', Math.Max(0, block.IndentLevel) * 2);
@@ -367,11 +368,6 @@ public static class RichDocumentOperations
                         RichListKind.Checklist => block.IsChecked ? "- [x] " : "- [ ] ",
                         _ => null,
                     };
-                    foreach (var level in numbers.Keys.Where(level => level > block.IndentLevel).ToList())
-                    {
-                        numbers.Remove(level);
-                    }
-
                     lines.Add(marker is null ? EscapeLineStart(InlineMarkdown(block.Runs)) : indent + marker + InlineMarkdown(block.Runs));
                     break;
             }
@@ -440,7 +436,7 @@ public static class RichDocumentOperations
                 position += run.Text.Length;
                 var from = Math.Max(match.Index, runStart);
                 var to = Math.Min(match.Index + match.Length, position);
-                if (to <= from && !(match.Length == 0 && from == match.Index))
+                if (to <= from)
                 {
                     continue;
                 }
