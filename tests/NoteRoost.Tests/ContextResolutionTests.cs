@@ -152,4 +152,63 @@ public sealed class ContextResolutionTests
             (fileLink.Provider, fileLink.ExternalKind, fileLink.ExternalId),
             (manualLink.Provider, manualLink.ExternalKind, manualLink.ExternalId));
     }
+    [Fact]
+    public void SessionChoiceAppliesUndoablyUntilAnotherContextResolvesOnItsOwn()
+    {
+        var observed = File(@"C:\docs\plan.docx", 11);
+        RuntimeContextCandidate[] candidates = [Context(A, "plan"), Context(B, "plan")];
+        var ambiguous = RuntimeContextResolver.Resolve(Window("plan"), observed, candidates);
+        Assert.Equal(CurrentWorkKind.RecoveryRequired, CurrentWorkClassifier.Classify(ambiguous));
+        var request = new ContextRecoveryCommitRequest(
+            Guid.NewGuid(), ContextRecoveryCommitKind.AttachSelected, ContextRecoverySelectionScope.Session,
+            Window("plan"), observed, ambiguous.Kind, candidates, B, false, ambiguous.RecoveryCandidateContextIds);
+
+        Assert.Null(ContextRecoveryPolicy.CreateSessionResolution(request, Window("budget"), observed, ambiguous, candidates));
+        var session = ContextRecoveryPolicy.CreateSessionResolution(request, Window("plan"), observed, ambiguous, candidates)!;
+
+        Assert.True(ContextRecoveryPolicy.TryApplySessionResolution(ambiguous, session, Window("plan"), observed, candidates, out var applied));
+        Assert.Equal((RuntimeContextResolutionKind.ConditionallyResolved, B, true), (applied.Kind, applied.ResolvedContextId, applied.CanActivate));
+        Assert.Equal(CurrentWorkKind.AttachedWork, CurrentWorkClassifier.Classify(applied));
+
+        // Another file in the same window, or A now holding this file's evidence, ends the choice.
+        Assert.False(ContextRecoveryPolicy.TryApplySessionResolution(ambiguous, session, Window("plan"), File(@"C:\docs\plan.docx", 12), candidates, out _));
+        RuntimeContextCandidate[] relinked = [Context(A, "plan", observed), Context(B, "other")];
+        var resolved = RuntimeContextResolver.Resolve(Window("plan"), observed, relinked);
+        Assert.False(ContextRecoveryPolicy.TryApplySessionResolution(resolved, session, Window("plan"), observed, relinked, out _));
+    }
+
+    [Fact]
+    public void TemporaryResolutionsEndWithTheirTarget()
+    {
+        var registry = new TemporaryTargetResolutionRegistry();
+        var process = new TargetProcessInstance(40, DateTimeOffset.UnixEpoch);
+        var observed = File(@"C:\docs\plan.docx", 11);
+        var fileKey = TemporaryTargetKey.Create(process, 100, Window("plan"), observed)!;
+        var titleKey = TemporaryTargetKey.Create(process, 200, Window("notes"), null)!;
+        Assert.True(fileKey.IsIdentityBacked && !titleKey.IsIdentityBacked);
+        Assert.Null(TemporaryTargetKey.Create(process, 100, Window("plan"), File(@"C:\docs\plan.docx", null)));
+        registry.Set(fileKey, new ContextSessionResolution(A, Window("plan"), observed, false), 100, DateTimeOffset.UtcNow);
+        registry.Set(titleKey, new ContextSessionResolution(B, Window("notes"), null, false), 200, DateTimeOffset.UtcNow);
+
+        // The renamed file in another window of the same process is the same target; another file is not.
+        Assert.True(registry.TryGet(process, 300, Window("plan-final"), File(@"C:\docs\plan-final.docx", 11), out var found));
+        Assert.Equal(A, found.Resolution.ContextId);
+        Assert.False(registry.TryGet(process, 100, Window("plan"), File(@"C:\docs\plan.docx", 12), out _));
+        Assert.False(registry.TryGet(process with { StartedUtc = DateTimeOffset.UtcNow }, 200, Window("notes"), null, out _));
+
+        var changed = registry.InvalidateChangedIdentity(fileKey, File(@"C:\docs\plan.docx", 12));
+        Assert.Equal(TemporaryResolutionPruneReason.IdentityChanged, Assert.Single(changed).Reason);
+        Assert.Empty(registry.InvalidateSupersededLegacyTargets(process, 200, "notes"));
+        Assert.Equal(TemporaryResolutionPruneReason.Superseded, Assert.Single(registry.InvalidateSupersededLegacyTargets(process, 200, "other tab")).Reason);
+
+        registry.Set(titleKey, new ContextSessionResolution(B, Window("notes"), null, false), 200, DateTimeOffset.UtcNow);
+        Assert.Empty(registry.PruneEndedTargets(new Probe(process)));
+        Assert.Equal(TemporaryResolutionPruneReason.TargetEnded, Assert.Single(registry.PruneEndedTargets(new Probe(null))).Reason);
+        Assert.Equal(0, registry.Count);
+    }
+
+    private sealed class Probe(TargetProcessInstance? running) : ITargetLivenessProbe
+    {
+        public TargetProcessInstance? ResolveProcessInstance(int processId) => running;
+    }
 }

@@ -5,6 +5,26 @@ namespace Roost.Core.FileIdentity;
 /// <summary>A Context the user chose to remember for a file, with the file evidence of that choice.</summary>
 public sealed record RememberedContextMapping(Guid ContextId, FileIdentitySnapshot Evidence);
 
+/// <summary>The action that needed an explicit Context choice.</summary>
+public enum ContextRecoveryOperation
+{
+    ResolveCurrentWork = 0,
+    CreateAttachedNote = 1,
+    AttachExistingNote = 2,
+    MoveExistingNote = 3,
+    AssignCurrentWorkSession = 4
+}
+
+/// <summary>
+/// A Context chosen for one window target while it stays open, with the window and file
+/// it was chosen for.
+/// </summary>
+public sealed record ContextSessionResolution(
+    Guid ContextId,
+    WindowContextCandidate Candidate,
+    FileIdentitySnapshot? FileObservation,
+    bool ConditionalReplacementConfirmed);
+
 public enum ContextRecoveryCommitKind
 {
     /// <summary>Attach to the selected existing Context.</summary>
@@ -149,6 +169,67 @@ public static class ContextRecoveryPolicy
                 ContextRecoveryValidationKind.ConfirmationRequired,
                 "Attaching over conflicting file evidence needs confirmation.");
         return ContextRecoveryValidationResult.Valid;
+    }
+
+    /// <summary>
+    /// Turns a validated "use this Context for this window session" choice into a session
+    /// resolution; null when the request is stale or is not a choice of an existing Context.
+    /// </summary>
+    public static ContextSessionResolution? CreateSessionResolution(
+        ContextRecoveryCommitRequest request,
+        WindowContextCandidate candidate,
+        FileIdentitySnapshot? fileObservation,
+        RuntimeContextResolutionResult baseResolution,
+        IReadOnlyList<RuntimeContextCandidate> runtimeCandidates)
+    {
+        if (request.Kind != ContextRecoveryCommitKind.AttachSelected
+            || !Validate(request, candidate, fileObservation, baseResolution, runtimeCandidates).IsValid)
+            return null;
+        return new ContextSessionResolution(
+            request.SelectedContextId!.Value, candidate, fileObservation, request.ConditionalReplacementConfirmed);
+    }
+
+    /// <summary>
+    /// Applies a session resolution to the current observation. It applies while its Context
+    /// exists, the program and file are still the ones it was chosen for, and no other Context
+    /// resolves on its own; over an outcome that needed a choice it is
+    /// <see cref="RuntimeContextResolutionKind.ConditionallyResolved"/> (undoable).
+    /// </summary>
+    public static bool TryApplySessionResolution(
+        RuntimeContextResolutionResult baseResolution,
+        ContextSessionResolution resolution,
+        WindowContextCandidate candidate,
+        FileIdentitySnapshot? observation,
+        IReadOnlyList<RuntimeContextCandidate> candidates,
+        out RuntimeContextResolutionResult applied)
+    {
+        ArgumentNullException.ThrowIfNull(baseResolution);
+        ArgumentNullException.ThrowIfNull(resolution);
+        applied = baseResolution;
+        var sameFile = resolution.FileObservation is null
+            ? observation is null
+            : observation is not null
+                && FileIdentityPolicyEvaluator.Evaluate(resolution.FileObservation, observation).Guidance == FileIdentityPolicyGuidance.Accept;
+        if (!sameFile
+            || !string.Equals(resolution.Candidate.ProcessExecutableName, candidate.ProcessExecutableName, StringComparison.OrdinalIgnoreCase)
+            || candidates.All(runtime => runtime.ContextId != resolution.ContextId))
+            return false;
+        if (baseResolution.CanAttach)
+            return baseResolution.ResolvedContextId == resolution.ContextId;
+
+        applied = RuntimeContextResolutionResult.ResolvedTo(
+                resolution.ContextId,
+                $"Session choice applied to {baseResolution.Kind}.",
+                baseResolution.DecisivePolicy) with
+            {
+                Kind = IsInteractive(baseResolution.Kind)
+                    ? RuntimeContextResolutionKind.ConditionallyResolved
+                    : RuntimeContextResolutionKind.Resolved,
+                DiagnosticCandidateContextIds = baseResolution.DiagnosticCandidateContextIds,
+                RecoveryCandidateContextIds = baseResolution.RecoveryCandidateContextIds,
+                CandidateSet = baseResolution.CandidateSet,
+            };
+        return true;
     }
 
     private static bool SameWindow(WindowContextCandidate left, WindowContextCandidate right)

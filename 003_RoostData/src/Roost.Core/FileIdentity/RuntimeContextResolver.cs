@@ -39,6 +39,24 @@ public enum RuntimeContextResolutionKind
     HiddenSwitchesContext = 15
 }
 
+public enum RuntimeCandidateSetClassification
+{
+    /// <summary>No saved Context was named.</summary>
+    Empty = 0,
+    Unique = 1,
+    Multiple = 2,
+    /// <summary>File evidence and window matchers named different Contexts.</summary>
+    Conflicting = 3
+}
+
+/// <summary>The saved Contexts a resolution was decided among.</summary>
+public sealed record RuntimeCandidateSet(RuntimeCandidateSetClassification Classification, int Count)
+{
+    internal static RuntimeCandidateSet Of(int count) => new(
+        count switch { 0 => RuntimeCandidateSetClassification.Empty, 1 => RuntimeCandidateSetClassification.Unique, _ => RuntimeCandidateSetClassification.Multiple },
+        count);
+}
+
 /// <summary>The outcome of resolving the current window and file against the saved Contexts.</summary>
 public sealed record RuntimeContextResolutionResult
 {
@@ -65,6 +83,12 @@ public sealed record RuntimeContextResolutionResult
 
     /// <summary>The file identity verdict that decided the outcome, when file evidence decided it.</summary>
     public FileIdentityPolicyDecision? DecisivePolicy { get; init; }
+
+    /// <summary>How many saved Contexts the deciding evidence named, for diagnostics.</summary>
+    public RuntimeCandidateSet? CandidateSet { get; init; }
+
+    /// <summary>True when window matchers decided because no file evidence named a Context.</summary>
+    public bool UsedLegacyFallback { get; init; }
 
     internal static RuntimeContextResolutionResult ResolvedTo(
         Guid contextId,
@@ -132,6 +156,7 @@ public static class RuntimeContextResolver
             return new RuntimeContextResolutionResult
             {
                 Kind = RuntimeContextResolutionKind.MultipleCurrentContexts,
+                CandidateSet = RuntimeCandidateSet.Of(fileMatches.Count),
                 DiagnosticCandidateContextIds = [.. fileMatches.Select(match => match.Id)],
                 RecoveryCandidateContextIds = [.. fileMatches.Select(match => match.Id)],
                 DiagnosticReason = $"{fileMatches.Count} saved Contexts hold evidence of this file.",
@@ -144,6 +169,7 @@ public static class RuntimeContextResolver
                 return new RuntimeContextResolutionResult
                 {
                     Kind = RuntimeContextResolutionKind.ConflictingEvidence,
+                    CandidateSet = new(RuntimeCandidateSetClassification.Conflicting, windowMatches.Length + 1),
                     DiagnosticCandidateContextIds = [fileContextId, .. windowMatches],
                     RecoveryCandidateContextIds = [fileContextId, .. windowMatches],
                     DiagnosticReason = "File evidence and window matchers name different Contexts.",
@@ -152,13 +178,14 @@ public static class RuntimeContextResolver
             return RuntimeContextResolutionResult.ResolvedTo(
                 fileContextId,
                 $"File identity matched ({decision.Classification}).",
-                decision);
+                decision) with { CandidateSet = RuntimeCandidateSet.Of(1) };
         }
 
         if (identityConflicts.Count > 0)
             return new RuntimeContextResolutionResult
             {
                 Kind = RuntimeContextResolutionKind.IdentityConflict,
+                CandidateSet = RuntimeCandidateSet.Of(identityConflicts.Count),
                 DiagnosticCandidateContextIds = [.. identityConflicts],
                 RecoveryCandidateContextIds = [.. identityConflicts],
                 DiagnosticReason = "The saved file path now holds another native file.",
@@ -176,12 +203,18 @@ public static class RuntimeContextResolver
             };
 
         if (windowMatches.Length == 1)
-            return RuntimeContextResolutionResult.ResolvedTo(windowMatches[0], "The required window matchers matched.");
+            return RuntimeContextResolutionResult.ResolvedTo(windowMatches[0], "The required window matchers matched.") with
+            {
+                CandidateSet = RuntimeCandidateSet.Of(1),
+                UsedLegacyFallback = true,
+            };
 
         if (windowMatches.Length > 1)
             return new RuntimeContextResolutionResult
             {
                 Kind = RuntimeContextResolutionKind.AmbiguousMatch,
+                CandidateSet = RuntimeCandidateSet.Of(windowMatches.Length),
+                UsedLegacyFallback = true,
                 DiagnosticCandidateContextIds = [.. windowMatches],
                 RecoveryCandidateContextIds = [.. windowMatches],
                 DiagnosticReason = $"{windowMatches.Length} saved Contexts match the window.",
@@ -191,6 +224,8 @@ public static class RuntimeContextResolver
         {
             Kind = RuntimeContextResolutionKind.NoMatchingContext,
             MayCreateNewContext = true,
+            CandidateSet = RuntimeCandidateSet.Of(0),
+            UsedLegacyFallback = true,
             RecoveryCandidateContextIds = [.. candidates
                 .Where(runtime => excluded.Contains(runtime.ContextId)
                     && MatchesWindow(runtime, candidate, fileObservation))
