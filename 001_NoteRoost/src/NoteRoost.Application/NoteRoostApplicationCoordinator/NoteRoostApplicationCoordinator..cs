@@ -350,11 +350,6 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
 		public FileLinkHealthSnapshot? Health { get; init; }
 	}
 
-	private sealed record FileLinkHealthSnapshot(
-		DateTimeOffset? LastVerifiedUtc,
-		RuntimeContextResolutionKind? LastResolutionKind,
-		string? LastResolutionReason);
-
 	public async ValueTask DisposeAsync()
 	{
 		if (_disposed)

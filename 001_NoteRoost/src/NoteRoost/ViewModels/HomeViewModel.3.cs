@@ -36,9 +36,6 @@ public sealed partial class HomeViewModel : ObservableObject
     public ICommand OpenRecoveryQueueCommand { get; }
     public ICommand CloseRecoveryQueueCommand { get; }
 
-    private bool _automaticBackupsEnabled;
-    private int _automaticBackupFailureCount;
-    private Func<bool, Task>? _setAutomaticBackupsEnabled;
 
     /// <summary>True when the next reliability backup cycle may run automatically.</summary>
     public bool AutomaticBackupsEnabled
@@ -155,7 +152,6 @@ public sealed partial class HomeViewModel : ObservableObject
     public bool ShowSettingsPage => IsBrowseMode && SelectedPage == HomePage.Settings;
     public bool ShowRecoveryBrowse => IsBrowseMode && SelectedPage == HomePage.Recovery;
 
-    private IReadOnlyList<FileLinkAttentionItem> _fileLinksNeedingAttention = [];
 
     public IReadOnlyList<FileLinkAttentionItem> FileLinksNeedingAttention =>
         _fileLinksNeedingAttention;
@@ -435,7 +431,6 @@ public sealed partial class HomeViewModel : ObservableObject
         RaiseLayoutState();
     }
 
-    private bool _isNoteSwitcherVisible;
 
     public bool IsNoteSwitcherVisible
     {

@@ -1,26 +1,11 @@
 using System.Windows;
 using System.Windows.Threading;
-using HotKeyDefinition = Roost.Core.Settings.HotKeyDefinition;
-using HotKeyModifier = Roost.Core.Settings.HotKeyModifier;
 using Roost.Core.FileIdentity;
 using Roost.Core.Search;
-using Roost.Core.Settings;
 using Roost.Data;
 using Roost.Windows;
-using NoteRoost.Commands;
-using NoteRoost.Diagnostics;
-using NoteRoost.Navigation;
 using NoteRoost.Services;
 using NoteRoost.Views;
-using DeletedNoteRecord = Roost.Core.Notes.DeletedNoteRecord;
-using Note = Roost.Core.Notes.Note;
-using NoteArchiveState = Roost.Core.Notes.NoteArchiveState;
-using NoteContextKind = Roost.Core.Notes.NoteContextKind;
-using NoteQuery = Roost.Core.Notes.NoteQuery;
-using NoteRepository = Roost.Core.Notes.NoteRepository;
-using NoteRoostStorage = Roost.Core.Notes.NoteRoostStorage;
-using NotesDatabase = Roost.Data.NotesDatabase;
-using ObservableObject = NoteRoost.Commands.ObservableObject;
 using Window = System.Windows.Window;
 
 namespace NoteRoost.ViewModels;

@@ -9,7 +9,7 @@ using NoteRoost.Services;
 
 namespace NoteRoost.Views;
 
-public partial class WorkspaceView : UserControl, IComponentConnector, IStyleConnector
+public partial class WorkspaceView : UserControl
 {
     private void OnImportFileAsNoteClicked(object sender, RoutedEventArgs e)
     {
