@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using NoteRoost.Models;
 
 namespace NoteRoost.Services;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Text.Json;
-using NoteRoost.Models;
 using NoteRoost.Services;
 using NoteRoost.ViewModels;
 using System.Windows;

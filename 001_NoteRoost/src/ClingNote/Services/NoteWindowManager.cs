@@ -1,5 +1,4 @@
 using System.Windows;
-using NoteRoost.Controls;
 using NoteRoost.ViewModels;
 using NoteRoost.Views;
 using Roost.Data.Repositories;

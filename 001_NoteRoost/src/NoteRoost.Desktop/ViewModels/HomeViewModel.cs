@@ -2,7 +2,6 @@ using System.Collections;
 using System.Timers;
 using Microsoft.Win32;
 using NoteRoost.Services;
-using NoteRoost.Windows;
 using Roost.Core.FileIdentity;
 using Roost.Core.Models;
 using Timer=System.Timers.Timer;

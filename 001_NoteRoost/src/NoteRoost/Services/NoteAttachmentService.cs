@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Roost.Core.Contexts;
 using Roost.Windows.WindowTracking;
 
 namespace NoteRoost.Services;

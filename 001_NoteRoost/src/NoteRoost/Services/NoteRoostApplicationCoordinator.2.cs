@@ -2,18 +2,11 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using NoteRoost.ViewModels;
 using Roost.Core.Matching;
-using Roost.Core.Import;
 using Roost.Core.Models;
 using Roost.Core.FileIdentity;
 using Roost.Core.Persistence;
-using Roost.Data.Finder;
 using Roost.Data.Services;
 using Roost.Windows;
-using Roost.Windows.Behaviors;
-using Roost.Windows.Services;
-using Roost.Windows.Theming;
-using Roost.Windows.Export;
-using Roost.Windows.Hotkeys;
 using Roost.Windows.WindowTracking;
 
 namespace NoteRoost.Services;
@@ -493,7 +486,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             }
 
             var result = await TryLocateAndRelinkAsync(contextId, selectedPath).ConfigureAwait(true);
-            if (result.Outcome == FileLinkRelinkOutcome.RelinkedAndOpened)
+            if (result.Outcome == FileLinkRelinkOutcome.Success)
             {
                 ApplyExternalContext(window);
                 return;

@@ -3,9 +3,7 @@ using NoteRoost.ViewModels;
 using Roost.Core.Matching;
 using Roost.Core.Models;
 using Roost.Core.Persistence;
-using Roost.Data.Sqlite;
 using Roost.Data.Services;
-using Roost.Windows.Services;
 using Roost.Core.FileIdentity;
 
 namespace NoteRoost.Services;

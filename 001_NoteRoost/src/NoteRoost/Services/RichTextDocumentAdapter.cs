@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using NoteRoost.Models;
 using Roost.Core.Models;
 
 namespace NoteRoost.Services;

@@ -11,7 +11,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using NoteRoost.Services;
-using NoteRoost.Shell;
 using Roost.Core.Models;
 using Roost.Core.Search;
 

@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using NoteRoost.Views;
-using NoteRoost.Windows;
 using Roost.Core.Models;
 using Roost.Core.Search;
 using Roost.Core.FileIdentity;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using NoteRoost.Models;
 using NoteRoost.Services;
 using Roost.Core.FileIdentity;
 using Roost.Data;
@@ -185,7 +184,7 @@ public sealed partial class HomeViewModel : ObservableObject
 
     private static bool IsVisibleLibrarySection(HomePage page) =>
         page is HomePage.GeneralNotes or HomePage.AllNotes or HomePage.Search
-            or HomePage.ContextSessions or HomePage.ArchivedNotes;
+            or HomePage.AttachedNotes or HomePage.Archived;
 
     public string LastVisibleLibraryPageName => _lastVisibleLibraryPage.ToString();
 
@@ -226,7 +225,7 @@ public sealed partial class HomeViewModel : ObservableObject
         _protectionPending = false;
         _paused = false;
 
-        if (page is HomePage.CurrentWork)
+        if (page is HomePage.CurrentContext)
         {
             RouteCenterToCurrentWork(bringWindowOpen: false);
         }

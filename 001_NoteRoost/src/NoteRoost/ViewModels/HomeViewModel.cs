@@ -73,7 +73,7 @@ public sealed partial class HomeViewModel : ObservableObject
     private bool _libraryPreviewRequested;
     private bool _showNarrowLibraryPreview;
     private long _recentUseSequence;
-    private LibrarySortMode _librarySortMode = LibrarySortMode.AlphabeticalByTitle;
+    private LibrarySortMode _librarySortMode = LibrarySortMode.TitleAscending;
     private bool _synchronizingLibraryExpansion;
     private bool _canResolveCurrentWork;
     private bool _canClearRememberedChoice;

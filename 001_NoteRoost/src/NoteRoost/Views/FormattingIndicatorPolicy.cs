@@ -9,7 +9,7 @@ public static class FormattingIndicatorRefreshPolicy
 {
     public static bool ShouldRefresh(FormattingRefreshCause cause)
     {
-        return cause is FormattingRefreshCause.Selection or FormattingRefreshCause.Edit or FormattingRefreshCause.Mode or FormattingRefreshCause.Activation;
+        return cause is FormattingRefreshCause.SelectionChanged or FormattingRefreshCause.Edit or FormattingRefreshCause.Mode or FormattingRefreshCause.Activation;
     }
 }
 

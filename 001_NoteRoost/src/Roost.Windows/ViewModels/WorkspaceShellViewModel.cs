@@ -180,7 +180,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
     public void SelectEmptyContext(Guid? contextId, string displayName)
     {
         var context = GetOrCreateContext(contextId, displayName); context.IsHidden = false; ActiveContext = context;
-        WritableBlankKind = contextId is null ? WorkspaceWritableBlankKind.General : WorkspaceWritableBlankKind.External;
+        WritableBlankKind = contextId is null ? WorkspaceWritableBlankKind.General : WorkspaceWritableBlankKind.AttachedWork;
         WritableBlankDisplayName = displayName;
         WritableBlankPlaceholder = contextId is null ? "Click to start a note…" : $"Click to start a note for {displayName}…";
         EmptyContextSelected = ActiveTab is null; NotifyNavigationState();

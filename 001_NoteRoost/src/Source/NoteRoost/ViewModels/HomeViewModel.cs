@@ -3,9 +3,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Input;
 using System.Windows.Threading;
-using NoteRoost.Models;
 using NoteRoost.Services;
-using NoteRoost.Windows;
 
 namespace NoteRoost.ViewModels;
 

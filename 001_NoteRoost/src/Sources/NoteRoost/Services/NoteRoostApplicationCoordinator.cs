@@ -3,13 +3,10 @@ using System.Collections.Immutable;
 using NoteRoost.ViewModels;
 using Roost.Core;
 using Roost.Core.FileIdentity;
-using Roost.Core.Formatting;
 using Roost.Core.Matching;
 using Roost.Core.Models;
 using Roost.Data;
-using Roost.Data.Diagnostics;
 using Roost.Data.Services;
-using Roost.Windows.Windowing;
 using Roost.Windows.WindowTracking;
 
 namespace NoteRoost.Services;

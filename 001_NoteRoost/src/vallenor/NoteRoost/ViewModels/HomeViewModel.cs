@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using NoteRoost.Services;
-using NoteRoost.Windows;
 using Roost.Core.Search;
 
 namespace NoteRoost.ViewModels
