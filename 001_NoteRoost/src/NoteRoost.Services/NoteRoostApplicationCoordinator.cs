@@ -59,8 +59,8 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             RememberedContextState? remembered = rememberedChange is not null ? DecodeRemembered(rememberedChange.AppliedLink) : existing?.Remembered;
             _contexts[moved.Context.Id] = new ContextInfo(moved.Context, moved.Matchers, fileEvidence ?? existing?.FileEvidence, remembered) { Health = existing?.Health };
         }
-        ContextMatcher? filename = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.Filename);
-        ContextMatcher? title = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.WindowTitle);
+        ContextMatcher? filename = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.ProcessExecutable);
+        ContextMatcher? title = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.NormalizedWindowTitle);
         foreach (Roost.Core.Models.RoostNote note in moved.Notes)
             if (_notes.TryGetValue(note.Id, out GeneralNoteViewModel? viewModel))
                 viewModel.ConfigureContext(moved.ContextId, moved.Context?.DisplayName, filename?.Value, title?.Value);
@@ -160,7 +160,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                     if (!TrySetSessionResolution(commit, window, target, candidates)) { ReportRecoveryOutcome(AttachmentPersistenceStatus.StaleContextResolution, "The foreground target changed before the session choice could be applied."); return; }
                 }
                 ApplyExternalContext(window);
-                if (decision.Scope == ContextRecoverySelectionScope.OneTime) EndTemporaryResolutionForTarget(window, target.FileObservation, "the one-time Context choice completed");
+                if (decision.Scope == ContextRecoverySelectionScope.Once) EndTemporaryResolutionForTarget(window, target.FileObservation, "the one-time Context choice completed");
                 return;
             }
             if (operation == ContextRecoveryOperation.MoveExistingNote && note is not null)
@@ -320,7 +320,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
     private async Task<GeneralNoteViewModel?> MaterializeDetectedWorkBlankAsync(string initialText)
     {
         ExternalWindowSnapshot? window = _lastObservedExternalWindow;
-        if (!IsSuitableExternalWindow(window) || Home.CurrentWorkKind != CurrentWorkKind.RecommendedWork) return null;
+        if (!IsSuitableExternalWindow(window) || Home.CurrentWorkKind != CurrentWorkKind.DetectedUnattachedWork) return null;
         try
         {
             if (IsPathlessExplorerView(window))

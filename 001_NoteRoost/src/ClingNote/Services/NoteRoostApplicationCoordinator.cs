@@ -18,7 +18,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
     public async Task<FileLinkRelinkResult> RelinkFileLinkAsync(Guid contextId, string selectedPath)
     {
         if (!_contexts.TryGetValue(contextId, out var info) ||
-            info.Context.Kind != ContextKind.File ||
+            info.Context.Kind != ContextKind.ExternalFile ||
             info.FileEvidence is null)
         {
             return new FileLinkRelinkResult(FileLinkRelinkOutcome.Cancelled);

@@ -131,7 +131,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
 			}
 
 			Roost.Core.Models.RichTextDocument document;
-			if (recovery.ContentFormat == NoteContentFormat.RichText)
+			if (recovery.ContentFormat == NoteContentFormat.RoostRichText)
 			{
 				var loaded = Roost.Core.Models.RichTextDocumentCodec.Deserialize(recovery.FormattedContent);
 				if (!loaded.IsSupported || loaded.Document is null)
@@ -225,7 +225,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
 			{
 				selected.Note.UpdateEditorDocument(
 					selected.Document,
-					selected.Recovery.ContentFormat == NoteContentFormat.RichText,
+					selected.Recovery.ContentFormat == NoteContentFormat.RoostRichText,
 					this,
 					NoteTextHistoryUpdate.Clear);
 			});

@@ -21,7 +21,7 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             Navigate(HomePage.CurrentContext);
         }
-        if (_currentWorkKind == CurrentWorkKind.General)
+        if (_currentWorkKind == CurrentWorkKind.NoCurrentWork)
         {
             GeneralNoteViewModel? lastUsed;
             lock (_collectionGate)
@@ -49,7 +49,7 @@ public sealed partial class HomeViewModel : ObservableObject
             }
             return;
         }
-        var contextId = _currentWorkKind == CurrentWorkKind.Context ? _currentContextId : null;
+        var contextId = _currentWorkKind == CurrentWorkKind.AttachedWork ? _currentContextId : null;
         if (contextId is Guid attachedContextId)
         {
             if (_contextNotePreference.TryGetValue(attachedContextId, out var preferredId))
@@ -97,7 +97,7 @@ public sealed partial class HomeViewModel : ObservableObject
             OnPropertyChanged(nameof(HasWorkspaceTabs));
             return;
         }
-        if (_currentWorkKind == CurrentWorkKind.Detected)
+        if (_currentWorkKind == CurrentWorkKind.DetectedUnattachedWork)
         {
             RecordStartupRoute("blank-detected-unattached");
             Workspace.SelectDetectedWorkBlank(_detectedTarget?.DisplayName ?? _currentContextName ?? "this work");
@@ -112,7 +112,7 @@ public sealed partial class HomeViewModel : ObservableObject
         }
     }
 
-    private string CurrentWorkCreationKey() => _currentWorkKind == CurrentWorkKind.Context && _currentContextId is not null
+    private string CurrentWorkCreationKey() => _currentWorkKind == CurrentWorkKind.AttachedWork && _currentContextId is not null
         ? $"note|context|{_currentContextId}"
         : "note|detected|" + (_lastAppliedWorkKey ?? WorkKey(_currentWorkKind, _currentContextId, _detectedTarget));
     private string SmartCreationKey()
@@ -193,7 +193,7 @@ public sealed partial class HomeViewModel : ObservableObject
         }
 
         WorkspaceTabViewModel? tab;
-        if (_currentWorkKind == CurrentWorkKind.Context && _currentContextId is Guid contextId)
+        if (_currentWorkKind == CurrentWorkKind.AttachedWork && _currentContextId is Guid contextId)
         {
             if (Workspace.HasWritableBlank
                 && Workspace.WritableBlankKind == WorkspaceWritableBlankKind.AttachedWork

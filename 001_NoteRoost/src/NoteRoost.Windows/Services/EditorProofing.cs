@@ -22,7 +22,7 @@ public static class EditorProofing
         return large ? EffectiveProofing.OffLargeNote : EffectiveProofing.ProseOnly;
     }
 
-    public static bool ReclassifiesEdits(NoteSpellcheckMode mode) => mode == NoteSpellcheckMode.ProseOnly;
+    public static bool ReclassifiesEdits(NoteSpellcheckMode mode) => mode == NoteSpellcheckMode.Auto;
 
     private static void SetEnabled(RichTextBox editor, bool enabled)
     {

@@ -312,10 +312,10 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
     }
 
     private static string? ContextApplication(ContextInfo info) =>
-        info.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.Process)?.Value;
+        info.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.ProcessExecutable)?.Value;
 
     private static string? ContextQualifier(ContextInfo info) =>
-        info.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.Title)?.Value ?? ContextApplication(info);
+        info.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.NormalizedWindowTitle)?.Value ?? ContextApplication(info);
     public async Task AttachToCurrentWindowAsync(GeneralNoteViewModel note)
     {
         var window = GetSuitableExternalWindow();
@@ -449,7 +449,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         }
         var candidateId = baseResolution.RecoveryCandidateContextIds[0];
         if (!_contexts.TryGetValue(candidateId, out var candidateInfo) ||
-            candidateInfo.Context.Kind != ContextKind.File ||
+            candidateInfo.Context.Kind != ContextKind.ExternalFile ||
             candidateInfo.FileEvidence is null)
         {
             return false;
@@ -622,7 +622,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         {
             return false;
         }
-        if (info.Context.Kind != ContextKind.File)
+        if (info.Context.Kind != ContextKind.ExternalFile)
         {
             return IsWindowSameLegacyWindowContext(info, window);
         }
@@ -640,9 +640,9 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         }
 
         var executable = info.Matchers
-            .FirstOrDefault(matcher => matcher.Kind == MatcherKind.Process)?.Value;
+            .FirstOrDefault(matcher => matcher.Kind == MatcherKind.ProcessExecutable)?.Value;
         var title = info.Matchers
-            .FirstOrDefault(matcher => matcher.Kind == MatcherKind.Title)?.Value;
+            .FirstOrDefault(matcher => matcher.Kind == MatcherKind.NormalizedWindowTitle)?.Value;
         return !string.IsNullOrEmpty(executable) &&
             title is not null &&
             string.Equals(executable, window.ProcessExecutableName, StringComparison.OrdinalIgnoreCase) &&

@@ -28,11 +28,11 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         {
             var note = await _workspacePersistence.RestoreVersionAsync(versionId);
             if (!_notes.TryGetValue(note.Id, out var viewModel)) return;
-            var loaded = note.ContentFormat == NoteContentFormat.RichText
+            var loaded = note.ContentFormat == NoteContentFormat.RoostRichText
                 ? RichTextDocumentCodec.Deserialize(note.FormattedContent)
                 : new RichTextLoadResult(true, RichTextDocumentCodec.FromPlainText(note.Text), string.Empty, null, false);
             if (!loaded.IsSupported || loaded.Document is null) throw new InvalidDataException("The selected version contains unsupported document data.");
-            viewModel.UpdateEditorDocument(loaded.Document, note.ContentFormat == NoteContentFormat.RichText, this, NoteTextHistoryUpdate.Clear);
+            viewModel.UpdateEditorDocument(loaded.Document, note.ContentFormat == NoteContentFormat.RoostRichText, this, NoteTextHistoryUpdate.Clear);
             var active = Home.Workspace.ActiveTab;
             if (active is not null) await PopulateWorkspaceMetadataAsync(active);
         }
@@ -171,7 +171,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         try
         {
             if (!_prompt.ConfirmMoveToTrash(note.DisplayTitle)) return;
-            await SetOwnedGroupLifecycleAsync(note, NoteLifecycleState.Trashed);
+            await SetOwnedGroupLifecycleAsync(note, NoteLifecycleState.Trash);
         }
         catch (Exception exception) { ReportOperationFailure("The Note could not be moved to Trash.", exception); }
         finally { _lifecycleOperations.Remove(note.Id); }
@@ -370,7 +370,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         // identity signal.
         if (!key.IsIdentityBacked &&
             _contexts.TryGetValue(resolution.ContextId, out var ctx) &&
-            ctx.Context.Kind == ContextKind.File)
+            ctx.Context.Kind == ContextKind.ExternalFile)
         {
             _log.Write("A temporary Context resolution was refused: the target Context is File-backed, " +
                 "but the current window could not supply identity evidence to key the memory by -- " +

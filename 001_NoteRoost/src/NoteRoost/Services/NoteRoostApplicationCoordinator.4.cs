@@ -16,7 +16,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             .Select(context => new
             {
                 Info = context,
-                Process = context.Matchers.FirstOrDefault(matcher => matcher.IsRequired && matcher.Kind == MatcherKind.ProcessExecutableName)?.Value,
+                Process = context.Matchers.FirstOrDefault(matcher => matcher.IsRequired && matcher.Kind == MatcherKind.ProcessExecutable)?.Value,
                 Title = context.Matchers.FirstOrDefault(matcher => matcher.IsRequired && matcher.Kind == MatcherKind.NormalizedWindowTitle)?.Value
             })
             .Where(item => !string.IsNullOrWhiteSpace(item.Process) && !string.IsNullOrWhiteSpace(item.Title))
@@ -297,7 +297,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             return;
         }
 
-        var processName = info.Matchers.FirstOrDefault(item => item.Kind == MatcherKind.ProcessExecutableName)?.Value ?? string.Empty;
+        var processName = info.Matchers.FirstOrDefault(item => item.Kind == MatcherKind.ProcessExecutable)?.Value ?? string.Empty;
         var windowTitle = info.Matchers.FirstOrDefault(item => item.Kind == MatcherKind.NormalizedWindowTitle)?.Value ?? info.Context.DisplayName;
         note.ConfigureContext(info.Context.Id, info.Context.DisplayName, processName, windowTitle);
     }
@@ -321,7 +321,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             .Select(group =>
             {
                 var context = _contexts[group.Key];
-                var processName = context.Matchers.First(item => item.Kind == MatcherKind.ProcessExecutableName).Value;
+                var processName = context.Matchers.First(item => item.Kind == MatcherKind.ProcessExecutable).Value;
                 var displayName = context.Context.DisplayName;
                 return new AttachedContextViewModel(group.Key, context.Context.DisplayName, processName, displayName, group.OrderByDescending(note => note.Model.UpdatedUtc));
             });

@@ -157,7 +157,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         }
 
         var response = _prompt.ShowLaunchLicenseReminder(prompt);
-        if (prompt.Phase == LicenseReminderPhase.PreTrial)
+        if (prompt.Phase == LaunchLicenseReminderPhase.PreTrial)
         {
             _persistedWorkspaceState.PreTrialProReminderCount++;
             if (prompt.ShowPermanentOptOut && response.DontRemindAgain)

@@ -290,7 +290,7 @@ public sealed class GeneralNoteViewModel : ObservableObject
         DocumentSession.ClearTextHistory(Id);
         Model.Text = RichTextDocumentCodec.ToPlainText(document);
         _cachedCompactText = null;
-        Model.ContentFormat = NoteContentFormat.Richtext;
+        Model.ContentFormat = NoteContentFormat.RoostRichText;
         Model.FormattedContent = RichTextDocumentCodec.Serialize(document);
         Model.ExternalFileFingerprint = fingerprint;
         IsExternalFileDirty = false;
@@ -954,10 +954,10 @@ public sealed class GeneralNoteViewModel : ObservableObject
             : null;
 
         var plainText = RichTextDocumentCodec.ToPlainText(document);
-        var richFormat = formattingApplied || Model.ContentFormat == NoteContentFormat.Richtext;
+        var richFormat = formattingApplied || Model.ContentFormat == NoteContentFormat.RoostRichText;
         var formattedContent = richFormat ? RichTextDocumentCodec.Serialize(document) : null;
         if (Model.Text == plainText &&
-            Model.ContentFormat == (richFormat ? NoteContentFormat.Richtext : NoteContentFormat.PlainText) &&
+            Model.ContentFormat == (richFormat ? NoteContentFormat.RoostRichText : NoteContentFormat.PlainText) &&
             Model.FormattedContent == formattedContent)
         {
             return;
@@ -974,7 +974,7 @@ public sealed class GeneralNoteViewModel : ObservableObject
 
         Model.Text = plainText;
         _cachedCompactText = null;
-        Model.ContentFormat = richFormat ? NoteContentFormat.Richtext : NoteContentFormat.PlainText;
+        Model.ContentFormat = richFormat ? NoteContentFormat.RoostRichText : NoteContentFormat.PlainText;
         Model.FormattedContent = formattedContent;
         Touch();
         OnPropertyChanged(nameof(Text));
@@ -993,14 +993,14 @@ public sealed class GeneralNoteViewModel : ObservableObject
             return new FormatConversionPreview(false, null);
         }
 
-        if (target == NoteFormatMode.Plaintext)
+        if (target == NoteFormatMode.PlainText)
         {
             return new FormatConversionPreview(
                 true,
                 "Convert to Plain Text? Formatting will be removed. Your text will be preserved.");
         }
 
-        if (target == NoteFormatMode.Markdown && Model.NoteFormat == NoteFormatMode.Richtext)
+        if (target == NoteFormatMode.Markdown && Model.NoteFormat == NoteFormatMode.Richer)
         {
             var doc = LoadEditorDocument().Document ?? RichTextDocumentCodec.FromPlainText(Model.Text);
             if (RichTextDocumentCodec.EnumerateBlocks(doc).SelectMany(block => block.Runs).Any(run => run.Underline))
@@ -1024,7 +1024,7 @@ public sealed class GeneralNoteViewModel : ObservableObject
         // Undo is offered only after lossy Plain Text conversion.
         _pendingFormatConversionUndo = null;
 
-        if (target == NoteFormatMode.Plaintext)
+        if (target == NoteFormatMode.PlainText)
         {
             _pendingFormatConversionUndo = new FormatConversionSnapshot(
                 Model.NoteFormat,
@@ -1038,20 +1038,20 @@ public sealed class GeneralNoteViewModel : ObservableObject
             Model.ContentFormat = NoteContentFormat.PlainText;
             Model.FormattedContent = null;
         }
-        else if (Model.NoteFormat == NoteFormatMode.Plaintext && target == NoteFormatMode.Markdown)
+        else if (Model.NoteFormat == NoteFormatMode.PlainText && target == NoteFormatMode.Markdown)
         {
             var doc = MarkdownDocumentCodec.Parse(Model.Text);
             // Undo spanning a plain-text span would target offsets that no longer map onto the
             // formatted document the user is now shown.
             DocumentSession.ClearTextHistory(Id);
             Model.Text = RichTextDocumentCodec.ToPlainText(doc);
-            Model.ContentFormat = NoteContentFormat.Richtext;
+            Model.ContentFormat = NoteContentFormat.RoostRichText;
             Model.FormattedContent = RichTextDocumentCodec.Serialize(doc);
         }
-        else if (Model.NoteFormat == NoteFormatMode.Plaintext && target == NoteFormatMode.Richtext)
+        else if (Model.NoteFormat == NoteFormatMode.PlainText && target == NoteFormatMode.Richer)
         {
             var doc = RichTextDocumentCodec.FromPlainText(Model.Text);
-            Model.ContentFormat = NoteContentFormat.Richtext;
+            Model.ContentFormat = NoteContentFormat.RoostRichText;
             Model.FormattedContent = RichTextDocumentCodec.Serialize(doc);
         }
 

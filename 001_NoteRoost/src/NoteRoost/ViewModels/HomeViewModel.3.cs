@@ -240,9 +240,9 @@ public sealed partial class HomeViewModel : ObservableObject
             .Take(8)
             .ToList();
 
-    public bool ShowNoWorkHome => IsBrowseMode && SelectedPage == HomePage.CurrentContext && _currentWorkKind == CurrentWorkKind.None;
+    public bool ShowNoWorkHome => IsBrowseMode && SelectedPage == HomePage.CurrentContext && _currentWorkKind == CurrentWorkKind.NoCurrentWork;
 
-    public bool IsGeneralNotesSupporting => _currentWorkKind == CurrentWorkKind.None && (ShowNoWorkHome || (IsNoteMode && WorkspaceRepresentsCurrentWork));
+    public bool IsGeneralNotesSupporting => _currentWorkKind == CurrentWorkKind.NoCurrentWork && (ShowNoWorkHome || (IsNoteMode && WorkspaceRepresentsCurrentWork));
 
     public bool IsRightPaneVisible => IsNoteMode || (IsLibraryMode && SelectedPage != HomePage.Search) || ShowNoWorkHome;
     public bool IsRightPreviewMode => IsLibraryMode;

@@ -17,7 +17,7 @@ public static class SpellCheckMenu
 
         var autoHeader = effective == EffectiveProofing.OffLargeNote ? "Auto (paused: large note)" : "Auto (skip code)";
         parent.Items.Add(Item(autoHeader, NoteSpellcheckMode.Auto, current, choose, "Check prose, skip code. Pauses on very large notes to keep typing responsive."));
-        parent.Items.Add(Item("On", NoteSpellcheckMode.On, current, choose, "Check the whole note, including code, at any size."));
+        parent.Items.Add(Item("On", NoteSpellcheckMode.WholeNote, current, choose, "Check the whole note, including code, at any size."));
         parent.Items.Add(Item("Off", NoteSpellcheckMode.Off, current, choose, "Don't check spelling in this note."));
     }
 

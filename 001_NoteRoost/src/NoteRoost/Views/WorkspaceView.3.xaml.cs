@@ -415,8 +415,8 @@ namespace NoteRoost.Views
                 case "Italic": EditingCommands.ToggleItalic.Execute(null, editor); break;
                 case "Underline": EditingCommands.ToggleUnderline.Execute(null, editor); break;
                 case "Strikethrough": ToggleStrikethrough(editor); break;
-                case "Bullets": ToggleListKindOnSelection(RichListKind.Bullets); return;
-                case "Numbers": ToggleListKindOnSelection(RichListKind.Numbers); return;
+                case "Bullets": ToggleListKindOnSelection(RichListKind.Bulleted); return;
+                case "Numbers": ToggleListKindOnSelection(RichListKind.Numbered); return;
                 case "Indent":
                     if (TryIndentListSelection(1)) return;
                     EditingCommands.IncreaseIndentation.Execute(null, editor);

@@ -35,7 +35,7 @@ sealed record ContextRecoveryWorkflow(
             Dialog.RequestToken,
             decision.Action == ContextRecoveryDialogAction.CreateNewContext
                 ? ContextRecoveryCommitKind.CreateNewContext
-                : ContextRecoveryCommitKind.RebindExisting,
+                : ContextRecoveryCommitKind.AttachSelected,
             decision.Scope,
             Window.ToCandidate(),
             FileObservation,

@@ -1075,7 +1075,7 @@ public partial class FloatingNoteWindow : Window
             case "Bullets":
                 // Toggle the selected blocks between plain text and a bullet
                 // list independently.
-                ToggleSelectedListKind(RichListKind.Unordered);
+                ToggleSelectedListKind(RichListKind.Bulleted);
                 break;
             case "Checklist":
                 ToggleSelectedListKind(RichListKind.Checklist);

@@ -28,8 +28,8 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             : ResolveExternalTarget(window, "foreground");
         CurrentResolution = target.Resolution;
         var workKind = CurrentWorkClassifier.Classify(CurrentResolution);
-        if (workKind == CurrentWorkKind.None && window is not null)
-            workKind = CurrentWorkKind.NoSavedContext;
+        if (workKind == CurrentWorkKind.NoCurrentWork && window is not null)
+            workKind = CurrentWorkKind.DetectedUnattachedWork;
         var nextActiveContextId = CurrentResolution.CanActivate ? CurrentResolution.ResolvedContextId : null;
         var (reason, attention) = ResolutionStatus(CurrentResolution);
         var previousActiveContextId = _activeContextId;
@@ -39,12 +39,12 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             : null;
         HandleFileContinuity(target, nextActiveContextId, activeInfo, previousActiveContextId);
         RecordFileLinkHealth(target.BaseResolution);
-        var detected = workKind == CurrentWorkKind.NoSavedContext && window is not null
+        var detected = workKind == CurrentWorkKind.DetectedUnattachedWork && window is not null
             ? BuildDetectedTargetDescriptor(window, CurrentResolution)
             : null;
         var noteRoostRecentlyForeground = _wasNoteRoostRecentlyForeground;
         _wasNoteRoostRecentlyForeground = false;
-        var offerSaveAsWork = workKind == CurrentWorkKind.NoSavedContext
+        var offerSaveAsWork = workKind == CurrentWorkKind.DetectedUnattachedWork
             && (detected is null || detected.TargetType != DetectedTargetType.File)
             && !noteRoostRecentlyForeground;
 
@@ -56,7 +56,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             detected,
             attention,
             reason,
-            activeInfo?.Context.Kind == ContextKind.File,
+            activeInfo?.Context.Kind == ContextKind.ExternalFile,
             offerSaveAsWork);
         Home.UpdateContextRecoveryActions(
             hasCurrentFile: window is not null
@@ -104,7 +104,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         Guid? previousActiveContextId)
     {
         if (activeContext is { } contextId
-            && activeInfo?.Context.Kind == ContextKind.File
+            && activeInfo?.Context.Kind == ContextKind.ExternalFile
             && target.Resolution.Kind == RuntimeContextResolutionKind.Resolved
             && target.Resolution.DecisivePolicy?.Classification == FileIdentityPolicyClassification.MoveOrRenameConfirmed
             && target.FileObservation is not null)
@@ -125,7 +125,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         if (previousActiveContextId is { } previousId
             && previousId != activeContext
             && _contexts.TryGetValue(previousId, out var previousInfo)
-            && previousInfo.Context.Kind == ContextKind.File
+            && previousInfo.Context.Kind == ContextKind.ExternalFile
             && previousInfo.FileEvidence is { Identity.NativeFileId.IsPresent: true } staleEvidence
             && _recoveryAttempted.Add(previousId))
         {
@@ -159,7 +159,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
     private void StampFileLinkHealth(Guid contextId, bool verified, RuntimeContextResolutionKind kind, string? reason)
     {
         if (!_contexts.TryGetValue(contextId, out var info)
-            || info.Context.Kind != ContextKind.File
+            || info.Context.Kind != ContextKind.ExternalFile
             || info.FileEvidence is null)
         {
             return;
@@ -328,7 +328,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                     recoveryCommit = new ContextRecoveryCommitRequest(
                         Guid.NewGuid(),
                         ContextRecoveryCommitKind.TemporaryUndo,
-                        ContextRecoverySelectionScope.SameWindowSession,
+                        ContextRecoverySelectionScope.Session,
                         window.ToCandidate(),
                         observation,
                         baseResolution.Kind,

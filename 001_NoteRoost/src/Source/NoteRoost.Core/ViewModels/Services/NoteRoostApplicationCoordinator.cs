@@ -219,7 +219,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             {
                 Title = string.IsNullOrWhiteSpace(rawTitle) ? "Untitled" : rawTitle,
                 Text = RichTextDocumentCodec.ToPlainText(document),
-                ContentFormat = NoteContentFormat.RichText,
+                ContentFormat = NoteContentFormat.RoostRichText,
                 FormattedContent = RichTextDocumentCodec.Serialize(document),
                 NoteFormat = NoteFormatMode.Markdown,
                 ExternalFilePath = normalized,
@@ -350,7 +350,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                 {
                     Title = title,
                     Text = RichTextDocumentCodec.ToPlainText(document),
-                    ContentFormat = NoteContentFormat.RichText,
+                    ContentFormat = NoteContentFormat.RoostRichText,
                     FormattedContent = RichTextDocumentCodec.Serialize(document),
                     NoteFormat = NoteFormatMode.Markdown,
                     CreatedUtc = DateTimeOffset.UtcNow,
