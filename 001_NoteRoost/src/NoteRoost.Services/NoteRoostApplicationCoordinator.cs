@@ -131,10 +131,10 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         catch (Exception ex) { ReportOperationFailure("The remembered choice could not be restored.", ex); }
     }
 
-    private async Task RunRecoveryAsync(ContextRecoveryOperation operation, ExternalWindowSnapshot window, ResolvedWindowTarget target, GeneralNoteViewModel? note = null)
+    private async Task RunRecoveryAsync(ContextRecoveryOperation operation, ExternalWindowSnapshot window, ResolvedWindowTarget target, GeneralNoteViewModel? attachedNote = null)
     {
         RuntimeContextCandidate[] candidates = RuntimeCandidates().ToArray();
-        ContextRecoveryWorkflow? recovery = _recoveryWorkflows.Begin(operation, window, target.FileObservation, target.BaseResolution, candidates, RecoverySources(), OpenPreviewNoteAsync, note?.Id);
+        ContextRecoveryWorkflow? recovery = _recoveryWorkflows.Begin(operation, window, target.FileObservation, target.BaseResolution, candidates, RecoverySources(), OpenPreviewNoteAsync, attachedNote?.Id);
         if (recovery is null) { _prompt.ShowMessage("A Context recovery window is already open."); return; }
         ContextRecoveryDialogDecision decision = _prompt.ShowContextRecovery(recovery.Dialog);
         if (!_recoveryWorkflows.TryConsume(recovery.Dialog.RequestToken)) return;
@@ -163,25 +163,25 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                 if (decision.Scope == ContextRecoverySelectionScope.Once) EndTemporaryResolutionForTarget(window, target.FileObservation, "the one-time Context choice completed");
                 return;
             }
-            if (operation == ContextRecoveryOperation.MoveExistingNote && note is not null)
+            if (operation == ContextRecoveryOperation.MoveExistingNote && attachedNote is not null)
             {
-                await FlushOwnedGroupAsync(note.Id).ConfigureAwait(true);
-                NoteGroupMoveOutcome moveOutcome = await _attachments.TryMoveOwnedGroupAsync(note.Id, window.ToCandidate(), target.FileObservation, commit).ConfigureAwait(true);
+                await FlushOwnedGroupAsync(attachedNote.Id).ConfigureAwait(true);
+                NoteGroupMoveOutcome moveOutcome = await _attachments.TryMoveOwnedGroupAsync(attachedNote.Id, window.ToCandidate(), target.FileObservation, commit).ConfigureAwait(true);
                 if (!moveOutcome.Succeeded) { ReportRecoveryOutcome(moveOutcome.Status, moveOutcome.Reason); return; }
                 if (decision.Scope == ContextRecoverySelectionScope.Session || decision.Action == ContextRecoveryDialogAction.CreateNewContext)
                     SetSessionResolution(moveOutcome.Result.ContextId!.Value, window, target.FileObservation, commit.ConditionalReplacementConfirmed);
-                await AcceptMovedGroupAsync(note, moveOutcome.Result, moveOutcome.FileEvidence, moveOutcome.RememberedChange).ConfigureAwait(true);
+                await AcceptMovedGroupAsync(attachedNote, moveOutcome.Result, moveOutcome.FileEvidence, moveOutcome.RememberedChange).ConfigureAwait(true);
                 ApplyExternalContext(window);
                 return;
             }
             AttachmentPersistenceOutcome outcome;
-            if (operation == ContextRecoveryOperation.AttachExistingNote && note is not null)
+            if (operation == ContextRecoveryOperation.AttachExistingNote && attachedNote is not null)
             {
-                await FlushNoteAsync(note.Id).ConfigureAwait(true);
-                outcome = await _attachments.TryAttachAsync(note.Id, window.ToCandidate(), target.FileObservation, commit).ConfigureAwait(true);
+                await FlushNoteAsync(attachedNote.Id).ConfigureAwait(true);
+                outcome = await _attachments.TryAttachAsync(attachedNote.Id, window.ToCandidate(), target.FileObservation, commit).ConfigureAwait(true);
                 if (!outcome.Succeeded) { ReportRecoveryOutcome(outcome.Status, outcome.Reason); return; }
                 if (decision.Scope == ContextRecoverySelectionScope.Session) SetSessionResolution(outcome.Record!.Context.Id, window, target.FileObservation, commit.ConditionalReplacementConfirmed);
-                await AcceptAttachedRecordAsync(note, window, outcome).ConfigureAwait(true);
+                await AcceptAttachedRecordAsync(attachedNote, window, outcome).ConfigureAwait(true);
             }
             else
             {
@@ -197,10 +197,10 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         catch (Exception ex) { ReportOperationFailure("The Context choice could not be saved.", ex); }
     }
 
-    private async Task HandlePersistenceRecoveryAsync(ContextRecoveryOperation operation, ExternalWindowSnapshot window, AttachmentPersistenceOutcome outcome, GeneralNoteViewModel? note = null)
+    private async Task HandlePersistenceRecoveryAsync(ContextRecoveryOperation operation, ExternalWindowSnapshot window, AttachmentPersistenceOutcome outcome, GeneralNoteViewModel? attachedNote = null)
     {
         if (outcome.Status == AttachmentPersistenceStatus.RecoveryRequired)
-        { ResolvedWindowTarget currentTarget = ResolveExternalTarget(window, "persistence-recovery"); await RunRecoveryAsync(operation, window, currentTarget, note).ConfigureAwait(true); return; }
+        { ResolvedWindowTarget currentTarget = ResolveExternalTarget(window, "persistence-recovery"); await RunRecoveryAsync(operation, window, currentTarget, attachedNote).ConfigureAwait(true); return; }
         ReportRecoveryOutcome(outcome.Status, outcome.Reason);
     }
 

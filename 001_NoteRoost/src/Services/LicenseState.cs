@@ -10,7 +10,12 @@ public enum LicenseMode
     /// <summary>The installation is licensed for Pro.</summary>
     Pro = 2,
     /// <summary>The trial ended without converting.</summary>
-    Expired = 3
+    Expired = 3,
+    /// <summary>
+    /// No licence state presented yet: the home view's initial mode, so its first refresh always presents.
+    /// It grants no entitlement.
+    /// </summary>
+    NativeReadOnlyUnlicensed = 4
 }
 
 /// <summary>

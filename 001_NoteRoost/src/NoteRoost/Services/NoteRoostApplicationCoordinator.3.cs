@@ -400,6 +400,10 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         }
     }
 
+    /// <summary>Ends the temporary Context resolutions whose window or process is gone.</summary>
+    private void PruneTemporaryResolutions()
+        => LogPruned(_temporaryResolutions.PruneEndedTargets(_livenessProbe));
+
     private void ReportDiagnosticThreshold()
     {
         if (!_temporaryResolutions.ExceedsDiagnosticThreshold)

@@ -369,6 +369,17 @@ public sealed partial class HomeViewModel : ObservableObject
         RaiseShellLayoutChanged();
     }
 
+    private void ToggleRightPane()
+    {
+        if (IsNoteMode)
+            ToggleRightPaneCore(ref _rightPaneUserExpanded);
+        else
+            ToggleRightPaneCore(ref _libraryRightPaneUserExpanded);
+        EvaluateResponsive(_availableWidth);
+        RaiseLayoutState();
+        RaiseShellLayoutChanged();
+    }
+
     private void ToggleRightPaneCore(ref bool userExpanded)
     {
         if (IsRightStripVisible)

@@ -66,6 +66,15 @@ public sealed partial class HomeViewModel : ObservableObject
     private static string WorkKey(CurrentWorkKind kind, Guid? id, DetectedTargetDescriptor? target) =>
         $"{kind}|{id}|{target?.DisplayName}|{target?.Application}|{target?.Qualifier}";
 
+    /// <summary>Records where routing the center to the current work led, for the crash/trace journal.</summary>
+    private void RecordStartupRoute(string route, Guid? noteId = null)
+        => CrashDiagnosticJournal.Record(
+            "home-center-route",
+            ("route", route),
+            ("noteId", noteId),
+            ("workKind", _currentWorkKind),
+            ("page", SelectedPage));
+
     public void BeginStartupRouting()
     {
         _pendingStartupRoute = true;

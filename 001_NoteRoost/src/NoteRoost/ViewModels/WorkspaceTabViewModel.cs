@@ -206,7 +206,7 @@ public sealed class WorkspaceTabViewModel : ObservableObject
                 if (headingStack.Count > 0) headingStack[^1].Children.Add(item);
                 else
                 {
-                    unsectioned ??= new WorkspaceStructureItemViewModel(WorkspaceStructureItemKind.Unsectioned, string.Empty, "Unsectioned");
+                    unsectioned ??= new WorkspaceStructureItemViewModel(WorkspaceStructureItemKind.Unsectioned, string.Empty, "Unsectioned", 1);
                     if (!StructureItems.Contains(unsectioned)) StructureItems.Add(unsectioned);
                     unsectioned.Children.Add(item);
                 }

@@ -104,7 +104,7 @@ namespace NoteRoost.Views
                 ContextRecoveryDialogAction.SaveWithoutAttaching,
                 Roost.Core.FileIdentity.ContextRecoverySelectionScope.Once,
                 null,
-                isConditionalReplacement: false));
+                ConditionalReplacementConfirmed: false));
         }
 
         private void OnCancel(object sender, RoutedEventArgs e)

@@ -22,7 +22,7 @@ public partial class WorkspaceView : UserControl
     private int _pasteGeneration;
 
     private GeneralNoteViewModel? _proofingNote;
-    private EffectiveProofing? _primaryEffectiveProofing;
+    private EffectiveProofing _primaryEffectiveProofing;
     private readonly DispatcherTimer _primarySaveTimer;
     private readonly DispatcherTimer _secondarySaveTimer;
     private readonly DispatcherTimer _caretRefreshTimer;

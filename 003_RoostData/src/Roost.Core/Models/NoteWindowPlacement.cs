@@ -66,4 +66,8 @@ public enum NoteSpellcheckMode
 public static class NoteVisualStyleIds
 {
     public const string Neutral = "neutral";
+
+    /// <summary>The stored form of a style id: trimmed and lower case; <see cref="Neutral"/> when empty.</summary>
+    public static string Normalize(string? styleId)
+        => string.IsNullOrWhiteSpace(styleId) ? Neutral : styleId.Trim().ToLowerInvariant();
 }
