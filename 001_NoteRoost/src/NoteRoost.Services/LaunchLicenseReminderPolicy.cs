@@ -11,13 +11,13 @@ public enum LaunchLicenseReminderPhase
     RenewalWarning
 }
 
-/// <summary>What the user chose in the launch reminder.</summary>
+/// <summary>What the user chose in the launch reminder: the prompt's primary button is
+/// <see cref="LearnMore"/> before a trial (the coordinator starts the trial) and <see cref="RenewNow"/>
+/// after it (the coordinator opens the Pro upgrade).</summary>
 public enum LaunchLicenseReminderAction
 {
     ContinueFree,
     LearnMore,
-    StartTrial,
-    UpgradeToPro,
     RenewNow
 }
 
@@ -66,7 +66,7 @@ public static class LaunchLicenseReminderPolicy
         "With Context Following, the notes attached to a file or window appear when you return to it. " +
         "Try it free for 14 days with ClingNote Pro.",
         "Your notes stay available in Free; nothing is locked away.",
-        "Learn more",
+        "Start free trial",
         "Continue with Free");
 
     private static LaunchLicenseReminderPrompt Renewal(int ordinal) => new(

@@ -63,7 +63,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         try
         {
             IReadOnlyList<NoteRelation> parents;
-            await using (var session = await _store.OpenSessionAsync(readOnly: false))
+            await using (var session = await _store.OpenSessionAsync())
             {
                 parents = await session.NoteRelations.ListParentsAsync(noteId);
             }
@@ -137,20 +137,20 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                     parentTab.NoteId,
                     "New Embedded Note",
                     document: null,
-                    blockIndex: blockIndex,
-                    characterOffset: characterOffset));
+                    insertionBlockIndex: blockIndex,
+                    insertionCharacterOffset: characterOffset));
             var child = result.Child;
-            var document = result.UpdatedParentDocument;
+            var document = result.ParentDocument;
             var persistenceElapsed = total.ElapsedMilliseconds - flushElapsed;
 
             parentTab.Note.UpdateEditorDocument(
                 document,
-                raiseModificationEvents: true,
-                saveCoordinator: this,
-                historyUpdate: NoteTextHistoryUpdate.Clear);
+                true,
+                this,
+                NoteTextHistoryUpdate.Clear);
             NoteWindowPlacement placement;
             NoteDisplaySettings display;
-            await using (var session = await _store.OpenSessionAsync(readOnly: false))
+            await using (var session = await _store.OpenSessionAsync())
             {
                 placement = await session.Placements.GetForNoteAsync(child.Id) ??
                     new NoteWindowPlacement { NoteId = child.Id };
@@ -199,17 +199,17 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                 _workspacePersistence.CreateSubnoteFromHeadingAsync(
                     parentTab.NoteId, headingBlockId, move));
             var child = result.Child;
-            var document = result.UpdatedParentDocument;
+            var document = result.ParentDocument;
             var persistenceElapsed = total.ElapsedMilliseconds - flushElapsed;
 
             parentTab.Note.UpdateEditorDocument(
                 document,
-                raiseModificationEvents: true,
-                saveCoordinator: this,
-                historyUpdate: NoteTextHistoryUpdate.Clear);
+                true,
+                this,
+                NoteTextHistoryUpdate.Clear);
             NoteWindowPlacement placement;
             NoteDisplaySettings display;
-            await using (var session = await _store.OpenSessionAsync(readOnly: false))
+            await using (var session = await _store.OpenSessionAsync())
             {
                 placement = await session.Placements.GetForNoteAsync(child.Id) ??
                     new NoteWindowPlacement { NoteId = child.Id };
@@ -426,9 +426,9 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                 tab.NoteId, removed, desired);
             tab.Note.UpdateEditorDocument(
                 result.ParentDocument,
-                raiseModificationEvents: true,
-                saveCoordinator: this,
-                historyUpdate: NoteTextHistoryUpdate.Clear);
+                true,
+                this,
+                NoteTextHistoryUpdate.Clear);
             foreach (var relation in result.RemovedRelations)
             {
                 _removedEmbeddedRelationships[(relation.ParentNoteId, relation.ChildNoteId)] = relation;
@@ -457,9 +457,9 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                 tab.NoteId, relations, desired);
             tab.Note.UpdateEditorDocument(
                 desired,
-                raiseModificationEvents: true,
-                saveCoordinator: this,
-                historyUpdate: NoteTextHistoryUpdate.Clear);
+                true,
+                this,
+                NoteTextHistoryUpdate.Clear);
             foreach (var relation in relations)
             {
                 if (_notes.TryGetValue(relation.ChildNoteId, out var restoredChild))
@@ -511,7 +511,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             var metadataWatch = Stopwatch.StartNew();
             IReadOnlyList<NoteVersion> versions;
             IReadOnlyList<ManagedAsset> assets;
-            await using (var session = await _store.OpenSessionAsync(readOnly: false))
+            await using (var session = await _store.OpenSessionAsync())
             {
                 var noteId = tab.NoteId;
                 var chain = new List<Guid> { noteId };
@@ -559,22 +559,39 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                 ("assetCount", assets.Count));
             RunOnUi(() =>
             {
-                tab.ReplaceParentAndSiblings(
-                    breadcrumbs,
-                    string.Empty,
-                    children);
-                tab.ReplaceVersions(versions.Select(version =>
-                    new WorkspaceVersionItem(
-                        version.Id, version.CreatedAt, version.Reason,
-                        version.Label, version.TextPreview,
-                        () => RestoreWorkspaceVersionAsync(version.Id))));
-                tab.ReplaceAssets(assets.Select(asset =>
-                    new WorkspaceAssetMetadataItem(
-                        asset.Id.ToString("N"),
-                        asset.FileName,
-                        asset.MimeType,
-                        asset.Width,
-                        asset.Height)));
+                tab.Breadcrumbs.Clear();
+                foreach (var crumb in breadcrumbs)
+                {
+                    tab.Breadcrumbs.Add(crumb);
+                }
+                tab.Subnotes.Clear();
+                foreach (var reference in tab.LoadDerivedDocument().Blocks.Where(block =>
+                    block.Type == RichEditorBlockTypes.Embedded && block.Payload?.NoteId is not null))
+                {
+                    var child = children.FirstOrDefault(item => item.Id == reference.Payload!.NoteId);
+                    if (child is not null)
+                    {
+                        tab.Subnotes.Add(new WorkspaceSubnoteItemViewModel(
+                            child, reference.Id, child.ContentPreview, 0,
+                            OpenInWorkspaceSplitAsync, OpenCompactByIdAsync,
+                            (blockId, childId) => RemoveEmbeddedNoteReferenceAsync(tab, blockId, childId)));
+                    }
+                }
+                tab.Versions.Clear();
+                foreach (var version in versions)
+                {
+                    tab.Versions.Add(new WorkspaceVersionViewModel(
+                        version, RestoreVersionAsync, RestoreVersionAsNewAsync, DeleteVersionAsync));
+                }
+                tab.ReplaceAssetPaths(assets.Select(asset => (asset.Id, _assetService.ResolvePath(asset))));
+                tab.RefreshDerived();
+                tab.MarkMetadataLoaded();
+                NoteOpenTrace.Mark(
+                    operationId ?? Guid.Empty,
+                    "sibling-context-rebuild",
+                    0L,
+                    ("breadcrumbCount", (object)tab.Breadcrumbs.Count),
+                    ("siblingCount", (object)tab.Subnotes.Count));
             });
         }
         catch (Exception exception)

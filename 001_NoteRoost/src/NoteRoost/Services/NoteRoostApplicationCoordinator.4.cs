@@ -354,63 +354,54 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             ? path
             : null;
 
-    public async Task<FileLinkRelinkResult> TryLocateAndRelinkAsync(
+    /// <summary>Locate &amp; Relink from a recovery offer: the same explicit relink as <see cref="RelinkFileLinkAsync"/>.</summary>
+    public Task<FileLinkRelinkResult> TryLocateAndRelinkAsync(
         Guid contextId,
-        string selectedPath)
-    {
-        if (!_contexts.TryGetValue(contextId, out var info) ||
-            info.FileEvidence is null)
-        {
-            return FileLinkRelinkResult.Failed(
-                "This option no longer has a verified file link to relocate.");
-        }
-
-        FileIdentitySnapshot candidate;
-        try
-        {
-            candidate = _fileIdentityAcquisition.Acquire(selectedPath);
-        }
-        catch (Exception exception)
-        {
-            _log.Write(
-                "A relink candidate could not be inspected.",
-                exception);
-            return FileLinkRelinkResult.Failed(
-                "That file or folder could not be inspected. Nothing was changed.");
-        }
-
-        var verification = await _runtimeContexts.VerifyAsync(new RuntimeContextResolutionRequest(
-            info.Matchers,
-            [candidate],
-            GetKnownContexts(excluding: contextId),
-            info.FileEvidence));
-
-        if (verification.ResolutionKind != RuntimeContextResolutionKind.UniqueStrongMatch ||
-            verification.AcceptedCandidate != candidate)
-        {
-            _log.Write(
-                $"Refused an unconfirmed relink candidate for context {contextId:D}. " +
-                $"Resolution={verification.ResolutionKind}.");
-            return FileLinkRelinkResult.Failed(
-                "That selection does not confidently match this option's evidence. " +
-                "Nothing was changed.");
-        }
-
-        return await RelinkCurrentContextAsync(
-            contextId,
-            candidate,
-            "This option now uses the confidently matching relocated file " +
-            "or document.");
-    }
+        string selectedPath) =>
+        RelinkFileLinkAsync(contextId, selectedPath);
 
     private void ScheduleNoteSave(GeneralNoteViewModel note)
     {
         var snapshot = note.SnapshotNote();
         _saves.Schedule(NoteKey(note.Id), async cancellationToken =>
         {
-            await using var session = await _store.OpenSessionAsync(false, cancellationToken).ConfigureAwait(false);
-            await session.Notes.UpsertAsync(snapshot, cancellationToken).ConfigureAwait(false);
-            RunOnUi(note.ReportSaveSuccess);
+            // Recovery journal first: a crash mid-save leaves an unsaved copy that start-up offers back.
+            await _workspacePersistence.WriteRecoveryAsync(snapshot, cancellationToken).ConfigureAwait(false);
+            await using (var session = await _store.OpenSessionAsync(writable: true, cancellationToken).ConfigureAwait(false))
+            {
+                var current = await session.Notes.GetAsync(snapshot.Id, cancellationToken).ConfigureAwait(false);
+                if (current is not null &&
+                    (current.ContentFormat != snapshot.ContentFormat ||
+                     current.Text != snapshot.Text ||
+                     current.FormattedContent != snapshot.FormattedContent))
+                {
+                    var latest = (await session.NoteVersions.ListForNoteAsync(snapshot.Id, cancellationToken).ConfigureAwait(false)).FirstOrDefault();
+                    if (latest is null || latest.CreatedUtc < DateTimeOffset.UtcNow.AddMinutes(-30))
+                    {
+                        await session.NoteVersions.AddAsync(new NoteVersion
+                        {
+                            NoteId = current.Id,
+                            CreatedUtc = DateTimeOffset.UtcNow,
+                            Reason = NoteVersionReason.BeforeEditingSession,
+                            Label = "Before editing session",
+                            ContentFormat = current.ContentFormat,
+                            TextProjection = current.Text,
+                            FormattedContent = current.FormattedContent
+                        }, cancellationToken).ConfigureAwait(false);
+                        await session.NoteVersions.TrimAsync(snapshot.Id, 50, cancellationToken).ConfigureAwait(false);
+                    }
+                }
+
+                await session.Notes.UpdateAsync(snapshot, cancellationToken).ConfigureAwait(false);
+                await session.CommitAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            await _workspacePersistence.ClearRecoveryAsync(snapshot.Id, cancellationToken).ConfigureAwait(false);
+            RunOnUi(() =>
+            {
+                Home.ResolvePendingRecoveryNote(snapshot.Id);
+                note.ReportSaveSuccess();
+            });
         });
         Home.RefreshEditedNotePresentation(note);
     }

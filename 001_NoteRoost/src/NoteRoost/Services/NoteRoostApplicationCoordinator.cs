@@ -78,7 +78,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         _livenessProbe = livenessProbe ?? new Roost.Windows.WindowTracking.WindowsTargetLivenessProbe();
         _uiContext = System.Threading.SynchronizationContext.Current;
         _saves.SaveFailed += OnSaveFailed;
-        Home = new HomeViewModel(CreateGeneralNoteAsync, CreateAttachedNoteForCurrentWindowAsync, PickOpenWindowForNewNoteAsync, OpenNoteAsync, FlushWorkspaceTabAsync, CreateSubnoteAsync, CreateWorkspaceVersionAsync, tab => PopulateWorkspaceMetadataAsync(tab), ImportWorkspaceImageAsync, CreateSubnoteFromHeadingAsync, RemoveWorkspaceAssetReferenceAsync, RemoveEmbeddedNoteReferenceAsync, OpenInWorkspaceSplitAsync, GetOrCreateWorkspaceFallbackAsync, _windowManager.IsOpen, ResolveCurrentWorkAsync, ClearRememberedChoiceAsync, UndoRememberedChoiceAsync, AttachToForNewNoteAsync, ApplyWorkspaceDocumentEditAsync, MaterializeDetectedWorkBlankAsync, contextId => CreateWorkspaceNoteAsync(contextId, "Untitled"), PersistLastUsedNoteAsync, ClearLastUsedNoteAsync, ImportWorkspacePastedAssetAsync, OpenMarkdownFileAsync, ImportFileAsNoteAsync, TryLocateAndRelinkAsync, _licenseStateProvider, StartTrialAsync, UpgradeToProAsync, ManageSubscriptionAsync, DeactivateDeviceAsync, ActivateLicenseAsync, (request, cancellationToken) => _deepSearch.SearchAsync(request, 50, cancellationToken));
+        Home = new HomeViewModel(CreateGeneralNoteAsync, CreateAttachedNoteForCurrentWindowAsync, PickOpenWindowForNewNoteAsync, OpenNoteAsync, FlushWorkspaceTabAsync, CreateSubnoteAsync, CreateWorkspaceVersionAsync, tab => PopulateWorkspaceMetadataAsync(tab), ImportWorkspaceImageAsync, CreateSubnoteFromHeadingAsync, RemoveWorkspaceAssetReferenceAsync, RemoveEmbeddedNoteReferenceAsync, OpenInWorkspaceSplitAsync, GetOrCreateWorkspaceFallbackAsync, _windowManager.IsOpen, ResolveCurrentWorkAsync, ClearRememberedChoiceAsync, UndoRememberedChoiceAsync, AttachToForNewNoteAsync, ApplyWorkspaceDocumentEditAsync, MaterializeDetectedWorkBlankAsync, contextId => CreateWorkspaceNoteAsync(contextId, "Untitled"), PersistLastUsedNoteAsync, ClearLastUsedNoteAsync, ImportWorkspacePastedAssetAsync, OpenMarkdownFileAsync, ImportFileAsNoteAsync, RelinkFileLinkAsync, _licenseStateProvider, StartTrialAsync, UpgradeToProAsync, ManageSubscriptionAsync, DeactivateDeviceAsync, ActivateLicenseAsync, (request, cancellationToken) => _deepSearch.SearchAsync(request, 50, cancellationToken));
         Home.SetRecoveryDecisionHandler(HandleQueuedRecoveryDecisionAsync);
         Home.SetRecoveryActionHandler(ApplyRecoveryChoiceAsync);
         Home.Workspace.StateChanged += OnWorkspaceStateChanged;
@@ -177,11 +177,11 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         await PersistWorkspaceStateNowAsync().ConfigureAwait(true);
         _log.Write($"Launch Pro reminder shown: phase={prompt.Phase}, ordinal={prompt.Ordinal}, " +
             $"optOut={response.DontRemindAgain}, action={response.Action}.");
-        if (response.Action == LaunchLicenseReminderAction.StartTrial)
+        if (response.Action == LaunchLicenseReminderAction.LearnMore)
         {
             await StartTrialAsync().ConfigureAwait(true);
         }
-        else if (response.Action == LaunchLicenseReminderAction.UpgradeToPro)
+        else if (response.Action == LaunchLicenseReminderAction.RenewNow)
         {
             await UpgradeToProAsync().ConfigureAwait(true);
         }

@@ -59,11 +59,11 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             activeInfo?.Context.Kind == ContextKind.ExternalFile,
             offerSaveAsWork);
         Home.UpdateContextRecoveryActions(
-            hasCurrentFile: window is not null
+            window is not null
                 && ContextRecoveryPolicy.IsInteractive(target.BaseResolution.Kind)
                 && !CurrentResolution.CanActivate,
-            hasRememberedChoice: activeInfo?.Remembered is not null,
-            hasTemporaryUndo: _rememberedUndo is not null);
+            activeInfo?.Remembered is not null,
+            _rememberedUndo is not null);
 
         var shown = 0;
         var hidden = 0;
@@ -205,6 +205,44 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
     }
 
     private static string FileLinkHealthKey(Guid contextId) => $"file-link-health:{contextId:D}";
+
+    /// File continuity (§6.7.3): a confirmed move/rename re-stamps the Context's
+    /// durable evidence with the newly-proven current path, off the UI thread and
+    /// once per Context at a time. A failed write leaves the previous evidence.
+    private void TryPersistFileContinuityAsync(Guid contextId, FileIdentitySnapshot newEvidence)
+    {
+        if (!_pendingEvidenceUpdates.Add(contextId))
+            return;
+
+        _ = Task.Run(async () =>
+        {
+            bool persisted = false;
+            try
+            {
+                persisted = await _attachments.TryUpdateFileEvidenceAsync(contextId, newEvidence).ConfigureAwait(false);
+            }
+            catch (Exception exception)
+            {
+                _log.Write(
+                    $"Failed to persist moved/renamed file evidence for Context {contextId:D}; " +
+                    "the previous durable path/evidence was left untouched.",
+                    exception);
+            }
+
+            if (persisted)
+            {
+                RunOnUi(() =>
+                {
+                    if (_contexts.TryGetValue(contextId, out var info))
+                        _contexts[contextId] = info with { FileEvidence = newEvidence };
+                    _log.Write($"File continuity: Context {contextId:D} evidence updated to its newly-proven current path.");
+                });
+            }
+
+            // Always clear the in-flight bookkeeping so a later path fix can update evidence again.
+            RunOnUi(() => _pendingEvidenceUpdates.Remove(contextId));
+        });
+    }
 
     /// File continuity out of active matching (§6.7.3): when this File
     /// Context's own remembered evidence is unusable, background-search the
