@@ -442,6 +442,16 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         if (await session.Contexts.GetAsync(contextId).ConfigureAwait(true) is null)
         {
             _contexts.Remove(contextId);
+            // A session resolution must not keep pointing a window at a Context that no longer exists.
+            foreach (var entry in _temporaryResolutions.Entries
+                         .Where(entry => entry.Resolution.ContextId == contextId)
+                         .ToArray())
+            {
+                if (_temporaryResolutions.ClearTarget(entry.Key) is { } removed)
+                {
+                    LogPruned([removed]);
+                }
+            }
         }
     }
 
