@@ -16,7 +16,7 @@ public static class ExternalFileSaveWorkflow
             return false;
         }
 
-        var result = await note.SaveExternalFileAsync(overwriteConflict: false)
+        var result = await note.SaveExternalFileAsync(force: false)
             .ConfigureAwait(true);
         switch (result.Outcome)
         {
@@ -29,7 +29,7 @@ public static class ExternalFileSaveWorkflow
                         await note.ReloadExternalFileAsync().ConfigureAwait(true);
                         return false;
                     case ExternalFileConflictChoice.SaveAnyway:
-                        var overwrite = await note.SaveExternalFileAsync(overwriteConflict: true)
+                        var overwrite = await note.SaveExternalFileAsync(force: true)
                             .ConfigureAwait(true);
                         return overwrite.Outcome == ExternalFileSaveOutcome.Saved;
                     default:

@@ -121,7 +121,7 @@ public sealed class NoteWindowManager : INoteWindowManager
             return;
         }
 
-        window.FlushPendingEditorChanges(forceVersionBoundary: true);
+        window.FlushPendingEditorChanges();
         window.SetCurrentValue(System.Windows.Window.TopmostProperty, false);
         window.Hide();
     }
@@ -208,7 +208,7 @@ public sealed class NoteWindowManager : INoteWindowManager
     {
         foreach (var window in _windows.Values.ToArray())
         {
-            window.FlushPendingEditorChanges(forceVersionBoundary: true);
+            window.FlushPendingEditorChanges();
             window.AllowClose = true;
             window.Close();
         }

@@ -24,7 +24,7 @@ public static partial class RichTextDocumentAdapter
     private const double ChecklistCheckboxBaseSize = 16;
     private const double PopOutFontSizeBaseline = 13;
 
-    public static FlowDocument ToFlowDocument(Roost.Core.Models.RichTextDocument model, Func<Guid, string?>? assetPathResolver = null, bool workspaceEditing = false, Action<Guid>? openEmbeddedNote = null, Func<Guid, string>? embeddedPresentation = null)
+    public static FlowDocument ToFlowDocument(Roost.Core.Models.RichTextDocument model, Func<Guid, string?>? assetPathResolver = null, bool preserveContentReferences = false, Action<Guid>? onOpenEmbedded = null, Func<Guid, string?>? embeddedPresentationResolver = null)
     {
         var document = new FlowDocument
         {
@@ -39,14 +39,14 @@ public static partial class RichTextDocumentAdapter
         for (var blockIndex = 0; blockIndex < model.Blocks.Count; blockIndex++)
         {
             var block = model.Blocks[blockIndex];
-            if (workspaceEditing && block.Type == "table")
+            if (preserveContentReferences && block.Type == "table")
             {
                 document.Blocks.Add(ToFlowTable(block));
                 continue;
             }
             if (IsComplexBlock(block))
             {
-                document.Blocks.Add(ToComplexPlaceholder(block, assetPathResolver, openEmbeddedNote, embeddedPresentation, workspaceEditing));
+                document.Blocks.Add(ToComplexPlaceholder(block, assetPathResolver, onOpenEmbedded, embeddedPresentationResolver, preserveContentReferences));
                 continue;
             }
 
@@ -783,6 +783,133 @@ public static partial class RichTextDocumentAdapter
         }
     }
     private static bool IsComplexBlock(RichTextBlock block) => block.Type is "image" or "table" or "divider" or "subnoteReference" or "fileReference" or "unsupported";
+
+    /// <summary>
+    /// Shows a block the text editor cannot edit (image, read-only table, divider, subnote or file reference,
+    /// unsupported content) as a non-editable container that keeps the original block, so the model round-trips.
+    /// </summary>
+    private static Block ToComplexPlaceholder(
+        RichTextBlock block,
+        Func<Guid, string?>? assetPathResolver,
+        Action<Guid>? openEmbeddedNote,
+        Func<Guid, string?>? embeddedPresentation,
+        bool workspaceEditing)
+    {
+        var payload = block.Payload;
+        UIElement child = block.Type switch
+        {
+            "image" => ImagePlaceholder(payload, assetPathResolver),
+            "table" => ReadOnlyTablePlaceholder(payload),
+            "divider" => new Border { Height = 1, Margin = new(0, 8, 0, 8), Background = Brushes.Gray, Opacity = 0.5 },
+            "subnoteReference" => SubnotePlaceholder(payload, openEmbeddedNote, embeddedPresentation, workspaceEditing),
+            "fileReference" => CaptionPlaceholder("File: " + (payload?.DisplayName ?? payload?.Title ?? "linked file")),
+            _ => CaptionPlaceholder("Content from a newer version is preserved here and cannot be edited.")
+        };
+        var container = new BlockUIContainer(child) { Margin = new(0, 4, 0, 4) };
+        StructuredBlockProperties.SetOriginalBlockJson(container, SerializeBlock(block));
+        return container;
+    }
+
+    private static UIElement ImagePlaceholder(RichBlockPayload? payload, Func<Guid, string?>? assetPathResolver)
+    {
+        var path = payload?.AssetId is { } assetId ? assetPathResolver?.Invoke(assetId) : null;
+        if (string.IsNullOrEmpty(path) || !File.Exists(path))
+        {
+            return CaptionPlaceholder("Image: " + (payload?.AltText ?? payload?.DisplayName ?? "missing image file"));
+        }
+
+        var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+        bitmap.BeginInit();
+        bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        bitmap.UriSource = new Uri(path, UriKind.Absolute);
+        bitmap.EndInit();
+        bitmap.Freeze();
+        var image = new Image
+        {
+            Source = bitmap,
+            Stretch = payload?.PreserveAspectRatio == false ? Stretch.Fill : Stretch.Uniform,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            ToolTip = payload?.AltText
+        };
+        if (payload?.Width is > 0) image.Width = payload.Width.Value;
+        if (payload?.Height is > 0) image.Height = payload.Height.Value;
+        AutomationProperties.SetName(image, payload?.AltText ?? "Image");
+        if (string.IsNullOrWhiteSpace(payload?.Caption))
+        {
+            return image;
+        }
+
+        var panel = new StackPanel();
+        panel.Children.Add(image);
+        panel.Children.Add(CaptionPlaceholder(payload.Caption));
+        return panel;
+    }
+
+    private static UIElement ReadOnlyTablePlaceholder(RichBlockPayload? payload)
+    {
+        var grid = new Grid { HorizontalAlignment = HorizontalAlignment.Left };
+        var rows = payload?.Rows ?? [];
+        for (var rowIndex = 0; rowIndex < rows.Count; rowIndex++)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            for (var column = 0; column < rows[rowIndex].Cells.Count; column++)
+            {
+                while (grid.ColumnDefinitions.Count <= column)
+                {
+                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                }
+                var cell = new TextBlock
+                {
+                    Text = string.Concat(rows[rowIndex].Cells[column].Runs.Select(run => run.Text)),
+                    Margin = new(7, 5, 7, 5),
+                    TextWrapping = TextWrapping.Wrap,
+                    FontWeight = rowIndex == 0 && payload!.HasHeaderRow ? FontWeights.SemiBold : FontWeights.Normal
+                };
+                var border = new Border { Child = cell, BorderThickness = new(0.5), BorderBrush = new SolidColorBrush(Color.FromRgb(207, 216, 221)) };
+                Grid.SetRow(border, rowIndex);
+                Grid.SetColumn(border, column);
+                grid.Children.Add(border);
+            }
+        }
+        return grid;
+    }
+
+    private static UIElement SubnotePlaceholder(
+        RichBlockPayload? payload,
+        Action<Guid>? openEmbeddedNote,
+        Func<Guid, string?>? embeddedPresentation,
+        bool workspaceEditing)
+    {
+        var noteId = payload?.NoteId;
+        var title = (noteId is { } id ? embeddedPresentation?.Invoke(id) : null) ?? payload?.Title ?? "Subnote";
+        var panel = new DockPanel { LastChildFill = true };
+        if (noteId is { } childId && openEmbeddedNote is not null && workspaceEditing)
+        {
+            var open = new Button { Content = "Open", Margin = new(8, 0, 0, 0), Padding = new(8, 2, 8, 2), Focusable = false, Tag = childId };
+            open.Click += (_, _) => openEmbeddedNote(childId);
+            DockPanel.SetDock(open, Dock.Right);
+            panel.Children.Add(open);
+        }
+        panel.Children.Add(new TextBlock { Text = title, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center });
+        var card = new Border
+        {
+            Child = panel,
+            Padding = new(10, 6, 10, 6),
+            BorderThickness = new(1),
+            BorderBrush = Brushes.Gray,
+            CornerRadius = new(4),
+            Tag = noteId
+        };
+        AutomationProperties.SetName(card, "Subnote " + title);
+        return card;
+    }
+
+    private static TextBlock CaptionPlaceholder(string text)
+    {
+        var caption = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontStyle = FontStyles.Italic, Margin = new(0, 2, 0, 2) };
+        caption.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
+        return caption;
+    }
 
     private static Table ToFlowTable(RichTextBlock block)
     {

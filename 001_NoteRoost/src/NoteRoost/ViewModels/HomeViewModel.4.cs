@@ -236,7 +236,7 @@ public sealed partial class HomeViewModel : ObservableObject
 
         if (page is HomePage.CurrentContext)
         {
-            RouteCenterToCurrentWork(bringWindowOpen: false);
+            RouteCenterToCurrentWork();
         }
         else
         {
@@ -258,11 +258,11 @@ public sealed partial class HomeViewModel : ObservableObject
 
         if (page == HomePage.Search || previousPage == HomePage.Search)
         {
-            RebuildLibraryModels(refreshSearchIndex: true);
+            RebuildLibraryModels(rebuildFlatResults: true);
         }
         else if (IsTreeLibraryPage(page))
         {
-            RebuildLibraryModels(targetPage: page);
+            RebuildLibraryModels(treePage: page);
         }
         else
         {
@@ -351,8 +351,8 @@ public sealed partial class HomeViewModel : ObservableObject
     {
         RefreshCurrentGroups();
         RebuildLibraryModels(
-            refreshSearchIndex: true,
-            targetPage: IsTreeLibraryPage(SelectedPage) ? SelectedPage : null);
+            rebuildFlatResults: true,
+            treePage: IsTreeLibraryPage(SelectedPage) ? SelectedPage : null);
         RebuildArchivedNotes();
         RebuildWorkspaceContextNotes();
         RebuildGeneralNotesBrowse();
@@ -532,7 +532,7 @@ public sealed partial class HomeViewModel : ObservableObject
                 matchedCount = matches.Length;
                 foreach (var note in matches)
                 {
-                    var row = CreateStandaloneRow(note, string.Empty, selected => OpenWorkspace(selected.Note, focusEditor: true));
+                    var row = CreateStandaloneRow(note, string.Empty, selected => OpenWorkspace(selected.Note, explicitUse: true));
                     row.IsSelected = note.Id == selectedNoteId;
                     WorkspaceContextNotes.Add(row);
                 }
@@ -576,7 +576,7 @@ public sealed partial class HomeViewModel : ObservableObject
     {
         _protectionPending = false;
         _paused = false;
-        RouteCenterToCurrentWork(bringWindowOpen: false);
+        RouteCenterToCurrentWork();
         RaiseFollowState();
     }
 }

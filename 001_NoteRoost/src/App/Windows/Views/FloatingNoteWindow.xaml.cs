@@ -87,7 +87,7 @@ public partial class FloatingNoteWindow : Window
         var offset = RichTextDocumentAdapter.GetModelCaret(
                 RichEditor.Document,
                 RichEditor.Selection.Start)
-            .CharacterOffset;
+            .Offset;
         var model = RichTextDocumentAdapter.FromFlowDocument(RichEditor.Document);
         if (selectionEnd >= model.Blocks.Count)
         {
@@ -858,7 +858,7 @@ public partial class FloatingNoteWindow : Window
             after,
             formattingApplied: true,
             source: this,
-            history: NoteTextHistoryUpdate.Preserve);
+            historyUpdate: NoteTextHistoryUpdate.Preserve);
         CrashDiagnosticJournal.Record(
             "floating-whole-document-delete-complete",
             ("noteId", ViewModel.Id));
@@ -912,7 +912,7 @@ public partial class FloatingNoteWindow : Window
             result.Document,
             formattingApplied: true,
             source: this,
-            history: NoteTextHistoryUpdate.Preserve);
+            historyUpdate: NoteTextHistoryUpdate.Preserve);
         CrashDiagnosticJournal.Record(
             "floating-selection-delete-complete",
             ("noteId", ViewModel.Id),
@@ -965,7 +965,7 @@ public partial class FloatingNoteWindow : Window
             result.Document,
             formattingApplied: true,
             source: this,
-            history: NoteTextHistoryUpdate.Preserve);
+            historyUpdate: NoteTextHistoryUpdate.Preserve);
         RichEditor.Focus();
         RefreshFormattingIndicators();
         return true;
@@ -1384,7 +1384,7 @@ public partial class FloatingNoteWindow : Window
             document,
             formattingApplied,
             source: this,
-            history: NoteTextHistoryUpdate.Record);
+            historyUpdate: NoteTextHistoryUpdate.Record);
     }
 
     private void OnDocumentSessionChanged(object? sender, NoteDocumentSessionChangedEventArgs e)
@@ -1589,10 +1589,10 @@ public partial class FloatingNoteWindow : Window
             var (flow, inserted) = RichTextDocumentAdapter.InsertDocumentFragment(
                 RichEditor,
                 fragment,
-                ownerPath: null,
-                appendViewOnlyNotice: false,
-                selectionOverrideStart: replaceStart,
-                selectionOverrideEnd: replaceEnd);
+                resolveAssetPath: null,
+                workspaceEditing: false,
+                start: replaceStart,
+                replacedEnd: replaceEnd);
             RichTextDocumentAdapter.RestoreOriginalBlockMetadata(
                 flow,
                 RichEditor.Document,

@@ -282,7 +282,7 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             _paused = false;
             if (!IsViewingCurrentWork)
-                RouteCenterToCurrentWork(showSwitchNotification: false);
+                RouteCenterToCurrentWork();
             RaiseFollowState();
         }
         else
@@ -367,7 +367,7 @@ public sealed partial class HomeViewModel : ObservableObject
     public LibraryNoteItemViewModel? SelectedLibraryItem
     {
         get => _selectedLibraryItem;
-        set => SetSelectedLibraryItem(value, publish: true);
+        set => SetSelectedLibraryItem(value, remember: true);
     }
     public bool HasLibrarySelection => SelectedLibraryItem is not null;
     public LibrarySortMode LibrarySortMode => _librarySortMode;
@@ -434,7 +434,7 @@ public sealed partial class HomeViewModel : ObservableObject
             foreach (var id in _recentUseOrder.Keys.Where(id => !activeStandalone.Contains(id)).ToArray())
                 _recentUseOrder.Remove(id);
             RefreshCurrentGroups();
-            RebuildLibraryModels(publish: true,
+            RebuildLibraryModels(rebuildFlatResults: true,
                 IsTreeLibraryPage(SelectedPage) ? SelectedPage : null);
             RebuildArchivedNotes();
         }
@@ -479,7 +479,7 @@ public sealed partial class HomeViewModel : ObservableObject
         // The workspace gets the name it settles on; routing is decided below.
         var reusingTab = autoFollow
             && Workspace.Contexts.Any(context => context.ContextId == id);
-        Workspace.UpdateActiveExternalContext(id, name, fitToName: reusingTab);
+        Workspace.UpdateActiveExternalContext(id, name, select: reusingTab);
         RememberActiveLibrarySelection();
 
         _currentContextId = id;
@@ -530,7 +530,7 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             _pendingStartupRoute = false;
             if (contextFollowingAllowed && !IsGenuinelyFreshProfile && !_paused)
-                RouteCenterToCurrentWork(showSwitchNotification: false);
+                RouteCenterToCurrentWork(automatic: true);
         }
         else if (contextFollowingAllowed && _protectionPending)
         {
@@ -543,7 +543,7 @@ public sealed partial class HomeViewModel : ObservableObject
                 CrashDiagnosticJournal.Record("current-work-protection-expired",
                     ("kind", kind.ToString()), ("contextId", id));
                 _protectionPending = false;
-                RouteCenterToCurrentWork(showSwitchNotification: true);
+                RouteCenterToCurrentWork(automatic: true);
             }
         }
         else if (contextFollowingAllowed && workChanged && !_paused)
@@ -556,7 +556,7 @@ public sealed partial class HomeViewModel : ObservableObject
             }
             else if (!IsEditingActivityWindowOpen())
             {
-                RouteCenterToCurrentWork(showSwitchNotification: true);
+                RouteCenterToCurrentWork(automatic: true);
             }
         }
         else if (!contextFollowingAllowed)

@@ -23,7 +23,7 @@ namespace NoteRoost.ViewModels
         {
             var row = new LibraryNoteItemViewModel(note, breadcrumb, false, select,
                 isExpanded: isExpanded, expansionChanged: expansionChanged,
-                graphChildCountOverride: _libraryChildrenByParent.GetValueOrDefault(note.Id, []).Count);
+                embeddedCount: _libraryChildrenByParent.GetValueOrDefault(note.Id, []).Count);
             TrackLibraryRow(row);
             return row;
         }
@@ -105,8 +105,8 @@ namespace NoteRoost.ViewModels
                         LibraryResults.Add(new LibraryNoteItemViewModel(
                             note,
                             EmbeddedLibraryMetadata(note, owner),
-                            hasAttachmentBadge: true,
-                            selectItem: row => { SetSelectedLibraryItem(row, true); }));
+                            isEmbedded: true,
+                            select: row => { SetSelectedLibraryItem(row, true); }));
                     }
                 }
             }
@@ -215,7 +215,7 @@ namespace NoteRoost.ViewModels
         {
             var note = AllNotes.FirstOrDefault(candidate => candidate.Id == result.NoteId
                                                          && IsNormalSurfaceNote(candidate));
-            if (note is not null) OpenWorkspace(note, rememberSelection: true);
+            if (note is not null) OpenWorkspace(note, explicitUse: true);
         }
 
         private void CancelSearchForNavigation()
