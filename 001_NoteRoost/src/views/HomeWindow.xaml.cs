@@ -406,6 +406,7 @@ public partial class HomeWindow : Window
 
 		_home = e.NewValue as HomeViewModel;
 		_themeShell = _home?.Workspace;
+		WorkspaceHost.DataContext = _themeShell;
 		if (_themeShell is not null)
 		{
 			_themeShell.PropertyChanged += OnWorkspaceThemeChanged;

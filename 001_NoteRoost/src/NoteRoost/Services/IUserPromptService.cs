@@ -14,7 +14,7 @@ public interface IUserPromptService
     bool ConfirmAttachment(string windowTitle, string applicationExecutable);
 
     /// <summary>Presents ownable top-level windows for explicit note attachment selection.</summary>
-    ExternalWindowSnapshot PickOpenWindow(IReadOnlyList<ExternalWindowSnapshot> windows);
+    ExternalWindowSnapshot? PickOpenWindow(IReadOnlyList<ExternalWindowSnapshot> windows);
 
     void ShowMessage(string message);
 

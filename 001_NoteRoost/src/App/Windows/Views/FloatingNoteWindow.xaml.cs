@@ -1469,10 +1469,11 @@ public partial class FloatingNoteWindow : Window
             return;
         }
 
-        if (TryContinueChecklistPaste(text))
-        {
-            e.CancelCommand();
-        }
+        // Text pastes (context menu, Shift+Insert) take the same pipeline as Ctrl+V;
+        // it continues a checklist first when the caret is on an empty checklist row.
+        e.CancelCommand();
+        _scanLinksAfterTextChange = true;
+        _ = PasteDataObjectAsync(e.SourceDataObject);
     }
 
     private void OnEditorCopying(object sender, DataObjectCopyingEventArgs e)
