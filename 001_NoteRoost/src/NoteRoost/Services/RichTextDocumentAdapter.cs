@@ -24,7 +24,7 @@ public static partial class RichTextDocumentAdapter
     private const double ChecklistCheckboxBaseSize = 16;
     private const double PopOutFontSizeBaseline = 13;
 
-    public static FlowDocument ToFlowDocument(Roost.Core.Models.RichTextDocument model, Func<Guid, string?>? assetPathResolver = null, bool preserveContentReferences = false, Action<Guid>? onOpenEmbedded = null, Func<Guid, string?>? embeddedPresentationResolver = null)
+    public static FlowDocument ToFlowDocument(Roost.Core.Models.RichTextDocument model, Func<Guid, string?>? assetPathResolver = null, bool workspaceEditing = false, Action<Guid>? openEmbeddedNote = null, Func<Guid, string?>? embeddedPresentation = null)
     {
         var document = new FlowDocument
         {
@@ -39,14 +39,14 @@ public static partial class RichTextDocumentAdapter
         for (var blockIndex = 0; blockIndex < model.Blocks.Count; blockIndex++)
         {
             var block = model.Blocks[blockIndex];
-            if (preserveContentReferences && block.Type == "table")
+            if (workspaceEditing && block.Type == "table")
             {
                 document.Blocks.Add(ToFlowTable(block));
                 continue;
             }
             if (IsComplexBlock(block))
             {
-                document.Blocks.Add(ToComplexPlaceholder(block, assetPathResolver, onOpenEmbedded, embeddedPresentationResolver, preserveContentReferences));
+                document.Blocks.Add(ToComplexPlaceholder(block, assetPathResolver, openEmbeddedNote, embeddedPresentation, workspaceEditing));
                 continue;
             }
 
