@@ -231,7 +231,7 @@ public partial class WorkspaceView : UserControl
         var contextPanel = new StackPanel();
         ReadOnlyLifecycleBanner = new Border();
         contextPanel.Children.Add(ReadOnlyLifecycleBanner);
-        FindPanel = new Border();
+        FindPanel = new Border { Visibility = Visibility.Collapsed };
         FindPanel.SizeChanged += OnFindPanelSizeChanged;
         FindControlsPanel = new WrapPanel();
         FindTextBox = new TextBox();
@@ -294,8 +294,8 @@ public partial class WorkspaceView : UserControl
         PrimaryEditor.PreviewKeyDown += OnEditorPreviewKeyDown;
         PrimaryEditor.PreviewMouseWheel += OnEditorPreviewMouseWheel;
         PrimaryEditor.PreviewMouseLeftButtonDown += OnEditorPreviewMouseLeftButtonDown;
-        PrimaryEditor.Drop += OnEditorDrop;
-        PrimaryEditor.DragOver += OnEditorDragOver;
+        PrimaryEditor.AddHandler(DropEvent, new DragEventHandler(OnEditorDrop), handledEventsToo: true);
+        PrimaryEditor.AddHandler(DragOverEvent, new DragEventHandler(OnEditorDragOver), handledEventsToo: true);
         editorHost.Children.Add(PrimaryEditor);
         EmptyContextOverlay = new Grid();
         EmptyContextOverlay.MouseDown += OnEmptyContextOverlayMouseDown;
@@ -327,8 +327,8 @@ public partial class WorkspaceView : UserControl
         DockPanel.SetDock(splitHeader, Dock.Top);
         splitPanel.Children.Add(splitHeader);
         SecondaryEditor = new RichTextBox { ContextMenu = editorContextMenu };
-        SecondaryEditor.Drop += OnEditorDrop;
-        SecondaryEditor.DragOver += OnEditorDragOver;
+        SecondaryEditor.AddHandler(DropEvent, new DragEventHandler(OnEditorDrop), handledEventsToo: true);
+        SecondaryEditor.AddHandler(DragOverEvent, new DragEventHandler(OnEditorDragOver), handledEventsToo: true);
         SecondaryEditor.TextChanged += OnSecondaryEditorTextChanged;
         SecondaryEditor.SelectionChanged += OnPrimaryEditorSelectionChanged;
         SecondaryEditor.GotKeyboardFocus += OnSecondaryEditorGotKeyboardFocus;

@@ -214,9 +214,10 @@ public partial class WorkspaceView
                     return;
                 FlushActiveEditor();
                 var imported = await _shell.ImportImageAsync(tab, picker.FileName, blockIndex, 0).ConfigureAwait(true);
-                if (imported?.ObjectId is null)
+                if (imported?.Payload?.AssetId is null)
                     return;
-                block.Payload!.Attachment = imported;
+                await _shell.RemoveAssetReferenceAsync(tab, block.Id).ConfigureAwait(true);
+                document.Blocks[blockIndex] = block = imported;
             }
             if (!ShowImageProperties(block))
                 return;
@@ -225,7 +226,7 @@ public partial class WorkspaceView
             return;
         }
 
-        var attachment = block.Payload?.Attachment;
+        var attachment = block.Payload?.AssetId is { } assetId ? tab.ResolveAssetPath(assetId) : null;
         if (attachment is null)
             return;
         switch (action)
@@ -236,26 +237,26 @@ public partial class WorkspaceView
                 var dialog = new SaveFileDialog
                 {
                     Title = "Save Image As",
-                    FileName = attachment.FileName ?? attachment.Title,
+                    FileName = block.Payload?.DisplayName ?? Path.GetFileName(attachment),
                     Filter = "Images|*.png;*.jpg;*.jpeg;*.gif;*.webp|All files|*.*",
                     AddExtension = true
                 };
                 if (dialog.ShowDialog(Window.GetWindow(this)) == true)
                 {
-                    var target = await _shell.Attachments.ExportCopyAsync(attachment, tab.SourcePath, dialog.FileName).ConfigureAwait(true);
-                    if (_shell.SelectedTab is not null)
-                        _shell.SelectedTab.StatusText = $"Exported image to {target}";
+                    var target = dialog.FileName;
+                    await Task.Run(() => File.Copy(attachment, target, overwrite: true)).ConfigureAwait(true);
+                    _shell.Status = $"Exported image to {target}";
                 }
                 break;
             case "Copy path":
                 if (_shell is not null)
-                    Clipboard.SetText(_shell.Attachments.ResolveFile(attachment, tab.SourcePath) ?? attachment.CreateRelativePath());
+                    Clipboard.SetText(attachment);
                 break;
             case "Open":
             case "Show":
                 if (_shell is null)
                     return;
-                var resolved = _shell.Attachments.ResolveFile(attachment, tab.SourcePath);
+                var resolved = File.Exists(attachment) ? attachment : null;
                 if (resolved is not null)
                 {
                     using var _ = Process.Start(new ProcessStartInfo
@@ -437,16 +438,16 @@ public partial class WorkspaceView
         var editor = ActiveEditor;
         var document = NoteRoost.Services.RichTextDocumentAdapter.FromFlowDocument(editor.Document);
         var blockIndex = FindModelBlockIndex(editor);
-        if (blockIndex < 0 || blockIndex >= document.Blocks.Count || document.Blocks[blockIndex].Type != "embeddedNote")
+        if (blockIndex < 0 || blockIndex >= document.Blocks.Count || document.Blocks[blockIndex].Type != "subnoteReference")
         {
             MessageBox.Show(Window.GetWindow(this), "Place the caret on an embedded subnote first.", "Embedded Subnote", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         var block = document.Blocks[blockIndex];
-        var embedded = await _shell.LoadEmbeddedNoteAsync(block.Payload!).ConfigureAwait(true);
+        var embedded = tab.Subnotes.FirstOrDefault(item => item.NoteId == block.Payload?.NoteId);
         if (embedded is null)
         {
-            MessageBox.Show(Window.GetWindow(this), _shell.Session.LastSaveError ?? "The embedded subnote payload is missing or damaged.",
+            MessageBox.Show(Window.GetWindow(this), "The embedded subnote payload is missing or damaged.",
                 "Embedded Subnote", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -454,22 +455,24 @@ public partial class WorkspaceView
         switch (action)
         {
             case "Open":
-                _shell.OpenEmbeddedNote(tab, embedded);
+                await _shell.OpenEmbeddedNoteInSplitAsync(embedded.NoteId).ConfigureAwait(true);
                 break;
             case "Edit":
-                _shell.EditEmbeddedNoteInPlace(tab, embedded);
+                await _shell.FocusOrOpenEmbeddedAsync(embedded.Note).ConfigureAwait(true);
                 break;
             case "Remove":
                 if (MessageBox.Show(Window.GetWindow(this), "Convert this embedded subnote back to an independent editable copy? The original remains unchanged.", "Remove Context", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     document.Blocks[blockIndex] = RichDocumentOperations.PlainTextBlock("Restored subnote content:");
-                    var copy = RichDocumentOperations.DeepCopyBlocks(embedded.Content
-                        ?? RichDocumentOperations.DecodeBase64Document(embedded.Base64Document)?.Blocks
-                        ?? RichDocumentOperations.Parse(embedded.PlainText).Blocks);
+                    var copy = RichDocumentOperations.DeepCopyBlocks(embedded.Note.LoadEditorDocument().Document?.Blocks
+                        ?? RichDocumentOperations.Parse(embedded.Note.Text).Blocks);
                     document.Blocks.InsertRange(blockIndex + 1, copy);
                     tab.UpdateDocument(document, ReferenceEquals(editor, PrimaryEditor) ? this : SecondaryEditor);
                     ReloadActiveEditor(document, blockIndex);
                 }
+                break;
+            default:
+                await ExecuteEmbeddedNoteActionAsync(tab, embedded, action ?? string.Empty).ConfigureAwait(true);
                 break;
         }
     }

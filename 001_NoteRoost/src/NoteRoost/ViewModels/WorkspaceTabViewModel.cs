@@ -5,6 +5,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
 using Roost.Core.Models;
 using NoteRoost.Services;
 
@@ -25,6 +27,18 @@ public sealed class WorkspaceTabViewModel : ObservableObject
     private bool _hasLoadedMetadata;
     private int _characterCount;
     private Guid? _activeExternalContextId;
+    private readonly bool _forcedReadOnly;
+    private RichTextDocument? _previewDocument;
+    private readonly Guid? _readContextId;
+
+    /// <summary>A tab of <paramref name="kind"/> shown in the context <paramref name="contextId"/> rather than the note's own.</summary>
+    public WorkspaceTabViewModel(WorkspaceShellViewModel shell, GeneralNoteViewModel note, WorkspaceTabKind kind, Guid? contextId)
+        : this(note)
+    {
+        ArgumentNullException.ThrowIfNull(shell);
+        Kind = kind;
+        _readContextId = contextId;
+    }
 
     public WorkspaceTabViewModel(GeneralNoteViewModel note)
     {
@@ -65,7 +79,16 @@ public sealed class WorkspaceTabViewModel : ObservableObject
     public bool IsEmbeddedNote => Note.LibraryParentNoteId != null;
     public string ContextLine => !Note.IsAttached ? "General Note" : Note.ContextLabel;
     public string ContextStatus => !Note.IsAttached ? "No external Context" : $"{Note.ApplicationExecutable ?? "External application"} · {(Note.ContextId == _activeExternalContextId ? "Active" : "Inactive")} · {(Note.AutoShowWithContext ? "Automatic visibility" : "Manual visibility")}";
-    public bool IsReadOnly => Note.IsArchived || Note.IsTrashed || Note.HasUnsupportedRichText;
+    public WorkspaceTabKind Kind { get; } = WorkspaceTabKind.Edit;
+    /// <summary>The Workspace context that shows this tab: the note's own, or <see cref="NoteContexts.Browse"/> for a preview.</summary>
+    public Guid? ContextId => Kind == WorkspaceTabKind.Read ? _readContextId : Note.ContextId;
+    public bool IsReadOnly { get => _forcedReadOnly || Note.IsArchived || Note.IsTrashed || Note.HasUnsupportedRichText; init => _forcedReadOnly = value; }
+    /// <summary>True when the tab shows a past version over the note instead of its current text.</summary>
+    public bool IsHistoricalOverlay { get; init; }
+    /// <summary>Leaves a read view and returns to where the user came from.</summary>
+    public ICommand? ReadReturnCommand { get; init; }
+    /// <summary>The version shown by a historical overlay tab.</summary>
+    public WorkspaceVersionPreviewRequest? VersionPreview { get; init; }
     public bool CanRestoreLifecycle => Note.IsArchived || Note.IsTrashed;
     public string ReadOnlyMessage => Note.IsArchived ? "This note is archived." : Note.IsTrashed ? "This note is in Trash." : Note.HasUnsupportedRichText ? "This note contains unsupported document content and is preserved read-only." : string.Empty;
     public string ReadOnlyActionLabel => "Restore Note";
@@ -103,11 +126,28 @@ public sealed class WorkspaceTabViewModel : ObservableObject
 
     public RichTextDocument LoadDocument()
     {
+        if (IsHistoricalOverlay && VersionPreview is { } preview)
+            return _previewDocument ??= (preview.PreviewSourceText is { } source ? RichTextDocumentCodec.Deserialize(source).Document : null)
+                ?? new RichTextDocument();
         return Note.LoadEditorDocument().Document ?? RichTextDocumentCodec.FromPlainText(Note.Text);
+    }
+
+    /// <summary>
+    /// Builds the whole body of the previewed version from its text, for a version stored without formatted content.
+    /// </summary>
+    public Task LoadAllVersionPreviewBodyAsync()
+    {
+        if (VersionPreview is not { } preview)
+            return Task.CompletedTask;
+        _previewDocument = RichTextDocumentCodec.FromPlainText(preview.Version.TextProjection);
+        RefreshDerived(_previewDocument);
+        return Task.CompletedTask;
     }
 
     internal RichTextDocument LoadDerivedDocument()
     {
+        if (IsHistoricalOverlay)
+            return LoadDocument();
         var revision = Note.DocumentSession.Revision;
         if (_derivedDocument is not null && _derivedDocumentRevision == revision)
             return _derivedDocument;
@@ -233,6 +273,26 @@ public sealed class WorkspaceTabViewModel : ObservableObject
     {
         DisplaySaveState = state == "Error" ? "Save failed" : "Saved automatically";
     }
+}
+
+/// <summary>What a Workspace tab is for.</summary>
+public enum WorkspaceTabKind
+{
+    /// <summary>The note itself, editable.</summary>
+    Edit,
+    /// <summary>A read-only view of the note (a version preview).</summary>
+    Read
+}
+
+/// <summary>
+/// A request to show <paramref name="Version"/> of <paramref name="Note"/> read-only in the Browse context;
+/// <paramref name="ReturnCommand"/> leaves the preview.
+/// </summary>
+public sealed record WorkspaceVersionPreviewRequest(GeneralNoteViewModel Note, NoteVersion Version, ICommand? ReturnCommand)
+{
+    public Guid? ContextId => NoteContexts.Browse;
+    /// <summary>The version's serialized formatted document, or null when it holds plain text only.</summary>
+    public string? PreviewSourceText => Version.ContentFormat == NoteContentFormat.RoostRichText ? Version.FormattedContent : null;
 }
 
 public sealed class WorkspaceContextSessionViewModel : ObservableObject

@@ -32,10 +32,12 @@ public partial class WorkspaceView
             await _shell.RemoveAssetReferenceAsync(tab, blockId).ConfigureAwait(true);
     }
 
-    private void DismissPasteOptions(bool incrementGeneration = true)
+    private void DismissPasteOptions(bool incrementGeneration = true, bool restoreFocus = false)
     {
         if (incrementGeneration)
             _pasteGeneration++;
+        if (restoreFocus && _pasteOptionsPopup?.IsOpen == true && _pasteSession?.Editor is { } pasteEditor)
+            pasteEditor.Focus();
         _pasteOptionsTimer?.Stop();
         if (_pasteOptionsPopup is not null)
             _pasteOptionsPopup.IsOpen = false;
@@ -376,7 +378,7 @@ public partial class WorkspaceView
                 if (noteChanged)
                 {
                     NoteRoost.Services.NoteOpenTrace.BoundaryForNote(
-                        _shell?.ActiveTab?.NoteId,
+                        _shell?.ActiveTab?.NoteId ?? Guid.Empty,
                         "primary-shell-notification-start",
                         primaryGeneration);
                     LoadPrimaryTab(generation: primaryGeneration);
@@ -389,7 +391,7 @@ public partial class WorkspaceView
                 if (noteChanged)
                 {
                     NoteRoost.Services.NoteOpenTrace.BoundaryForNote(
-                        _shell?.ActiveTab?.NoteId,
+                        _shell?.ActiveTab?.NoteId ?? Guid.Empty,
                         "primary-shell-notification-start",
                         primaryGeneration);
                     LoadPrimaryTab(generation: primaryGeneration);
@@ -514,7 +516,8 @@ public partial class WorkspaceView
                 {
                     IsReadOnly = true,
                     IsHistoricalOverlay = true,
-                    ReadReturnCommand = session.ReturnCommand
+                    ReadReturnCommand = session.ReturnCommand,
+                    VersionPreview = session
                 };
                 if (session.PreviewSourceText is null)
                     _ = tab.LoadAllVersionPreviewBodyAsync();
@@ -658,7 +661,7 @@ public partial class WorkspaceView
                 assignment.ElapsedMilliseconds);
             PrimaryEditor.IsReadOnly = _primaryTab?.IsReadOnly ?? true;
             WireChecklistCheckboxes(PrimaryEditor);
-            ResetAutomaticLinkTracking(forPrimary: true);
+            ResetAutomaticLinkTracking(primary: true);
         }
         finally { _loadingPrimary = false; }
         var derivedRefresh = Stopwatch.StartNew();
@@ -708,6 +711,7 @@ public partial class WorkspaceView
             _secondaryTab.PropertyChanged -= OnActiveTabPropertyChanged;
         }
         _secondaryTab = _shell?.SplitTab;
+        _lastSecondaryDocumentNoteId = _secondaryTab?.NoteId;
         if (_secondaryTab is not null)
         {
             _secondaryTab.Note.DocumentSession.Changed += OnSecondarySessionChanged;
@@ -728,7 +732,7 @@ public partial class WorkspaceView
                     childId => _shell?.GetEmbeddedPresentation(childId));
             SecondaryEditor.IsReadOnly = _secondaryTab?.IsReadOnly ?? true;
             WireChecklistCheckboxes(SecondaryEditor);
-            ResetAutomaticLinkTracking(forPrimary: false);
+            ResetAutomaticLinkTracking(primary: false);
         }
         finally { _loadingSecondary = false; }
         ApplyDocumentTheme(SecondaryEditor.Document);

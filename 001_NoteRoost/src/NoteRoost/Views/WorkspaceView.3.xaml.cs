@@ -220,9 +220,9 @@ namespace NoteRoost.Views
                 editor.Document = RichTextDocumentAdapter.ToFlowDocument(
                     deletion.Document,
                     tab.ResolveAssetPath,
-                    preserveContentReferences: true,
-                    onOpenEmbedded: childId => FocusOrOpenEmbedded(tab, childId),
-                    embeddedPresentationResolver: childId => _shell?.GetEmbeddedPresentation(childId));
+                    workspaceEditing: true,
+                    openEmbeddedNote: childId => FocusOrOpenEmbedded(tab, childId),
+                    embeddedPresentation: childId => _shell?.GetEmbeddedPresentation(childId));
                 ApplyEditorProofing(editor, false);
                 WireChecklistCheckboxes(editor);
                 ApplyDocumentTheme(editor.Document);

@@ -266,7 +266,7 @@ public partial class WorkspaceView : UserControl
         {
             if (fullScan && primary)
             {
-                ApplyEditorProofing(editor, recheck: true);
+                ApplyEditorProofing(editor, retag: true);
             }
             else if (fullScan)
             {

@@ -299,7 +299,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
     public string PanelMode { get => _panelMode; set { if (SetProperty(ref _panelMode, value)) StateChanged?.Invoke(this, EventArgs.Empty); } }
     public double ZoomPercent { get => _zoomPercent; set { var clamped = Math.Clamp(value, 50, 200); if (SetProperty(ref _zoomPercent, clamped)) StateChanged?.Invoke(this, EventArgs.Empty); } }
     public bool WordWrap { get => _wordWrap; set { if (SetProperty(ref _wordWrap, value)) StateChanged?.Invoke(this, EventArgs.Empty); } }
-    public WorkspaceTheme Theme { get => _theme; set { if (SetProperty(ref _theme, value)) StateChanged?.Invoke(this, EventArgs.Empty); } }
+    public WorkspaceTheme Theme { get => _theme; set { if (!SetProperty(ref _theme, value)) return; OnPropertyChanged(nameof(CurrentTheme)); StateChanged?.Invoke(this, EventArgs.Empty); } }
     public double SplitRatio
     {
         get => ActiveContext?.SplitRatio ?? 0.5;
@@ -336,6 +336,77 @@ public sealed class WorkspaceShellViewModel : ObservableObject
     public ICommand CreateVersionCommand { get; }
     public ICommand RefreshMetadataCommand { get; }
     public ICommand NewNoteCommand { get; }
+
+    /// <summary>The status line's transient message shown while a title is being renamed.</summary>
+    public const string RenamePromptMessage = "Type a new title and press Enter.";
+    /// <summary>The status line's message once the rename editor has taken over.</summary>
+    public const string RenameMadeMessage = "Renaming note…";
+    private bool _isFindVisible;
+    private bool _isHistoryVisible;
+    private bool _isWorkspaceMenuVisible = true;
+    private bool _isAppMenuVisible;
+    private string _findQuery = string.Empty;
+    private bool _findMatchCase;
+    private string _status = string.Empty;
+    private string? _requestShellMessage;
+    private GeneralNoteViewModel? _requestRenameFocus;
+    private WorkspaceVersionPreviewRequest? _requestVersionPreview;
+    private double _editorLeftInsetPixels;
+    private double _editorTopInsetPixels;
+    private string _pageOrientation = "Portrait";
+
+    /// <summary>The theme the view paints with (the same value as <see cref="Theme"/>).</summary>
+    public WorkspaceTheme CurrentTheme => Theme;
+    public bool IsFindVisible { get => _isFindVisible; set => SetProperty(ref _isFindVisible, value); }
+    public bool IsHistoryVisible { get => _isHistoryVisible; set => SetProperty(ref _isHistoryVisible, value); }
+    public bool IsWorkspaceMenuVisible { get => _isWorkspaceMenuVisible; set => SetProperty(ref _isWorkspaceMenuVisible, value); }
+    public bool IsAppMenuVisible { get => _isAppMenuVisible; set => SetProperty(ref _isAppMenuVisible, value); }
+    /// <summary>The Find panel's text; the view highlights and steps through its matches.</summary>
+    public string FindQuery { get => _findQuery; set => SetProperty(ref _findQuery, value ?? string.Empty); }
+    public bool FindMatchCase { get => _findMatchCase; set => SetProperty(ref _findMatchCase, value); }
+    public string Status { get => _status; set => SetProperty(ref _status, value ?? string.Empty); }
+    /// <summary>A message the view shows once in a message box.</summary>
+    public string? RequestShellMessage { get => _requestShellMessage; set => SetProperty(ref _requestShellMessage, value); }
+    /// <summary>The note whose title editor the view should focus; the view clears it once handled.</summary>
+    public GeneralNoteViewModel? RequestRenameFocus { get => _requestRenameFocus; set => SetProperty(ref _requestRenameFocus, value); }
+    /// <summary>A version the view should show read-only in the Browse context; the view clears it once handled.</summary>
+    public WorkspaceVersionPreviewRequest? RequestVersionPreview { get => _requestVersionPreview; set => SetProperty(ref _requestVersionPreview, value); }
+    public double EditorLeftInsetPixels { get => _editorLeftInsetPixels; set => SetProperty(ref _editorLeftInsetPixels, Math.Max(0, value)); }
+    public double EditorTopInsetPixels { get => _editorTopInsetPixels; set => SetProperty(ref _editorTopInsetPixels, Math.Max(0, value)); }
+    public string PageOrientation { get => _pageOrientation; set => SetProperty(ref _pageOrientation, value); }
+
+    /// <summary>The open note whose title is being edited, if any (the focused pane's first).</summary>
+    public GeneralNoteViewModel? ActiveTitleRenameNote =>
+        FocusedTab?.Note is { IsRenamingTitle: true } focused ? focused
+        : Contexts.SelectMany(context => context.Tabs.Append(context.SplitTab)).OfType<WorkspaceTabViewModel>()
+            .Select(tab => tab.Note).FirstOrDefault(note => note.IsRenamingTitle);
+
+    /// <summary>Persists the tab's note, its title included, before its title editor takes focus.</summary>
+    public Task CommitTitleAsync(WorkspaceTabViewModel? tab) => tab is null ? Task.CompletedTask : _flush(tab);
+
+    /// <summary>Loads the tab's versions and other details once, when the history panel is shown.</summary>
+    public Task EnsureHistoryLoadedAsync(WorkspaceTabViewModel? tab) =>
+        tab is null || tab.HasLoadedMetadata ? Task.CompletedTask : _refreshMetadata(tab);
+
+    /// <summary>
+    /// Shows <paramref name="tab"/> in the context it names (created when needed) and makes it the active tab;
+    /// with <paramref name="replace"/>, it takes the place of that context's active tab.
+    /// </summary>
+    public void NavigateToTab(WorkspaceTabViewModel tab, bool replace = false)
+    {
+        var context = GetOrCreateContext(tab.ContextId, tab.ContextId == NoteContexts.Browse ? "Version preview" : ContextDisplayName(tab.Note));
+        var current = context.ActiveTab;
+        if (replace && current is not null && !ReferenceEquals(current, tab)) context.Tabs[context.Tabs.IndexOf(current)] = tab;
+        else if (!context.Tabs.Contains(tab)) context.Tabs.Add(tab);
+        tab.UpdateActiveExternalContext(_activeExternalContextId);
+        EmptyContextSelected = false;
+        context.SplitTab = null;
+        context.ActiveTab = tab;
+        _focusedPaneTab = tab;
+        if (ReferenceEquals(ActiveContext, context)) { OnPropertyChanged(nameof(ActiveTab)); OnPropertyChanged(nameof(FocusedTab)); NotifyNavigationState(); }
+        else ActiveContext = context;
+        OnPropertyChanged(nameof(IsVisible));
+    }
 
     public Task OpenEmbeddedNoteInSplitAsync(Guid noteId) => _openWorkspaceSplit(noteId);
 
@@ -418,7 +489,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
     {
         OpenTabIds = Tabs.Select(tab => tab.NoteId).ToList(), ActiveTabId = ActiveTab?.NoteId, SplitNoteId = SplitTab?.NoteId,
         SplitRatio = SplitRatio, OutlineVisible = OutlineVisible, SidebarWidth = SidebarWidth, ActiveContextKey = ActiveContext?.ContextKey,
-        ContextSessions = Contexts.Where(context => !context.IsHidden).Select(context => new WorkspaceContextSessionState
+        ContextSessions = Contexts.Where(context => !context.IsHidden && context.ContextId != NoteContexts.Browse).Select(context => new WorkspaceContextSessionState
         {
             ContextKey = context.ContextKey, ContextId = context.ContextId, DisplayName = context.DisplayName,
             OpenTabIds = context.Tabs.Select(tab => tab.NoteId).ToList(), ActiveTabId = context.ActiveTab?.NoteId, SplitNoteId = context.SplitTab?.NoteId,
