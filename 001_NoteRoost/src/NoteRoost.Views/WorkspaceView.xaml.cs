@@ -85,6 +85,7 @@ public partial class WorkspaceView : UserControl
 
         var editorContextMenu = new ContextMenu();
         AddMenuItems(editorContextMenu, OnInsertLinkClicked, 1);
+        LabelLast(editorContextMenu, ("Insert Link…", null));
         var contextSpellCheckMenu = new MenuItem();
         contextSpellCheckMenu.SubmenuOpened += OnSpellCheckSubmenuOpened;
         editorContextMenu.Items.Add(contextSpellCheckMenu);
@@ -92,7 +93,9 @@ public partial class WorkspaceView : UserControl
         AddMenuItems(editorContextMenu, OnImageActionClicked, 8);
         AddMenuItems(editorContextMenu, OnCreateEmptySubnoteClicked, 1);
         AddMenuItems(editorContextMenu, OnHeadingSubnoteClicked, 2);
+        LabelLast(editorContextMenu, ("Copy Heading Section to Embedded Note", "Copy"), ("Move Heading Section to Embedded Note", "Move"));
         AddMenuItems(editorContextMenu, OnEmbeddedNoteActionClicked, 4);
+        LabelLast(editorContextMenu, ("Open Embedded Note", "Open"), ("Edit Embedded Note", "Edit"), ("Pop Out Embedded Note", "PopOut"), ("Convert Embedded Note to Text", "Remove"));
         AddMenuItems(editorContextMenu, OnCodeActionClicked, 8);
 
         WorkspaceRoot = new Grid();
@@ -129,14 +132,17 @@ public partial class WorkspaceView : UserControl
         AddMenuItems(WorkspaceMenu, OnRenameActiveNoteClicked, 1);
         AddMenuItems(WorkspaceMenu, OnPrintCurrentNoteClicked, 1);
         AddMenuItems(WorkspaceMenu, OnExportClicked, 3);
+        LabelLast(WorkspaceMenu, ("Export as Markdown…", "Markdown"), ("Export as Text…", "Text"), ("Export as Rich Text…", "Rtf"));
         UndoMenuItem = CreateMenuItem(WorkspaceMenu, OnUndoClicked);
         RedoMenuItem = CreateMenuItem(WorkspaceMenu, OnRedoClicked);
         AddMenuItems(WorkspaceMenu, OnEditCommandClicked, 3);
         AddMenuItems(WorkspaceMenu, OnPastePlainTextClicked, 1);
         AddMenuItems(WorkspaceMenu, OnShowFindClicked, 1);
         AddMenuItems(WorkspaceMenu, OnShowReplaceClicked, 1);
+        LabelLast(WorkspaceMenu, ("Paste as Plain Text", null), ("Find…", null), ("Replace…", null));
         AddMenuItems(WorkspaceMenu, OnEditCommandClicked, 1);
         AddMenuItems(WorkspaceMenu, OnInsertLinkClicked, 1);
+        LabelLast(WorkspaceMenu, ("Insert Link…", null));
         AddMenuItems(WorkspaceMenu, OnInsertImageClicked, 1);
         AddMenuItems(WorkspaceMenu, OnImageActionClicked, 1);
         AddMenuItems(WorkspaceMenu, OnInsertTableClicked, 1);
@@ -242,14 +248,18 @@ public partial class WorkspaceView : UserControl
         ReplaceTextBox = new TextBox();
         FindControlsPanel.Children.Add(ReplaceTextBox);
         MatchCaseCheckBox = CreateFindOptionCheckBox();
+        MatchCaseCheckBox.Content = "Match case";
         WholeWordCheckBox = CreateFindOptionCheckBox();
-        CreateButton(FindControlsPanel, OnFindPreviousClicked);
-        CreateButton(FindControlsPanel, OnFindNextClicked);
+        WholeWordCheckBox.Content = "Whole word";
+        CreateButton(FindControlsPanel, OnFindPreviousClicked).Content = "Previous";
+        CreateButton(FindControlsPanel, OnFindNextClicked).Content = "Next";
         ReplaceButton = CreateButton(FindControlsPanel, OnReplaceClicked);
+        ReplaceButton.Content = "Replace";
         ReplaceAllButton = CreateButton(FindControlsPanel, OnReplaceAllClicked);
+        ReplaceAllButton.Content = "Replace All";
         FindResultLabel = new TextBlock();
         FindControlsPanel.Children.Add(FindResultLabel);
-        CreateButton(FindControlsPanel, OnCloseFindClicked);
+        CreateButton(FindControlsPanel, OnCloseFindClicked).Content = "✕";
         FindPanel.Child = FindControlsPanel;
         contextPanel.Children.Add(FindPanel);
         ContextSurface.Child = contextPanel;
@@ -370,6 +380,20 @@ public partial class WorkspaceView : UserControl
         for (var i = 0; i < count; i++)
         {
             CreateMenuItem(owner, handler);
+        }
+    }
+
+    /// <summary>Gives the last items of <paramref name="owner"/> their headers and the Tags their handler reads.</summary>
+    private static void LabelLast(ItemsControl owner, params (string Header, string? Tag)[] labels)
+    {
+        var first = owner.Items.Count - labels.Length;
+        for (var i = 0; i < labels.Length; i++)
+        {
+            if (owner.Items[first + i] is MenuItem item)
+            {
+                item.Header = labels[i].Header;
+                item.Tag = labels[i].Tag;
+            }
         }
     }
 
