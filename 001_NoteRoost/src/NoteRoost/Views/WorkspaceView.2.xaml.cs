@@ -415,14 +415,16 @@ public partial class WorkspaceView
                 ApplyEditorViewSettings();
             else if (string.Equals(propertyName, nameof(WorkspaceShellViewModel.EditorTopInsetPixels), StringComparison.Ordinal))
                 ApplyEditorViewSettings();
-            else if (string.Equals(propertyName, nameof(WorkspaceShellViewModel.ZoomPercent), StringComparison.Ordinal))
+            else if (string.Equals(propertyName, nameof(WorkspaceShellViewModel.ZoomPercent), StringComparison.Ordinal) ||
+                     string.Equals(propertyName, nameof(WorkspaceShellViewModel.WordWrap), StringComparison.Ordinal))
                 ApplyEditorViewSettings();
             else if (string.Equals(propertyName, nameof(WorkspaceShellViewModel.PageOrientation), StringComparison.Ordinal))
                 ApplyEditorViewSettings();
             else if (string.Equals(propertyName, nameof(WorkspaceShellViewModel.IsHistoryVisible), StringComparison.Ordinal) ||
                      string.Equals(propertyName, nameof(WorkspaceShellViewModel.IsFindVisible), StringComparison.Ordinal) ||
                      string.Equals(propertyName, nameof(WorkspaceShellViewModel.IsWorkspaceMenuVisible), StringComparison.Ordinal) ||
-                     string.Equals(propertyName, nameof(WorkspaceShellViewModel.IsAppMenuVisible), StringComparison.Ordinal))
+                     string.Equals(propertyName, nameof(WorkspaceShellViewModel.IsAppMenuVisible), StringComparison.Ordinal) ||
+                     string.Equals(propertyName, nameof(WorkspaceShellViewModel.OutlineVisible), StringComparison.Ordinal))
             {
                 if (string.Equals(propertyName, nameof(WorkspaceShellViewModel.IsHistoryVisible), StringComparison.Ordinal) &&
                     _shell?.IsHistoryVisible == true)

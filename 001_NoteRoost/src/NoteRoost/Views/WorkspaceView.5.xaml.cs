@@ -158,10 +158,13 @@ public partial class WorkspaceView
 
     private void ApplyPanelVisibility()
     {
-        SidePanel.Visibility=Visibility.Collapsed;
-        SidePanelColumn.Width=new GridLength(0);
-        SidebarSplitterColumn.Width=new GridLength(0);
-        SidebarSplitter.Visibility=Visibility.Collapsed;
+        // The outline shows while the shell's OutlineVisible is on (OnToggleSidebarClicked); otherwise only its rail.
+        var outline=_shell?.OutlineVisible==true;
+        SidebarRail.Visibility=outline?Visibility.Collapsed:Visibility.Visible;
+        SidebarContent.Visibility=outline?Visibility.Visible:Visibility.Collapsed;
+        SidePanelColumn.Width=outline?new GridLength(_shell!.SidebarWidth):GridLength.Auto;
+        SidebarSplitterColumn.Width=new GridLength(outline?5:0);
+        SidebarSplitter.Visibility=outline?Visibility.Visible:Visibility.Collapsed;
     }
 
     private void OnToggleSidebarClicked(object sender,RoutedEventArgs e)
