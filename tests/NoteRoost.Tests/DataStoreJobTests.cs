@@ -126,7 +126,7 @@ public sealed class DataStoreJobTests
     }
 
     [Fact]
-    public async Task Deep_search_finds_a_note_by_its_body_until_it_is_deleted()
+    public async Task Deep_search_finds_a_note_by_its_body_until_it_is_trashed_or_deleted()
     {
         await using var profile = new TempProfile();
         var note = await profile.AddNoteAsync("Buy zucchini at the market");
@@ -136,6 +136,16 @@ public sealed class DataStoreJobTests
 
         Assert.Equal(note.Id, Assert.Single(await search.SearchAsync(request)).NoteId);
         Assert.Equal(note.Id, Assert.Single(await search.SearchAsync(request with { Query = "zucchini \"market" })).NoteId);
+
+        await using (var session = await profile.Store.OpenSessionAsync(writable: true))
+        {
+            var trashed = await session.Notes.GetAsync(note.Id);
+            trashed!.LifecycleState = NoteLifecycleState.Trash;
+            await session.Notes.UpdateAsync(trashed);
+            await session.CommitAsync();
+        }
+
+        Assert.Empty(await search.SearchAsync(request with { IncludeArchived = true }));
 
         await using (var session = await profile.Store.OpenSessionAsync(writable: true))
         {

@@ -70,7 +70,7 @@ public sealed class NoteDeepSearchService
 
         var filtered = ApplyTimeFilter(
             ApplyScope(
-                    notes.Where(note => note.LifecycleState != NoteLifecycleState.Deleted
+                    notes.Where(note => note.LifecycleState != NoteLifecycleState.Trash
                         && (includeArchived || note.LifecycleState != NoteLifecycleState.Archived)),
                     scope)
                 .ToList(),
