@@ -147,7 +147,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         ContextRecoveryCommitRequest commit = recovery.CreateCommit(decision);
         try
         {
-            if (operation == ContextRecoveryOperation.AssignCurrentWorkSession && decision.Action == ContextRecoveryDialogAction.UseContext)
+            if (operation is ContextRecoveryOperation.AssignCurrentWorkSession or ContextRecoveryOperation.ResolveCurrentWork && decision.Action == ContextRecoveryDialogAction.UseContext)
             {
                 if (decision.Scope == ContextRecoverySelectionScope.Remember)
                 {

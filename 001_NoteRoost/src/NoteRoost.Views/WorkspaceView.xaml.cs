@@ -201,6 +201,7 @@ public partial class WorkspaceView : UserControl
         CreateMenuItem(file, OnSaveExternalFileClicked, "Save Markdown File");
         CreateMenuItem(file, OnSaveExternalFileAsClicked, "Save Markdown File As…");
         CreateMenuItem(file, OnRenameActiveNoteClicked, "Rename Note");
+        CreateMenuItem(file, OnPopOutActiveNoteClicked, "Pop Out Note");
         CreateMenuItem(file, OnPrintCurrentNoteClicked, "Print…");
         AddMenuItems(file, OnExportClicked, ("Export as Markdown…", "Markdown"), ("Export as Text…", "Text"), ("Export as Rich Text…", "Rtf"));
         var edit = SubMenu(WorkspaceMenu, "_Edit");
@@ -327,6 +328,11 @@ public partial class WorkspaceView : UserControl
         var themeMenu = SubMenu(PanelsMenu, "Theme");
         foreach (var theme in new[] { WorkspaceTheme.System, WorkspaceTheme.Light, WorkspaceTheme.Dark })
             CommandItem(themeMenu, theme.ToString(), nameof(WorkspaceShellViewModel.SetThemeCommand)).CommandParameter = theme.ToString();
+        PanelsMenu.Items.Add(new Separator());
+        CommandItem(PanelsMenu, "Save Version", nameof(WorkspaceShellViewModel.CreateVersionCommand));
+        var versionsMenu = SubMenu(PanelsMenu, "Versions");
+        versionsMenu.Items.Add(new MenuItem { Header = "No versions yet", IsEnabled = false });
+        versionsMenu.SubmenuOpened += OnVersionsSubmenuOpened;
         panelsHost.Items.Add(PanelsMenu);
         toolbarEnd.Children.Add(panelsHost);
         PlaceInGrid(toolbarGrid, toolbarEnd, 0, 2);
