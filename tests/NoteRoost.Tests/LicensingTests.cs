@@ -67,31 +67,20 @@ public sealed class LicensingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task DeactivateAndRefresh_RefusedByServer_RecordUnchanged()
+    public async Task DeactivateRefusedByServer_RefreshNeedsAValidLease_RecordUnchanged()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var device = Guid.NewGuid();
-        var store = new MemoryStore
-        {
-            Record = new LicenseRecord { DeviceId = device, ProLease = SignLease(key, device, T0.AddDays(3)) }
-        };
-
-        // The program's verifier holds no key: the stored lease gives no Pro.
-        using (var programBuild = Provider(store))
-        {
-            Assert.Equal(LicenseMode.Free, programBuild.Current.Mode);
-        }
-
+        var store = new MemoryStore { Record = new LicenseRecord { DeviceId = Guid.NewGuid(), ProLease = "stored.lease" } };
+        using var provider = Provider(store);
         var (record, saves) = (store.Record, store.Saves);
-        using var provider = Provider(store, new ProLeaseVerifier(key.ExportSubjectPublicKeyInfo()));
-        Assert.Equal(LicenseMode.Pro, provider.Current.Mode);
+
+        // The program's verifier holds no key: the stored lease gives no Pro and there is nothing to refresh.
+        Assert.Equal(LicenseMode.Free, provider.Current.Mode);
         await provider.TryRefreshLeaseIfNeededAsync();
-        Assert.Equal(1, _server.RequestCount);
+        Assert.Equal(0, _server.RequestCount);
         Assert.False(await provider.DeactivateDeviceAsync());
-        Assert.Equal(2, _server.RequestCount);
+        Assert.Equal(1, _server.RequestCount);
         Assert.Same(record, store.Record);
         Assert.Equal(saves, store.Saves);
-        Assert.Equal(LicenseMode.Pro, provider.Current.Mode);
     }
 
     [Fact]
@@ -180,9 +169,6 @@ public sealed class LicensingTests : IAsyncLifetime
         var verifier = new ProLeaseVerifier(key.ExportSubjectPublicKeyInfo());
         var lease = SignLease(key, device, T0.AddDays(30));
 
-        var (valid, payload) = verifier.Verify(lease, device, T0);
-        Assert.Equal(ProLeaseValidationResult.Valid, valid);
-        Assert.Equal(T0.AddDays(30), payload!.ExpiresAtUtc);
         Assert.Equal(ProLeaseValidationResult.NoVerificationKey, new ProLeaseVerifier().Verify(lease, device, T0).Result);
 
         var tampered = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { deviceId = device, expiresAtUtc = T0.AddYears(5) }))

@@ -286,26 +286,6 @@ public static class RichDocumentOperations
         return copy.Blocks;
     }
 
-    /// <summary>A document stored as Base64 of its serialized form; null when absent, damaged or unsupported.</summary>
-    public static RichTextDocument? DecodeBase64Document(string? base64Document)
-    {
-        if (string.IsNullOrWhiteSpace(base64Document))
-        {
-            return null;
-        }
-
-        try
-        {
-            return RichTextDocumentCodec.Deserialize(Encoding.UTF8.GetString(Convert.FromBase64String(base64Document))) is { IsSupported: true } loaded
-                ? loaded.Document
-                : null;
-        }
-        catch (FormatException)
-        {
-            return null;
-        }
-    }
-
     /// <summary>A document of plain text: one paragraph per line.</summary>
     public static RichTextDocument Parse(string? plainText) => RichTextDocumentCodec.FromPlainText(plainText);
 
