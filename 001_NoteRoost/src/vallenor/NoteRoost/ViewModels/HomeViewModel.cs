@@ -215,7 +215,8 @@ namespace NoteRoost.ViewModels
         {
             var note = AllNotes.FirstOrDefault(candidate => candidate.Id == result.NoteId
                                                          && IsNormalSurfaceNote(candidate));
-            if (note is not null) OpenWorkspace(note, explicitUse: true);
+            if (note is { IsEmbeddedNote: true }) _ = Workspace.FocusOrOpenEmbeddedAsync(note);
+            else if (note is not null) OpenWorkspace(note, explicitUse: true);
         }
 
         private void CancelSearchForNavigation()
