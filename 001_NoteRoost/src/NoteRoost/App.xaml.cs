@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
+using System.Windows.Interop;
 using NoteRoost.Services;
 using NoteRoost.Views;
 using Roost.Data;
@@ -127,8 +128,11 @@ public partial class App : Application
         home.ConfigureWindowsStartup(new WindowsStartupRegistrationService());
         home.ConfigureDirectUpdates(updateSettings, updatePreparation, () => _ = ShutdownAsync(0, relaunch: false));
         coordinator.WorkspaceActivationRequested += (_, _) => RunOnUi(ShowHomeAsync, "Showing the home window failed.");
+        // Dialogs take MainWindow as owner, which needs a window handle: a quiet start creates it and leaves home hidden.
         if (!quiet)
             home.Show();
+        else
+            new WindowInteropHelper(home).EnsureHandle();
 
         await coordinator.InitializeAsync();
         if (startupApply.Message is { } updateMessage)
@@ -172,7 +176,7 @@ public partial class App : Application
         catch (Exception exception) { _log?.Write(failure, exception); }
     });
 
-    /// <summary>Hands this start's arguments to the running instance of the same profile.</summary>
+    /// <summary>Hands this start's arguments to the running instance of the same profile, a file path made absolute here.</summary>
     private void ForwardToRunningInstance(string[] args)
     {
         try
@@ -180,7 +184,8 @@ public partial class App : Application
             using var pipe = new NamedPipeClientStream(".", _instanceName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
             pipe.Connect(5000);
             using var writer = new StreamWriter(pipe, Encoding.UTF8);
-            writer.Write(string.Join('\n', args));
+            writer.Write(string.Join('\n', args.Select(argument => argument.StartsWith("--", StringComparison.Ordinal)
+                ? argument : Path.GetFullPath(argument, Environment.CurrentDirectory))));
         }
         catch (Exception exception) when (exception is TimeoutException or IOException or UnauthorizedAccessException)
         {
