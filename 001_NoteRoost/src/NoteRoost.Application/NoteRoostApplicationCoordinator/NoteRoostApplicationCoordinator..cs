@@ -176,6 +176,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
 		if (RunOnUi(() => _prompt.ReviewRecovery(actionable.Count)))
 		{
 			RunOnUi(Home.OpenRecoveryQueue);
+			WorkspaceActivationRequested?.Invoke(this, EventArgs.Empty);
 		}
 	}
 
