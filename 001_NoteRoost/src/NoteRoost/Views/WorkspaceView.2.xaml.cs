@@ -298,9 +298,27 @@ public partial class WorkspaceView
             var dequeuedSplitNoteId = dequeued?.SplitTab?.NoteId;
             var currentNoteId = _lastPrimaryDocumentNoteId;
             var currentRevision = _lastPrimaryDocumentRevision;
+            if (primaryNotification)
+            {
+                // This callback now stands for every primary notification coalesced into it:
+                // take the newest generation and let the next notification queue again.
+                _primaryShellCallbackQueued = false;
+                _primaryShellCallbackNeedsSecondaryRefresh = false;
+                primaryGeneration = Volatile.Read(ref _primaryMaterializationGeneration);
+            }
+            var dequeuedPending = Math.Max(0, Interlocked.Decrement(ref _pendingShellNotifications));
+            if (dequeuedPending == 0)
+            {
+                var backlogStarted = _shellBacklogStartedUtc;
+                _shellBacklogStartedUtc = null;
+                CrashDiagnosticJournal.Record(
+                    "workspace-shell-backlog-drained",
+                    ("drainMs", backlogStarted is { } started ? (DateTimeOffset.UtcNow - started).TotalMilliseconds : 0.0),
+                    ("requested", Volatile.Read(ref _shellNotificationsRequested)),
+                    ("coalesced", Volatile.Read(ref _shellNotificationsCoalesced)));
+            }
             if (coalescible)
             {
-                var dequeuedPending = Interlocked.Decrement(ref _pendingShellNotifications);
                 lock (_pendingCoalescedShellProperties)
                     _pendingCoalescedShellProperties.Remove(propertyName);
                 CrashDiagnosticJournal.Record(
@@ -525,6 +543,17 @@ public partial class WorkspaceView
                     _ = tab.LoadAllVersionPreviewBodyAsync();
                 _shell.NavigateToTab(tab, replace: true);
             }
+            if (!primaryNotification)
+                return;
+            // A coalesced ActiveTab can follow a queued SplitTab or HasSplit: load whichever note is now active.
+            if (_shell?.ActiveTab?.NoteId != _lastPrimaryDocumentNoteId)
+                LoadPrimaryTab(generation: primaryGeneration);
+            ApplyPanelVisibility();
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (_shell?.ActiveTab?.Note.IsRenamingTitle != true && _shell?.SplitTab?.Note.IsRenamingTitle != true)
+                    PrimaryEditor.Focus();
+            }, DispatcherPriority.Input);
         }
         Dispatcher.BeginInvoke((Action)processShellNotification);
     }
@@ -691,6 +720,21 @@ public partial class WorkspaceView
                 home.NotifyPrimaryTabVisuallyReady(readyNoteId);
             NoteOpenTrace.Complete(readyNoteId ?? Guid.Empty, noteOpenOperationId);
         }, DispatcherPriority.Render);
+        LoadShownTabDetails(_primaryTab);
+    }
+
+    /// <summary>Loads a shown tab's versions, Embedded Notes and image paths once, then redraws its images.</summary>
+    private async void LoadShownTabDetails(WorkspaceTabViewModel? tab)
+    {
+        if (_shell is null || tab is null || tab.HasLoadedMetadata)
+            return;
+        await _shell.EnsureHistoryLoadedAsync(tab).ConfigureAwait(true);
+        if (!tab.HasLoadedMetadata || !RichTextDocumentCodec.EnumerateBlocks(tab.LoadDocument()).Any(block => block.Type == "image"))
+            return;
+        if (ReferenceEquals(tab, _primaryTab))
+            LoadPrimaryTab();
+        else if (ReferenceEquals(tab, _secondaryTab))
+            LoadSecondaryTab();
     }
     
     private void ReportEditorActivity()
@@ -739,6 +783,7 @@ public partial class WorkspaceView
         finally { _loadingSecondary = false; }
         ApplyDocumentTheme(SecondaryEditor.Document);
         FocusSplitRenameEditorIfRenaming(_secondaryTab);
+        LoadShownTabDetails(_secondaryTab);
     }
 
     private void FocusSplitRenameEditorIfRenaming(WorkspaceTabViewModel? tab)
