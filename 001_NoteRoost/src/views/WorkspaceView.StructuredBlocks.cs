@@ -199,6 +199,7 @@ public partial class WorkspaceView
         var action = (sender as FrameworkElement)?.Tag?.ToString() ?? "Properties";
         if (action is "Properties" or "Replace")
         {
+            var original = block;
             if (action == "Replace")
             {
                 var picker = new OpenFileDialog
@@ -216,10 +217,17 @@ public partial class WorkspaceView
                 var imported = await _shell.ImportImageAsync(tab, picker.FileName, blockIndex, 0).ConfigureAwait(true);
                 if (imported?.Payload?.AssetId is null)
                     return;
-                await _shell.RemoveAssetReferenceAsync(tab, block.Id).ConfigureAwait(true);
-                document.Blocks[blockIndex] = block = imported;
+                block = imported;
             }
-            if (!ShowImageProperties(block))
+            var applied = ShowImageProperties(block);
+            if (!ReferenceEquals(block, original))
+            {
+                // The import already added the new image to the note: keep the old one (Cancel) or the new one (Apply).
+                await _shell!.RemoveAssetReferenceAsync(tab, (applied ? original : block).Id).ConfigureAwait(true);
+                if (applied)
+                    document.Blocks[blockIndex] = block;
+            }
+            else if (!applied)
                 return;
             tab.UpdateDocument(document, ReferenceEquals(editor, PrimaryEditor) ? this : SecondaryEditor);
             ReloadActiveEditor(document, blockIndex, 0);
