@@ -1,4 +1,4 @@
-// Licence-server stand-in for NoteRoost (ClingNote). The real licensing server (trial claim, /license/activate,
+// License-server stand-in for NoteRoost (ClingNote). The real licensing server (trial claim, /license/activate,
 // /refresh, /deactivate) can't be had, so this listens on 127.0.0.1 and answers every request the app sends with a
 // refusal, in the response shapes HttpTrialClaimService and HttpLicenseActivationService read. It never grants a
 // trial, an activation or a lease. Point the app at it with NOTEROOST_TRIAL_CLAIM_URL=<base>/trial/claim and
@@ -92,7 +92,7 @@ public sealed class RefusingLicenseServer : IAsyncDisposable
             // Non-success status: HttpTrialClaimService reports HttpStatus, no trial start.
             "/trial/claim" => (403, """{"error":"trial_refused","reason":"This stand-in never grants a trial."}"""),
             // 'activation_failed' is what the app maps to InvalidLicense; no lease is sent.
-            "/license/activate" => (400, """{"error":"activation_failed","reason":"This stand-in never activates a licence."}"""),
+            "/license/activate" => (400, """{"error":"activation_failed","reason":"This stand-in never activates a license."}"""),
             "/license/refresh" => (403, """{"error":"refresh_refused"}"""),
             "/license/deactivate" => (403, """{"deactivated":false,"error":"deactivation_refused"}"""),
             _ => (404, """{"error":"not_found"}""")

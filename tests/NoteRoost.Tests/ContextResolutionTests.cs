@@ -9,7 +9,7 @@ public sealed class ContextResolutionTests
     private static readonly Guid A = Guid.NewGuid();
     private static readonly Guid B = Guid.NewGuid();
 
-    private static FileIdentitySnapshot File(string path, ulong? fileId)
+    internal static FileIdentitySnapshot File(string path, ulong? fileId)
     {
         const string detail = "test";
         return new FileIdentitySnapshot(

@@ -1,3 +1,4 @@
+using Roost.Core.FileIdentity;
 using Roost.Core.Matching;
 using Roost.Core.Models;
 using Roost.Core.Search;
@@ -67,6 +68,50 @@ public sealed class DataStoreJobTests
         Assert.Equal(other.Context.Id, moved!.Context.Id);
         Assert.Equal(other.Context.Id, (await read.Notes.GetAsync(first.Note.Id))!.ContextId);
         Assert.Equal(2, (await read.Notes.ListByContextAsync(other.Context.Id)).Count);
+    }
+
+    [Fact]
+    public async Task An_ambiguous_context_choice_is_remembered_cleared_and_restored()
+    {
+        await using var profile = new TempProfile();
+        var attachments = new AttachedNotePersistenceService(profile.Store);
+        var observed = ContextResolutionTests.File(@"C:\docs\todo.txt", 11);
+        async Task<Guid?> CurrentWork() => (await attachments.TryCreateAsync(Notepad, observed)).Record?.Context.Id;
+        ContextRecoveryCommitRequest Choice(ContextRecoveryCommitKind kind, ContextRecoverySelectionScope scope, RuntimeContextResolutionKind seen, RuntimeContextCandidate[] offered, Guid? selected) =>
+            new(Guid.NewGuid(), kind, scope, Notepad, scope == ContextRecoverySelectionScope.Remember ? observed : null, seen, offered, selected, false, null);
+
+        var a = await attachments.CreateAsync(Notepad, fileObservation: null);
+        RuntimeContextCandidate[] offered = [new(a.Context.Id, a.Matchers)];
+        var b = (await attachments.TryCreateAsync(Notepad, null, Choice(ContextRecoveryCommitKind.CreateNewContext, ContextRecoverySelectionScope.Once, RuntimeContextResolutionKind.Resolved, offered, null))).Record!;
+        Assert.Null(await CurrentWork());
+
+        var remembered = await attachments.TryRememberResolutionAsync(Notepad, observed,
+            Choice(ContextRecoveryCommitKind.AttachSelected, ContextRecoverySelectionScope.Remember, RuntimeContextResolutionKind.AmbiguousMatch, [.. offered, new(b.Context.Id, b.Matchers)], b.Context.Id));
+        Assert.True(remembered.Succeeded);
+        Assert.Equal(b.Context.Id, await CurrentWork());
+
+        var cleared = await attachments.ClearRememberedResolutionAsync(b.Context.Id);
+        Assert.Null(await CurrentWork());
+
+        await attachments.RestoreRememberedResolutionAsync(cleared!);
+        Assert.Equal(b.Context.Id, await CurrentWork());
+    }
+
+    [Fact]
+    public async Task A_file_link_is_relinked_to_the_moved_file()
+    {
+        await using var profile = new TempProfile();
+        var attachments = new AttachedNotePersistenceService(profile.Store);
+        var moved = ContextResolutionTests.File(@"C:\archive\todo.txt", 11);
+        var linked = await attachments.CreateAsync(Notepad, ContextResolutionTests.File(@"C:\docs\todo.txt", 11));
+
+        Assert.True(await attachments.TryRelinkFileEvidenceAsync(linked.Context.Id, moved));
+
+        await using var read = await profile.Store.OpenSessionAsync();
+        var link = Assert.Single(await read.ExternalLinks.ListForContextAsync(linked.Context.Id));
+        Assert.True(ExternalContextFileEvidenceCodec.TryDecode(link, out var evidence));
+        Assert.Equal(moved, evidence);
+        Assert.True(link.LastVerifiedUtc is not null && !link.LastRelinkWasForced);
     }
 
     [Fact]
@@ -169,7 +214,7 @@ public sealed class DataStoreJobTests
         var damaged = Path.Combine(profile.Directory, "damaged.nrbackup");
         var bytes = await File.ReadAllBytesAsync(archive);
         await File.WriteAllBytesAsync(damaged, bytes[..(bytes.Length / 2)]);
-        await Assert.ThrowsAnyAsync<Exception>(() => backups.StageRestoreAsync(damaged));
+        await Assert.ThrowsAsync<InvalidDataException>(() => backups.StageRestoreAsync(damaged));
         Assert.False(File.Exists(backups.PendingRestorePath));
 
         await backups.StageRestoreAsync(archive);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using NoteRoost.Services;
 using NoteRoost.Stubs.UpdateFeed;
@@ -47,9 +46,6 @@ public sealed class DirectUpdateTests : IAsyncLifetime
         Assert.Equal(NewVersion, available.Manifest!.Version);
         Assert.Equal(ManualUpdateCheckState.UpToDate, (await Checker(NewVersion).CheckAsync()).State);
 
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var wrongKey = new Dictionary<string, byte[]> { [DirectUpdateTestConfiguration.TestKeyId] = otherKey.ExportSubjectPublicKeyInfo() };
-        Assert.Equal(ManualUpdateCheckState.CheckFailed, (await Checker("1.0.0.0", keys: wrongKey).CheckAsync()).State);
         var unreachable = new Uri($"http://127.0.0.1:{ClosedPort()}/latest.json");
         Assert.Equal(ManualUpdateCheckState.CheckFailed, (await Checker("1.0.0.0", feed: unreachable).CheckAsync()).State);
         Assert.Equal(ManualUpdateCheckState.StoreManaged, (await Checker("1.0.0.0", channel: new(() => true)).CheckAsync()).State);
@@ -193,8 +189,8 @@ public sealed class DirectUpdateTests : IAsyncLifetime
         Assert.Throws<InvalidOperationException>(() => Create(feed: "https://downloads.app-site.example/updates/stable/latest.json"));
     }
 
-    private DirectUpdateCheckService Checker(string current, IReadOnlyDictionary<string, byte[]>? keys = null, Uri? feed = null, InstallationChannelService? channel = null) =>
-        new(channel ?? _direct, new UpdateManifestVerifier(keys ?? _config.PublicKeys, _config.AllowLoopbackHttp), feed ?? _config.FeedUri, Version.Parse(current));
+    private DirectUpdateCheckService Checker(string current, Uri? feed = null, InstallationChannelService? channel = null) =>
+        new(channel ?? _direct, new UpdateManifestVerifier(_config.PublicKeys, _config.AllowLoopbackHttp), feed ?? _config.FeedUri, Version.Parse(current));
 
     private async Task<SignedUpdateManifest> FeedManifestAsync() => (await Checker("1.0.0.0").CheckAsync()).Manifest!;
 

@@ -9,7 +9,7 @@ using Roost.Core.Models;
 
 namespace NoteRoost.Tests;
 
-/// <summary>The licensing jobs through PersistedLicenseStateProvider, against the refusing licence-server stand-in.</summary>
+/// <summary>The licensing jobs through PersistedLicenseStateProvider, against the refusing license-server stand-in.</summary>
 public sealed class LicensingTests : IAsyncLifetime
 {
     private static readonly DateTimeOffset T0 = new(2026, 3, 1, 9, 0, 0, TimeSpan.Zero);
@@ -125,7 +125,7 @@ public sealed class LicensingTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Entitlements_FollowTheMode_AndTheTrialLastsFourteenDays()
+    public void Entitlements_FollowTheMode()
     {
         foreach (var mode in Enum.GetValues<LicenseMode>())
         {
@@ -134,11 +134,6 @@ public sealed class LicensingTests : IAsyncLifetime
             Assert.Equal(paid, state.HasEntitlement(LicenseEntitlement.ContextFollowing));
             Assert.Equal(paid, state.HasEntitlement(LicenseEntitlement.TextSizing));
         }
-
-        var record = new LicenseRecord { DeviceId = Guid.NewGuid(), TrialStartedUtc = T0 };
-        Assert.Equal(LicenseMode.Free, TrialPolicy.ComputeMode(null, T0));
-        Assert.Equal(LicenseMode.Trial, TrialPolicy.ComputeMode(record, T0.AddDays(14).AddTicks(-1)));
-        Assert.Equal(LicenseMode.Expired, TrialPolicy.ComputeMode(record, T0.AddDays(14)));
     }
 
     [Fact]

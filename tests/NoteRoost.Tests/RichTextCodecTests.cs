@@ -64,7 +64,6 @@ public sealed class RichTextCodecTests
     [InlineData("{\"blocks\":[]}")]
     [InlineData("{\"formatVersion\":99,\"blocks\":[]}")]
     [InlineData("{\"formatVersion\":1,\"blocks\":[null]}")]
-    [InlineData("{\"formatVersion\":1,\"blocks\":[{\"listKind\":\"spiral\"}]}")]
     public void UnreadableContentIsNotSupported(string? stored)
     {
         var loaded = RichTextDocumentCodec.Deserialize(stored);

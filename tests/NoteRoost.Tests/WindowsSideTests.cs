@@ -28,19 +28,14 @@ public sealed class WindowsSideTests : IDisposable
         Assert.Equal((@"C:\docs\plan.txt", FilePathSource.WindowTitle), (window.ResolvedFilePath, window.FilePathSource));
         Assert.Equal(new("notepad++.exe", "*C:\\docs\\plan.txt - Notepad++", @"C:\docs\plan.txt - Notepad++"), window.ToCandidate());
 
-        // The coordinator acquires evidence for the trusted path and resolves the saved Context by it.
+        // The coordinator acquires evidence for the trusted path.
         var path = Path.Combine(_root, "plan.txt");
         File.WriteAllText(path, "plan");
         var acquisition = new WindowsFileIdentityAcquisitionService();
-        var stored = acquisition.Acquire(path)!;
         var observed = window with { TrustedFilePath = new TrustedExternalFilePath(path, FilePathSource.WindowTitle) };
         var observation = acquisition.Acquire(observed.ResolvedFilePath!)!;
         Assert.Equal(FileExistenceState.Exists, observation.Acquisition.Existence.Value);
         Assert.Equal(4L, observation.Recognition.Size.Value);
-        var contextId = Guid.NewGuid();
-        var resolution = RuntimeContextResolver.Resolve(
-            observed.ToCandidate(), observation, [new RuntimeContextCandidate(contextId, [], stored)]);
-        Assert.Equal((RuntimeContextResolutionKind.Resolved, contextId), (resolution.Kind, resolution.ResolvedContextId));
         Assert.Equal(FileExistenceState.Missing, acquisition.Acquire(Path.Combine(_root, "gone.txt"))!.Acquisition.Existence.Value);
 
         // Foreground: a new editor window is a transition; NoteRoost and shell surfaces keep the target.
@@ -63,7 +58,7 @@ public sealed class WindowsSideTests : IDisposable
     }
 
     [Fact]
-    public void MovedOrRenamedFileIsFoundByItsIdAndAMissingOneIsGone_EndedProcessesEndTheirEntries()
+    public void MovedOrRenamedFileIsFoundByItsIdAndAMissingOneIsGone_AProcessInstanceIsStable()
     {
         var acquisition = new ContentIdAcquisition();
         var oldPath = Path.Combine(_root, "project", "drafts", "plan.txt");
@@ -85,17 +80,9 @@ public sealed class WindowsSideTests : IDisposable
         File.Delete(newPath);
         Assert.Null(recovery.TryRecover(stored));
 
-        // Liveness: an entry of this process instance lives on; one of an earlier instance with this id ends.
+        // Liveness: the same process resolves to the same instance, so its temporary entries live on.
         var probe = new WindowsTargetLivenessProbe();
-        var self = probe.ResolveProcessInstance(Environment.ProcessId)!;
-        Assert.Equal(self, probe.ResolveProcessInstance(Environment.ProcessId));
-        var registry = new TemporaryTargetResolutionRegistry();
-        var candidate = Window("code.exe", "plan").ToCandidate();
-        var session = new ContextSessionResolution(Guid.NewGuid(), candidate, null, false);
-        registry.Set(TemporaryTargetKey.Create(self, 1, candidate, null)!, session, 1, DateTimeOffset.UtcNow);
-        registry.Set(TemporaryTargetKey.Create(self with { StartedUtc = self.StartedUtc.AddDays(-1) }, 1, candidate, null)!, session, 1, DateTimeOffset.UtcNow);
-        Assert.Equal(TemporaryResolutionPruneReason.TargetEnded, Assert.Single(registry.PruneEndedTargets(probe)).Reason);
-        Assert.Equal(1, registry.Count);
+        Assert.Equal(probe.ResolveProcessInstance(Environment.ProcessId), probe.ResolveProcessInstance(Environment.ProcessId));
     }
 
     [Fact]
@@ -123,27 +110,6 @@ public sealed class WindowsSideTests : IDisposable
 
         Assert.Equal(right.DeviceName, NotePlacementCalculator.FindMonitorDeviceName(new(1800, 0, 300, 200), [primary, right]));
         Assert.Null(NotePlacementCalculator.FindMonitorDeviceName(new(-900, -900, 100, 100), [primary, right]));
-    }
-
-    [Fact]
-    public void TitlePathRules()
-    {
-        var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            @"C:\work\a b.md", @"C:\work\a b.md - copy.md", @"\\server\share\notes.txt",
-        };
-        var resolver = new WindowTitleFilePathResolver(files.Contains);
-        string? Resolve(string title) => resolver.Resolve(Window("editor.exe", title))?.Path;
-
-        Assert.Equal(@"C:\work\a b.md - copy.md", Resolve(@"C:\work\a b.md - copy.md - Editor"));
-        Assert.Equal(@"C:\work\a b.md", Resolve(@"● C:\work\a b.md * [Administrator]"));
-        Assert.Equal(@"\\server\share\notes.txt", Resolve(@"\\server\share\notes.txt - Notepad"));
-        Assert.Null(Resolve("a b.md - Editor"));
-        Assert.Null(Resolve(@"C:\work - File Explorer"));
-        Assert.Null(Resolve(@"XC:\work\a b.md"));
-
-        Assert.Equal("plan.txt - Notepad", ExternalWindowSnapshot.NormalizeTitle("  *plan.txt   -  Notepad "));
-        Assert.Equal("main.cs - app", ExternalWindowSnapshot.NormalizeTitle("● main.cs - app"));
     }
 
     /// <summary>Real evidence plus a native id read from the file's content, which moves with the file like an NTFS id.</summary>

@@ -28,7 +28,7 @@ public interface IProLeaseVerifier
 
 /// <summary>
 /// Verifies a Pro lease: <c>base64url(payload JSON)</c> "." <c>base64url(ECDSA P-256 / SHA-256 signature)</c>,
-/// signed by the licence server over the payload bytes. The lease is accepted only when the signature checks
+/// signed by the license server over the payload bytes. The lease is accepted only when the signature checks
 /// against the product's lease-signing public key, the lease names this device, and it hasn't expired.
 /// The first commit holds no lease-signing public key and none is made here: the verifier the program builds
 /// (<see cref="ProLeaseVerifier()"/>) has no key and refuses every lease, so Pro can't be reached in this build.

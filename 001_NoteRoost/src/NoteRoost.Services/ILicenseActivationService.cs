@@ -1,6 +1,6 @@
 namespace NoteRoost.Services;
 
-/// <summary>The licence server: activates a key for a device, refreshes and releases its lease.</summary>
+/// <summary>The license server: activates a key for a device, refreshes and releases its lease.</summary>
 public interface ILicenseActivationService
 {
     Task<LicenseActivationResult> ActivateAsync(Guid deviceId, string licenseKey, CancellationToken cancellationToken = default);
@@ -10,7 +10,7 @@ public interface ILicenseActivationService
     Task<LicenseDeactivationResult> DeactivateAsync(Guid deviceId, CancellationToken cancellationToken = default);
 }
 
-/// <summary>What activating a licence key came to.</summary>
+/// <summary>What activating a license key came to.</summary>
 public enum LicenseActivationOutcome
 {
     Activated,

@@ -1,6 +1,6 @@
 namespace NoteRoost.Services;
 
-/// <summary>A feature that a licence tier unlocks.</summary>
+/// <summary>A feature that a license tier unlocks.</summary>
 public enum LicenseEntitlement
 {
     /// <summary>Larger and smaller note text sizes.</summary>
@@ -9,7 +9,7 @@ public enum LicenseEntitlement
     ContextFollowing
 }
 
-/// <summary>The current licence state, and a notification when it changes.</summary>
+/// <summary>The current license state, and a notification when it changes.</summary>
 public interface ILicenseStateProvider
 {
     LicenseState Current { get; }
@@ -17,7 +17,7 @@ public interface ILicenseStateProvider
     event EventHandler? Changed;
 }
 
-/// <summary>The licence operations that change the state: trial, activation, lease refresh, deactivation.</summary>
+/// <summary>The license operations that change the state: trial, activation, lease refresh, deactivation.</summary>
 public interface ILicenseStateMutator
 {
     Task<TrialStartOutcome> StartTrialAsync(CancellationToken cancellationToken = default);

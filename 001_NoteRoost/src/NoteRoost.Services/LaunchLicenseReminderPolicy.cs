@@ -33,7 +33,7 @@ public sealed record LaunchLicenseReminderPrompt(
     string? SecondaryButtonText);
 
 /// <summary>
-/// Decides whether a launch shows a Pro reminder, from the licence mode and the reminder counters kept in
+/// Decides whether a launch shows a Pro reminder, from the license mode and the reminder counters kept in
 /// <see cref="WorkspaceState"/>. Trial and Pro are never reminded; Free (before a trial) and Expired get at most
 /// <see cref="MaxRemindersPerPhase"/> reminders each, none once the user opted out, and the opt-out is offered
 /// from the second reminder on. Pure: the caller shows the prompt and updates the counters.

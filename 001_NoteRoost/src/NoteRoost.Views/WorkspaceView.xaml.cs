@@ -155,12 +155,12 @@ public partial class WorkspaceView : UserControl
         ContextRevealContent = new Border();
         ContextRevealContent.KeyDown += OnContextRevealKey;
         var breadcrumbPanel = new StackPanel { Orientation = Orientation.Horizontal };
-        CreateButton(breadcrumbPanel, OnReturnToLibraryClicked, "← Library", toolTip: "Return to the library");
-        ContextSwitcherToggle = new ToggleButton { ToolTip = "Switch to another work context with open notes" };
+        CreateButton(breadcrumbPanel, OnReturnToLibraryClicked, "← Library");
+        ContextSwitcherToggle = new ToggleButton();
         ContextSwitcherToggle.SetBinding(ContentProperty, nameof(WorkspaceShellViewModel.ContextSwitcherLabel));
         ContextSwitcherToggle.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(WorkspaceShellViewModel.IsContextSwitcherPopupOpen)) { Mode = BindingMode.TwoWay });
         breadcrumbPanel.Children.Add(ContextSwitcherToggle);
-        SwitcherSearchBox = new TextBox { ToolTip = "Find a context: Enter opens the first match, Esc closes" };
+        SwitcherSearchBox = new TextBox();
         SwitcherSearchBox.SetBinding(TextBox.TextProperty, new Binding(nameof(WorkspaceShellViewModel.ContextSwitcherSearchText)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         SwitcherSearchBox.PreviewKeyDown += OnSwitcherSearchPreviewKeyDown;
         var switcherPanel = new StackPanel { MinWidth = 240 };
@@ -251,16 +251,16 @@ public partial class WorkspaceView : UserControl
         var menuRoom = new Border();
         menuRoom.SetBinding(WidthProperty, new Binding(nameof(ActualWidth)) { Source = WorkspaceMenu });
         compactToolbar.Children.Add(menuRoom);
-        StyleSelector = new ComboBox { Width = 120, ToolTip = "Paragraph style" };
+        StyleSelector = new ComboBox { Width = 120 };
         AddComboItems(StyleSelector, [.. TextStyles, ("Quote", "quote"), ("Code", "code")]);
         StyleSelector.SelectionChanged += OnStyleChanged;
         compactToolbar.Children.Add(StyleSelector);
-        FontSelector = new ComboBox { Width = 140, ToolTip = "Font" };
+        FontSelector = new ComboBox { Width = 140 };
         foreach (var family in new[] { "Segoe UI", "Segoe UI Variable Text", "Calibri", "Cambria", "Arial", "Verdana", "Georgia", "Times New Roman", "Consolas", "Cascadia Mono" })
             FontSelector.Items.Add(new ComboBoxItem { Content = family, FontFamily = new FontFamily(family) });
         FontSelector.SelectionChanged += OnFontChanged;
         compactToolbar.Children.Add(FontSelector);
-        SizeSelector = new ComboBox { Width = 56, IsEditable = true, ToolTip = "Font size (6–96)" };
+        SizeSelector = new ComboBox { Width = 56, IsEditable = true };
         foreach (var size in new[] { 8, 9, 10, 11, 12, 14, 16, 18, 20, 24, 28, 36, 48, 72 })
             SizeSelector.Items.Add(new ComboBoxItem { Content = size.ToString(System.Globalization.CultureInfo.CurrentCulture) });
         SizeSelector.SelectionChanged += OnSizeChanged;
@@ -268,17 +268,17 @@ public partial class WorkspaceView : UserControl
         compactToolbar.Children.Add(SizeSelector);
         AddButtons(compactToolbar, OnFormatClicked, ("B", "Bold", "Bold (Ctrl+B)"), ("I", "Italic", "Italic (Ctrl+I)"), ("U", "Underline", "Underline (Ctrl+U)"), ("S", "Strikethrough", "Strikethrough (Ctrl+Shift+X)"));
         var compactColorMenu = new Menu { VerticalAlignment = VerticalAlignment.Center };
-        AddMenuItems(SubMenu(compactColorMenu, "Color ▾", "Text color"), OnTextColorClicked, TextColors);
-        AddMenuItems(SubMenu(compactColorMenu, "Highlight ▾", "Highlight color / marker"), OnHighlightColorClicked, HighlightColors);
+        AddMenuItems(SubMenu(compactColorMenu, "Color ▾"), OnTextColorClicked, TextColors);
+        AddMenuItems(SubMenu(compactColorMenu, "Highlight ▾"), OnHighlightColorClicked, HighlightColors);
         compactToolbar.Children.Add(compactColorMenu);
         AddButtons(compactToolbar, OnFormatClicked, ("•", "Bullets", "Bulleted list (Ctrl+Shift+8)"), ("1.", "Numbers", "Numbered list (Ctrl+Shift+7)"), ("☑", "Checklist", "Checklist"), ("⇤", "Outdent", "Decrease indent"), ("⇥", "Indent", "Increase indent"));
         AddButtons(compactToolbar, OnBlockFormatClicked, ("¶", "paragraph|", "Normal paragraph"), ("❝", "blockQuote|quote", "Quote"), ("{ }", "codeBlock|code", "Code block"));
-        AddButtons(compactToolbar, OnFormatClicked, ("Clear", "Clear", "Clear formatting"));
+        CreateButton(compactToolbar, OnFormatClicked, "Clear", "Clear");
         PlaceInGrid(toolbarGrid, compactToolbar, 0, 0);
 
         FormattingGroup = new StackPanel { Orientation = Orientation.Horizontal };
         var visualStyleHost = new Menu { VerticalAlignment = VerticalAlignment.Center };
-        VisualStyleMenu = new MenuItem { Header = "Style  ▾", ToolTip = "Paragraph style" };
+        VisualStyleMenu = new MenuItem { Header = "Style  ▾" };
         AddMenuItems(VisualStyleMenu, OnStyleMenuClicked, TextStyles);
         visualStyleHost.Items.Add(VisualStyleMenu);
         FormattingGroup.Children.Add(visualStyleHost);
@@ -289,7 +289,7 @@ public partial class WorkspaceView : UserControl
         UnderlineButton = CreateButton(FormattingGroup, OnFormatClicked, new TextBlock { Text = "U", TextDecorations = TextDecorations.Underline }, "Underline", "Underline (Ctrl+U)");
         StrikeButton = CreateButton(FormattingGroup, OnFormatClicked, new TextBlock { Text = "S", TextDecorations = TextDecorations.Strikethrough }, "Strikethrough", "Strikethrough (Ctrl+Shift+X)");
         ListMenuHost = new Menu { VerticalAlignment = VerticalAlignment.Center };
-        ListMenu = new MenuItem { Header = "Lists ▾", ToolTip = "Bulleted or numbered list" };
+        ListMenu = new MenuItem { Header = "Lists ▾" };
         BulletsMenuItem = CreateMenuItem(ListMenu, OnFormatClicked, "Bulleted List", "Bullets");
         NumbersMenuItem = CreateMenuItem(ListMenu, OnFormatClicked, "Numbered List", "Numbers");
         ListMenuHost.Items.Add(ListMenu);
@@ -308,7 +308,7 @@ public partial class WorkspaceView : UserControl
         var toolbarEnd = new StackPanel { Orientation = Orientation.Horizontal };
         // Holding the view is the home window's follow state (HomeViewModel.ToggleWorkspaceHoldCommand / IsWorkspaceHeld).
         var homeContext = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Window), 1);
-        WorkspaceHoldPin = new Button { ToolTip = "Hold this view: stop following your current work (click again to follow it)" };
+        WorkspaceHoldPin = new Button();
         WorkspaceHoldPin.SetBinding(ButtonBase.CommandProperty, new Binding("DataContext.ToggleWorkspaceHoldCommand") { RelativeSource = homeContext });
         WorkspaceHoldPin.Style = new Style(typeof(Button))
         {
@@ -317,7 +317,7 @@ public partial class WorkspaceView : UserControl
         };
         toolbarEnd.Children.Add(WorkspaceHoldPin);
         var panelsHost = new Menu { VerticalAlignment = VerticalAlignment.Center };
-        PanelsMenu = new MenuItem { Header = "Panels ▾", ToolTip = "Outline, split, zoom and theme" };
+        PanelsMenu = new MenuItem { Header = "Panels ▾" };
         CommandItem(PanelsMenu, "Outline", nameof(WorkspaceShellViewModel.ToggleOutlineCommand)).SetBinding(MenuItem.IsCheckedProperty, new Binding(nameof(WorkspaceShellViewModel.OutlineVisible)) { Mode = BindingMode.OneWay });
         CommandItem(PanelsMenu, "Close Split", nameof(WorkspaceShellViewModel.CloseSplitCommand)).SetBinding(IsEnabledProperty, nameof(WorkspaceShellViewModel.HasSplit));
         PanelsMenu.Items.Add(new Separator());
@@ -361,12 +361,12 @@ public partial class WorkspaceView : UserControl
         FindPanel = new Border { Visibility = Visibility.Collapsed };
         FindPanel.SizeChanged += OnFindPanelSizeChanged;
         FindControlsPanel = new WrapPanel();
-        FindTextBox = new TextBox { ToolTip = "Find" };
+        FindTextBox = new TextBox();
         FindTextBox.TextChanged += OnFindTextChanged;
         FindTextBox.PreviewKeyDown += OnFindTextBoxPreviewKeyDown;
         FindTextBox.GotKeyboardFocus += OnFindTextBoxGotKeyboardFocus;
         FindControlsPanel.Children.Add(FindTextBox);
-        ReplaceTextBox = new TextBox { ToolTip = "Replace with" };
+        ReplaceTextBox = new TextBox();
         FindControlsPanel.Children.Add(ReplaceTextBox);
         MatchCaseCheckBox = CreateFindOptionCheckBox();
         MatchCaseCheckBox.Content = "Match case";
@@ -404,7 +404,7 @@ public partial class WorkspaceView : UserControl
         CreateButton(SidebarRail, OnToggleSidebarClicked, "☰", toolTip: "Show the outline").VerticalAlignment = VerticalAlignment.Top;
         sidePanelGrid.Children.Add(SidebarRail);
         SidebarContent = new DockPanel();
-        DockPanel.SetDock(CreateButton(SidebarContent, OnToggleSidebarClicked, "Outline  «", toolTip: "Hide the outline"), Dock.Top);
+        DockPanel.SetDock(CreateButton(SidebarContent, OnToggleSidebarClicked, "Outline  «"), Dock.Top);
         StructureTree = new TreeView();
         StructureTree.SetBinding(ItemsControl.ItemsSourceProperty, "ActiveTab." + nameof(WorkspaceTabViewModel.StructureItems));
         // Each entry is a flat button whose Tag is its WorkspaceStructureItemViewModel, as OnStructureItemClicked reads it.
@@ -477,7 +477,7 @@ public partial class WorkspaceView : UserControl
         splitHeader.SetBinding(DataContextProperty, nameof(WorkspaceShellViewModel.SplitTab));
         SplitTypeBadge = new Border { Padding = new Thickness(6, 0, 6, 0), Child = new TextBlock { Text = "Embedded Note" } };
         splitHeader.Children.Add(SplitTypeBadge);
-        SplitTitleDisplay = new TextBlock { ToolTip = "Double-click to rename" };
+        SplitTitleDisplay = new TextBlock();
         SplitTitleDisplay.SetBinding(TextBlock.TextProperty, nameof(WorkspaceTabViewModel.DisplayTitle));
         SplitTitleDisplay.Style = new Style(typeof(TextBlock))
         {
@@ -516,7 +516,6 @@ public partial class WorkspaceView : UserControl
         var statusPanel = new DockPanel();
         RetrySaveButton = CommandButton(null, nameof(WorkspaceShellViewModel.SaveNowCommand));
         RetrySaveButton.Content = "Retry Save";
-        RetrySaveButton.ToolTip = "The note could not be saved: try again";
         RetrySaveButton.SetBinding(VisibilityProperty, Shown("ActiveTab." + nameof(WorkspaceTabViewModel.HasSaveFailure)));
         var saveState = BoundText("ActiveTab." + nameof(WorkspaceTabViewModel.DisplaySaveState));
         foreach (var element in new FrameworkElement[] { RetrySaveButton, saveState })
@@ -555,9 +554,9 @@ public partial class WorkspaceView : UserControl
             CreateMenuItem(owner, handler, header, tag);
     }
 
-    private static MenuItem SubMenu(ItemsControl owner, string header, string? toolTip = null)
+    private static MenuItem SubMenu(ItemsControl owner, string header)
     {
-        var item = new MenuItem { Header = header, ToolTip = toolTip };
+        var item = new MenuItem { Header = header };
         owner.Items.Add(item);
         return item;
     }

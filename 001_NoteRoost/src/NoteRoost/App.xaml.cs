@@ -104,7 +104,7 @@ public partial class App : Application
         var updateSettings = new DirectUpdateSettingsController(channel, preferences, checker, versionProvider);
         var updatePreparation = new DirectUpdatePreparationController(readiness, readyManifest, applyService);
 
-        // The licence state comes only from the persisted provider (the coordinator's own default would be Pro).
+        // The license state comes only from the persisted provider (the coordinator's own default would be Pro).
         var (licenseProvider, licenseMutator) = LicenseStateProviderFactory.CreateForCurrentBuild(dataDirectory, log);
         _licenseProvider = licenseProvider;
         var capture = new WindowsExternalWindowCaptureService();
@@ -154,7 +154,7 @@ public partial class App : Application
         return true;
     }
 
-    /// <summary>Shows and activates the home window; the first time it shows, the launch licence reminder follows.</summary>
+    /// <summary>Shows and activates the home window; the first time it shows, the launch license reminder follows.</summary>
     private async Task ShowHomeAsync()
     {
         if (_home is null || _coordinator is null || _shuttingDown)
@@ -222,7 +222,7 @@ public partial class App : Application
 
     /// <summary>
     /// Ends the program: stops the schedulers, lets the home window close, flushes the workspace, shuts the coordinator
-    /// down (window state, open notes, pending saves), checkpoints the licence state; on a staged restore it then starts
+    /// down (window state, open notes, pending saves), checkpoints the license state; on a staged restore it then starts
     /// the program again, which applies the restore before the store opens.
     /// </summary>
     private async Task ShutdownAsync(int exitCode, bool relaunch)
@@ -275,7 +275,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // Also reached when Windows ends the session before ShutdownAsync finished: keep the licence checkpoint.
+        // Also reached when Windows ends the session before ShutdownAsync finished: keep the license checkpoint.
         _backupScheduler?.Dispose();
         _updateScheduler?.Dispose();
         (_licenseProvider as IDisposable)?.Dispose();

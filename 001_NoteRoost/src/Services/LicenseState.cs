@@ -12,7 +12,7 @@ public enum LicenseMode
     /// <summary>The trial ended without converting.</summary>
     Expired = 3,
     /// <summary>
-    /// No licence state presented yet: the home view's initial mode, so its first refresh always presents.
+    /// No license state presented yet: the home view's initial mode, so its first refresh always presents.
     /// It grants no entitlement.
     /// </summary>
     NativeReadOnlyUnlicensed = 4

@@ -30,7 +30,6 @@ public enum RuntimeContextResolutionKind
     InsufficientEvidence = 7,
     /// <summary>A new Context was created for the observation (kept for the data layer's callers).</summary>
     CreatedNew = 8,
-    UniqueStrongMatch = 9,
     ConditionallyResolved = 10,
     TemporarilyUnavailableNoEvidenceMatch = 11,
     UnsupportedLocation = 12,

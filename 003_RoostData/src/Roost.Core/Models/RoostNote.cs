@@ -45,8 +45,5 @@ public enum NoteLifecycleState
 {
     Active = 0,
     Archived = 1,
-    Trash = 2,
-
-    /// <summary>Never stored: a deleted note has no row.</summary>
-    Deleted = 3
+    Trash = 2
 }

@@ -21,7 +21,6 @@ public interface IRoostNoteRepository
     Task<IReadOnlyList<RoostNote>> ListByIdsAsync(IReadOnlyCollection<Guid> ids, CancellationToken cancellationToken = default);
     Task AddAsync(RoostNote note, CancellationToken cancellationToken = default);
     Task UpdateAsync(RoostNote note, CancellationToken cancellationToken = default);
-    Task UpsertAsync(RoostNote note, CancellationToken cancellationToken = default);
     Task DeleteAsync(Guid id, CancellationToken cancellationToken = default);
 }
 
@@ -64,7 +63,6 @@ public interface INoteRelationRepository
 
 public interface IManagedAssetRepository
 {
-    Task<ManagedAsset?> GetAsync(Guid assetId, CancellationToken cancellationToken = default);
     Task<ManagedAsset?> GetByHashAsync(string hash, CancellationToken cancellationToken = default);
     Task AddAsync(ManagedAsset asset, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<ManagedAsset>> ListForNoteAsync(Guid noteId, CancellationToken cancellationToken = default);

@@ -13,10 +13,6 @@ internal sealed class SqliteManagedAssetRepository : SqliteRepository, IManagedA
 
     public SqliteManagedAssetRepository(SqliteConnection connection, SqliteTransaction? transaction) : base(connection, transaction) { }
 
-    public async Task<ManagedAsset?> GetAsync(Guid assetId, CancellationToken cancellationToken = default) =>
-        (await QueryAsync($"SELECT {Columns} FROM ManagedAssets a WHERE a.AssetId = $id;", Map, cancellationToken, ("$id", assetId))
-            .ConfigureAwait(false)).FirstOrDefault();
-
     public async Task<ManagedAsset?> GetByHashAsync(string hash, CancellationToken cancellationToken = default) =>
         (await QueryAsync($"SELECT {Columns} FROM ManagedAssets a WHERE a.Hash = $hash;", Map, cancellationToken, ("$hash", hash))
             .ConfigureAwait(false)).FirstOrDefault();

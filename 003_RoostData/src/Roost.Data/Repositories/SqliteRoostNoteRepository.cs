@@ -76,16 +76,6 @@ internal sealed class SqliteRoostNoteRepository : SqliteRepository, IRoostNoteRe
         if (changed > 0) await IndexAsync(note, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task UpsertAsync(RoostNote note, CancellationToken cancellationToken = default)
-    {
-        await ExecuteAsync(
-                $"INSERT INTO RoostNotes ({Columns}) VALUES ({Values}) ON CONFLICT(Id) DO UPDATE SET {Assignments};",
-                cancellationToken,
-                Parameters(note))
-            .ConfigureAwait(false);
-        await IndexAsync(note, cancellationToken).ConfigureAwait(false);
-    }
-
     /// <summary>Deletes the note and its search units (the FTS table has no foreign keys to cascade them).</summary>
     public async Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
