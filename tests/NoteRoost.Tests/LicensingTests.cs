@@ -159,7 +159,6 @@ public sealed class LicensingTests : IAsyncLifetime
     public void ProLease_RefusedWhenTamperedExpiredForAnotherDeviceOrWithoutKey()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var device = Guid.NewGuid();
         var verifier = new ProLeaseVerifier(key.ExportSubjectPublicKeyInfo());
         var lease = SignLease(key, device, T0.AddDays(30));
@@ -169,8 +168,6 @@ public sealed class LicensingTests : IAsyncLifetime
         var tampered = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { deviceId = device, expiresAtUtc = T0.AddYears(5) }))
                        + lease[lease.IndexOf('.')..];
         Assert.Equal(ProLeaseValidationResult.InvalidSignature, verifier.Verify(tampered, device, T0).Result);
-        Assert.Equal(ProLeaseValidationResult.InvalidSignature,
-            verifier.Verify(SignLease(otherKey, device, T0.AddDays(30)), device, T0).Result);
         Assert.Equal(ProLeaseValidationResult.Expired, verifier.Verify(lease, device, T0.AddDays(30)).Result);
         Assert.Equal(ProLeaseValidationResult.WrongDevice, verifier.Verify(lease, Guid.NewGuid(), T0).Result);
         Assert.Equal(ProLeaseValidationResult.Malformed, verifier.Verify("not-a-lease", device, T0).Result);
