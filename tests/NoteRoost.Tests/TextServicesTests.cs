@@ -101,7 +101,6 @@ public sealed class TextServicesTests : IDisposable
         enabled = true;
         var created = await CheckAsync();
         Assert.True(created.Created);
-        Assert.True(File.Exists(created.BackupPath));
         Assert.Equal(AutomaticBackupOutcome.NotDue, (await CheckAsync()).Outcome);
 
         var tomorrow = DateTimeOffset.UtcNow + AutomaticBackupPolicy.Interval;

@@ -88,8 +88,8 @@ public sealed class WindowsSideTests : IDisposable
     [Fact]
     public void PlacementRestoresOntoItsMonitorOrFullyOntoTheNearestWorkArea()
     {
-        MonitorArea primary = new(@"\\.\DISPLAY1", new(0, 0, 1920, 1080), new(0, 0, 1920, 1040), true);
-        MonitorArea right = new(@"\\.\DISPLAY2", new(1920, 0, 1280, 1024), new(1920, 0, 1280, 1024), false);
+        MonitorArea primary = new(@"\\.\DISPLAY1", new(0, 0, 1920, 1080), new(0, 0, 1920, 1040));
+        MonitorArea right = new(@"\\.\DISPLAY2", new(1920, 0, 1280, 1024), new(1920, 0, 1280, 1024));
         var placement = new NoteWindowPlacement { Left = 2000, Top = 100, Width = 300, Height = 200, MonitorDeviceName = right.DeviceName };
         var display = new NoteDisplaySettings();
 

@@ -17,12 +17,12 @@ public enum DirectUpdatePreparationState
 /// arrives, revalidates it (version, Authenticode) and keeps it ready; then hands it to the updater on request.
 /// A file that doesn't match is removed.
 /// </summary>
-public sealed class DirectUpdatePreparationController(InstallerReadinessService readiness, IReadyUpdateManifestStore readyManifest, DirectUpdateApplyService applyService, HttpClient? httpClient = null)
+public sealed class DirectUpdatePreparationController(InstallerReadinessService readiness, IReadyUpdateManifestStore readyManifest, DirectUpdateApplyService applyService)
 {
     private readonly InstallerReadinessService _readiness = readiness;
     private readonly IReadyUpdateManifestStore _readyManifest = readyManifest;
     private readonly DirectUpdateApplyService _applyService = applyService;
-    private readonly HttpClient _http = httpClient ?? new HttpClient();
+    private readonly HttpClient _http = new();
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public DirectUpdatePreparationState State { get; private set; } = DirectUpdatePreparationState.Idle;

@@ -17,7 +17,7 @@ public sealed record RestoredWindowPlacement(double Left, double Top, double Wid
 public sealed record AnchorOffsets(double Horizontal, double Vertical);
 
 /// <summary>One monitor: its device name, its whole area and its work area (without the taskbar).</summary>
-public sealed record MonitorArea(string DeviceName, WindowBounds Bounds, WindowBounds WorkArea, bool IsPrimary);
+public sealed record MonitorArea(string DeviceName, WindowBounds Bounds, WindowBounds WorkArea);
 
 /// <summary>Restores note windows onto the monitors that are present.</summary>
 public interface INotePlacementService

@@ -4,11 +4,10 @@ using static Roost.Windows.WindowTracking.NativeMethods;
 namespace Roost.Windows.WindowTracking;
 
 /// <summary>Captures top-level windows of other programs through user32, with the file each shows.</summary>
-public sealed class WindowsExternalWindowCaptureService(IExternalWindowFilePathResolver? filePathResolver = null)
-    : IExternalWindowCaptureService
+public sealed class WindowsExternalWindowCaptureService : IExternalWindowCaptureService
 {
     private readonly IExternalWindowFilePathResolver _filePathResolver =
-        filePathResolver ?? new CompositeFilePathResolver(new WindowTitleFilePathResolver());
+        new CompositeFilePathResolver(new WindowTitleFilePathResolver());
 
     public ForegroundCapture CaptureForegroundWindow()
     {

@@ -30,19 +30,16 @@ public interface IFileContinuityRecovery
 /// </summary>
 public static class FileContinuitySearch
 {
-    public const int DefaultMaxFiles = 4000;
+    private const int MaxFiles = 4000;
 
-    public static FileIdentitySnapshot? Find(
-        FileIdentitySnapshot stored,
-        IFileIdentityAcquisitionService acquisition,
-        int maxFiles = DefaultMaxFiles)
+    public static FileIdentitySnapshot? Find(FileIdentitySnapshot stored, IFileIdentityAcquisitionService acquisition)
     {
         ArgumentNullException.ThrowIfNull(stored);
         ArgumentNullException.ThrowIfNull(acquisition);
         if (!stored.Identity.NativeFileId.IsPresent || !stored.Identity.NormalizedPath.TryGetValue(out var oldPath))
             return null;
 
-        var budget = maxFiles;
+        var budget = MaxFiles;
         foreach (var folder in SearchFolders(oldPath))
         {
             foreach (var file in Enumerate(() => Directory.EnumerateFiles(folder)))

@@ -49,11 +49,10 @@ public enum RuntimeCandidateSetClassification
 }
 
 /// <summary>The saved Contexts a resolution was decided among.</summary>
-public sealed record RuntimeCandidateSet(RuntimeCandidateSetClassification Classification, int Count)
+public sealed record RuntimeCandidateSet(RuntimeCandidateSetClassification Classification)
 {
     internal static RuntimeCandidateSet Of(int count) => new(
-        count switch { 0 => RuntimeCandidateSetClassification.Empty, 1 => RuntimeCandidateSetClassification.Unique, _ => RuntimeCandidateSetClassification.Multiple },
-        count);
+        count switch { 0 => RuntimeCandidateSetClassification.Empty, 1 => RuntimeCandidateSetClassification.Unique, _ => RuntimeCandidateSetClassification.Multiple });
 }
 
 /// <summary>The outcome of resolving the current window and file against the saved Contexts.</summary>
@@ -168,7 +167,7 @@ public static class RuntimeContextResolver
                 return new RuntimeContextResolutionResult
                 {
                     Kind = RuntimeContextResolutionKind.ConflictingEvidence,
-                    CandidateSet = new(RuntimeCandidateSetClassification.Conflicting, windowMatches.Length + 1),
+                    CandidateSet = new(RuntimeCandidateSetClassification.Conflicting),
                     DiagnosticCandidateContextIds = [fileContextId, .. windowMatches],
                     RecoveryCandidateContextIds = [fileContextId, .. windowMatches],
                     DiagnosticReason = "File evidence and window matchers name different Contexts.",

@@ -72,7 +72,6 @@ public sealed record TemporaryTargetResolution(
     ContextSessionResolution Resolution,
     RuntimeContextResolutionKind Kind,
     nint NativeHandle,
-    DateTimeOffset StoredUtc,
     DateTimeOffset LastVerifiedUtc);
 
 public enum TemporaryResolutionPruneReason
@@ -90,8 +89,7 @@ public enum TemporaryResolutionPruneReason
 
 public sealed record TemporaryResolutionPruneRecord(
     TemporaryResolutionPruneReason Reason,
-    TemporaryTargetKey Key,
-    Guid ContextId);
+    TemporaryTargetKey Key);
 
 /// <summary>
 /// Session memory of window targets to Contexts. Entries end with their target (its process,
@@ -128,7 +126,7 @@ public sealed class TemporaryTargetResolutionRegistry
                     ? RuntimeContextResolutionKind.ConditionallyResolved
                     : RuntimeContextResolutionKind.Resolved;
         lock (_gate)
-            _entries[key] = new TemporaryTargetResolution(key, resolution, kind, nativeHandle, utcNow, utcNow);
+            _entries[key] = new TemporaryTargetResolution(key, resolution, kind, nativeHandle, utcNow);
     }
 
     public bool TryGet(
@@ -218,7 +216,7 @@ public sealed class TemporaryTargetResolutionRegistry
             var removed = _entries.Values.Where(predicate).ToArray();
             foreach (var entry in removed)
                 _entries.Remove(entry.Key);
-            return removed.Select(entry => new TemporaryResolutionPruneRecord(reason(entry), entry.Key, entry.Resolution.ContextId)).ToArray();
+            return removed.Select(entry => new TemporaryResolutionPruneRecord(reason(entry), entry.Key)).ToArray();
         }
     }
 

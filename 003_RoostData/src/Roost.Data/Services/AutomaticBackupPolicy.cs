@@ -17,7 +17,6 @@ public enum AutomaticBackupOutcome
 
 public sealed record AutomaticBackupResult(
     AutomaticBackupOutcome Outcome,
-    string? BackupPath = null,
     string? Message = null)
 {
     public bool Created => Outcome == AutomaticBackupOutcome.Created;
@@ -67,9 +66,9 @@ public sealed class AutomaticBackupPolicy
                     Message: $"An automatic backup needs about {needed / (1024 * 1024) + 1} MB of free space.");
             }
 
-            var path = await _backups.CreateAutomaticBackupAsync(now, cancellationToken).ConfigureAwait(false);
+            await _backups.CreateAutomaticBackupAsync(now, cancellationToken).ConfigureAwait(false);
             _backups.PruneExpiredAutomaticBackups(now - Retention);
-            return new AutomaticBackupResult(AutomaticBackupOutcome.Created, path);
+            return new AutomaticBackupResult(AutomaticBackupOutcome.Created);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
