@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Roost.Core.Models;
 using Roost.Core.Search;
-using Roost.Data;
 using Roost.Data.Migrations;
 using Roost.Data.Services;
 

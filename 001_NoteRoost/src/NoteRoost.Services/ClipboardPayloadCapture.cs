@@ -1,10 +1,7 @@
-using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows;
 using System.Windows.Documents;
-using Roost.Core.Models;
 using WinMedia = System.Windows.Media;
 
 namespace NoteRoost.Services;
