@@ -1435,16 +1435,32 @@ public partial class FloatingNoteWindow : Window
             return;
         }
 
+        var selectionStart = RichEditor.Selection.Start;
+        var selectionEnd = RichEditor.Selection.End;
         var runs = EnumerateRuns(RichEditor.Document)
             .Where(run =>
-                run.ContentEnd.CompareTo(RichEditor.Selection.Start) > 0
-                && run.ContentStart.CompareTo(RichEditor.Selection.End) < 0);
-        foreach (var run in runs)
+                run.ContentEnd.CompareTo(selectionStart) > 0
+                && run.ContentStart.CompareTo(selectionEnd) < 0)
+            .Select(run =>
+            {
+                var decorated = new Run();
+                if (run.TextDecorations is not null)
+                {
+                    decorated.TextDecorations = run.TextDecorations;
+                }
+                PendingTypingFormat.ApplyTextDecorations(
+                    decorated,
+                    location == TextDecorationLocation.Underline ? enable : null,
+                    location == TextDecorationLocation.Strikethrough ? enable : null);
+                var range = new TextRange(
+                    run.ContentStart.CompareTo(selectionStart) < 0 ? selectionStart : run.ContentStart,
+                    run.ContentEnd.CompareTo(selectionEnd) > 0 ? selectionEnd : run.ContentEnd);
+                return (Range: range, Decorations: decorated.TextDecorations ?? new TextDecorationCollection());
+            })
+            .ToList();
+        foreach (var (range, decorations) in runs)
         {
-            PendingTypingFormat.ApplyTextDecorations(
-                run,
-                location == TextDecorationLocation.Underline ? enable : null,
-                location == TextDecorationLocation.Strikethrough ? enable : null);
+            range.ApplyPropertyValue(Inline.TextDecorationsProperty, decorations);
         }
     }
 
