@@ -49,6 +49,11 @@ public sealed class DirectUpdateTests : IAsyncLifetime
         var unreachable = new Uri($"http://127.0.0.1:{ClosedPort()}/latest.json");
         Assert.Equal(ManualUpdateCheckState.CheckFailed, (await Checker("1.0.0.0", feed: unreachable).CheckAsync()).State);
         Assert.Equal(ManualUpdateCheckState.StoreManaged, (await Checker("1.0.0.0", channel: new(() => true)).CheckAsync()).State);
+
+        // A check cancelled at once is not kept: the next check on the same service reaches the feed.
+        var checker = Checker("1.9.9.9");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => checker.CheckAsync(new CancellationToken(true)));
+        Assert.Equal(ManualUpdateCheckState.UpdateAvailable, (await checker.CheckAsync()).State);
     }
 
     [Fact]

@@ -18,7 +18,13 @@ public sealed class DirectUpdateCheckService(InstallationChannelService channel,
 
     public Task<ManualUpdateCheckResult> CheckAsync(CancellationToken cancellationToken = default)
     {
-        lock (_checkGate) return _inFlight ??= CheckAndClearAsync(cancellationToken);
+        lock (_checkGate)
+        {
+            if (_inFlight is not null) return _inFlight;
+            var task = CheckAndClearAsync(cancellationToken);
+            if (!task.IsCompleted) _inFlight = task;
+            return task;
+        }
     }
 
     private async Task<ManualUpdateCheckResult> CheckAndClearAsync(CancellationToken cancellationToken)
