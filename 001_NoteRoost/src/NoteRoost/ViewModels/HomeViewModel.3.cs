@@ -679,6 +679,7 @@ public sealed partial class HomeViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowGeneralNotesBrowse));
         OnPropertyChanged(nameof(ShowAttachedNotesBrowse));
         OnPropertyChanged(nameof(ShowSettingsPage));
+        OnPropertyChanged(nameof(ShowRecoveryBrowse));
         OnPropertyChanged(nameof(IsLegacyBrowse));
         OnPropertyChanged(nameof(ShowNoWorkHome));
         OnPropertyChanged(nameof(ShowSearchPage));
