@@ -68,7 +68,7 @@ public static class ChecklistEditorPolicy
         if (lines.Length < 2) return blockIndex;
 
         var original = document.Blocks[blockIndex];
-        original.Runs = [new RichTextRun { Text = lines[0] }];
+        original.Runs = [.. original.Runs, new RichTextRun { Text = lines[0] }];
         for (int lineIndex = 1; lineIndex < lines.Length; lineIndex++)
         {
             document.Blocks.Insert(blockIndex + lineIndex, new RichTextBlock
