@@ -17,7 +17,7 @@ public partial class WorkspaceSiblingNoteRow : UserControl
 
     private void OnRowPreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
-        if (e.ChangedButton != MouseButton.Left || DataContext is not LibraryNoteItemViewModel item)
+        if (e.ChangedButton != MouseButton.Left || DataContext is not LibraryNoteItemViewModel item || item.Note.IsRenamingTitle)
             return;
 
         if (e.ClickCount >= 2
