@@ -249,6 +249,11 @@ public partial class WorkspaceView
                 ("generation", primaryGeneration),
                 ("coalesced", coalesced),
                 ("activeNoteId", _shell?.ActiveTab?.NoteId));
+            if (propertyName is
+                nameof(WorkspaceShellViewModel.ActiveContext) or
+                nameof(WorkspaceShellViewModel.SplitTab) or
+                nameof(WorkspaceShellViewModel.HasSplit))
+                _primaryShellCallbackNeedsSecondaryRefresh = true;
             return;
         }
         if (primaryNotification)
@@ -298,11 +303,13 @@ public partial class WorkspaceView
             var dequeuedSplitNoteId = dequeued?.SplitTab?.NoteId;
             var currentNoteId = _lastPrimaryDocumentNoteId;
             var currentRevision = _lastPrimaryDocumentRevision;
+            var needsSecondaryRefresh = false;
             if (primaryNotification)
             {
                 // This callback now stands for every primary notification coalesced into it:
                 // take the newest generation and let the next notification queue again.
                 _primaryShellCallbackQueued = false;
+                needsSecondaryRefresh = _primaryShellCallbackNeedsSecondaryRefresh;
                 _primaryShellCallbackNeedsSecondaryRefresh = false;
                 primaryGeneration = Volatile.Read(ref _primaryMaterializationGeneration);
             }
@@ -476,6 +483,7 @@ public partial class WorkspaceView
                     ? _secondaryTab
                     : _primaryTab;
                 _ = _shell.CommitTitleAsync(targetTab);
+                var requestedRenameNote = _shell.RequestRenameFocus;
                 _shell.RequestRenameFocus = null;
                 // Focus is already doing this rename's work, so the transient
                 // prompt carries no extra information — settled means settled.
@@ -483,7 +491,7 @@ public partial class WorkspaceView
                     _shell.Status = WorkspaceShellViewModel.RenameMadeMessage;
                 Dispatcher.BeginInvoke(() =>
                 {
-                    GeneralNoteViewModel? note = _shell.RequestRenameFocus;
+                    GeneralNoteViewModel? note = requestedRenameNote;
                     if (note is not null && ReferenceEquals(_secondaryTab?.Note, note) && _secondaryTab?.Note.IsRenamingTitle == true)
                     {
                         FocusSplitRenameEditorIfRenaming(_secondaryTab);
@@ -507,7 +515,7 @@ public partial class WorkspaceView
                     // requested primary focus when the other pane owned the
                     // previous X-bound session. Do not let that stale request
                     // steal the rename back from the chronological winner.
-                    if (!ReferenceEquals(_shell.ActiveTitleRenameNote, note))
+                    if (!ReferenceEquals(_shell?.ActiveTitleRenameNote, note))
                     {
                         CrashDiagnosticJournal.Record(
                             "workspace-stale-rename-focus-skipped",
@@ -548,6 +556,14 @@ public partial class WorkspaceView
             // A coalesced ActiveTab can follow a queued SplitTab or HasSplit: load whichever note is now active.
             if (_shell?.ActiveTab?.NoteId != _lastPrimaryDocumentNoteId)
                 LoadPrimaryTab(generation: primaryGeneration);
+            if (needsSecondaryRefresh && propertyName is not (
+                nameof(WorkspaceShellViewModel.ActiveContext) or
+                nameof(WorkspaceShellViewModel.SplitTab) or
+                nameof(WorkspaceShellViewModel.HasSplit)))
+            {
+                LoadSecondaryTab(_shell?.SplitTab?.NoteId != _lastSecondaryDocumentNoteId);
+                ApplyEditorViewSettings();
+            }
             ApplyPanelVisibility();
             Dispatcher.BeginInvoke(() =>
             {
