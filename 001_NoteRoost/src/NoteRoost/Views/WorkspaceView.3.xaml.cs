@@ -55,6 +55,7 @@ namespace NoteRoost.Views
                             ("noteId", tab?.NoteId));
                         return;
                     }
+                    e.Handled = true;
                     if (!await TryClearWholeDocumentAsync(deleteEditor).ConfigureAwait(true))
                         if (!await TryDeleteSelectedRangeAsync(deleteEditor).ConfigureAwait(true))
                             CrashDiagnosticJournal.Record(
@@ -67,7 +68,10 @@ namespace NoteRoost.Views
                 }
                 if (CanUseNativeCharacterDeletion(deleteEditor, e.Key))
                     return;
-                if (await TryDeleteAdjacentEmbeddedAsync(deleteEditor, e.Key).ConfigureAwait(true))
+                Task<bool> embeddedDeletion = TryDeleteAdjacentEmbeddedAsync(deleteEditor, e.Key);
+                if (!embeddedDeletion.IsCompleted)
+                    e.Handled = true;
+                if (await embeddedDeletion.ConfigureAwait(true))
                 {
                     e.Handled = true;
                     return;
