@@ -145,9 +145,9 @@ public partial class WorkspaceView
     {
         if(string.IsNullOrWhiteSpace(blockId))return;
         var editor=ActiveEditor;
-        var modelIndex=RichTextDocumentAdapter.FromFlowDocument(editor.Document).Blocks
-            .FindIndex(block=>block.Id==blockId);
-        var block=modelIndex>=0?editor.Document.Blocks.ElementAtOrDefault(modelIndex):null;
+        var model=RichTextDocumentAdapter.FromFlowDocument(editor.Document);
+        var modelIndex=model.Blocks.FindIndex(block=>block.Id==blockId);
+        var block=modelIndex>=0?FindParagraphForFindBlock(editor.Document,model,modelIndex,blockId):null;
         if(block is not null)
         {
             editor.CaretPosition=block.ContentStart;
