@@ -221,6 +221,11 @@ public static class NoteAutoLinkFormatter
 
                 remaining -= runText.Length;
             }
+            else if (current.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart &&
+                     current.GetAdjacentElement(LogicalDirection.Forward) is LineBreak)
+            {
+                remaining -= Environment.NewLine.Length;
+            }
 
             var next = current.GetNextContextPosition(LogicalDirection.Forward);
             if (next is null || next.CompareTo(current) == 0) break;
