@@ -565,10 +565,11 @@ public sealed class WorkspaceShellViewModel : ObservableObject
             {
                 var contextIndex = Contexts.IndexOf(emptyContext);
                 Contexts.Remove(emptyContext);
-                ActiveContext = Contexts.Count == 0 ? null : Contexts[Math.Min(contextIndex, Contexts.Count - 1)];
+                ActiveContext = Contexts.Skip(contextIndex).FirstOrDefault(item => !item.IsHidden)
+                    ?? Contexts.Take(contextIndex).LastOrDefault(item => !item.IsHidden);
             }
         }
-        if (Contexts.Count == 0) await EnsureFallbackAsync(fallbackContextId).ConfigureAwait(true);
+        if (!Contexts.Any(item => !item.IsHidden)) await EnsureFallbackAsync(fallbackContextId).ConfigureAwait(true);
         OnPropertyChanged(nameof(IsVisible)); NotifyNavigationState(); StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
