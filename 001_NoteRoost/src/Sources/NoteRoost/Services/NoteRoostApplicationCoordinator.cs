@@ -334,6 +334,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             candidates);
         var resolution = baseResolution;
         ContextRecoveryCommitRequest? recoveryCommit = null;
+        var sessionApplied = false;
         var liveness = _livenessProbe.ResolveProcessInstance(window.ProcessId);
 
         // Exact native-handle reuse is never target identity. A newly parsed
@@ -361,6 +362,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             {
                 _temporaryResolutions.MarkVerified(temporary.Key, window.NativeHandle, DateTimeOffset.UtcNow);
                 resolution = temporaryResolution;
+                sessionApplied = true;
                 if (temporaryResolution.Kind == RuntimeContextResolutionKind.ConditionallyResolved)
                 {
                     recoveryCommit = new ContextRecoveryCommitRequest(
@@ -382,7 +384,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             }
         }
 
-        if (recoveryCommit is null)
+        if (!sessionApplied)
         {
             resolution = ContextRecoveryPolicy.ApplyRememberedChoice(
             baseResolution,
