@@ -252,8 +252,15 @@ public partial class WorkspaceView
                 if (dialog.ShowDialog(Window.GetWindow(this)) == true)
                 {
                     var target = dialog.FileName;
-                    await Task.Run(() => File.Copy(attachment, target, overwrite: true)).ConfigureAwait(true);
-                    _shell.Status = $"Exported image to {target}";
+                    try
+                    {
+                        await Task.Run(() => File.Copy(attachment, target, overwrite: true)).ConfigureAwait(true);
+                        _shell.Status = $"Exported image to {target}";
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        MessageBox.Show(Window.GetWindow(this), ex.Message, "Save Image As", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
                 }
                 break;
             case "Copy path":
