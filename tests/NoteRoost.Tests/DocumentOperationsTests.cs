@@ -43,6 +43,9 @@ public class DocumentOperationsTests
         Assert.DoesNotContain("evil", clean);
         Assert.False(SvgClipboardSanitizer.TrySanitize(Encoding.UTF8.GetBytes("<!DOCTYPE svg [<!ENTITY x \"y\">]><svg/>"), out _));
         Assert.False(SvgClipboardSanitizer.TrySanitize(Encoding.UTF8.GetBytes("<html/>"), out _));
+        // A presentation attribute's url() to a remote address goes, in any case; other attributes stay.
+        Assert.True(SvgClipboardSanitizer.TrySanitize(Encoding.UTF8.GetBytes("<svg><rect fill=\"URL(https://evil.test/p)\" class=\"expression\"/></svg>"), out var filled));
+        Assert.Equal("<svg><rect class=\"expression\" /></svg>", Encoding.UTF8.GetString(filled));
     }
 
     [Fact]

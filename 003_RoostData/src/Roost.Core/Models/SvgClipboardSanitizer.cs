@@ -57,7 +57,7 @@ public static class SvgClipboardSanitizer
         root.DescendantsAndSelf().Attributes()
             .Where(attribute => attribute.Name.LocalName.StartsWith("on", StringComparison.OrdinalIgnoreCase)
                 || attribute.Name.LocalName == "href" && !IsLocalReference(attribute.Value)
-                || attribute.Name.LocalName == "style" && IsUnsafeCss(attribute.Value)
+                || (attribute.Name.LocalName == "style" ? IsUnsafeCss(attribute.Value) : HasExternalUrl(attribute.Value))
                 || attribute.Value.Contains("javascript:", StringComparison.OrdinalIgnoreCase))
             .ToList()
             .ForEach(attribute => attribute.Remove());
@@ -82,5 +82,9 @@ public static class SvgClipboardSanitizer
     private static bool IsUnsafeCss(string css) =>
         css.Contains("@import", StringComparison.OrdinalIgnoreCase)
         || css.Contains("expression", StringComparison.OrdinalIgnoreCase)
-        || css.Split("url(", StringSplitOptions.None).Skip(1).Any(part => !part.TrimStart(' ', '\'', '"').StartsWith('#'));
+        || HasExternalUrl(css);
+
+    // Presentation attributes such as fill or filter take url() too.
+    private static bool HasExternalUrl(string value) =>
+        value.ToLowerInvariant().Split("url(", StringSplitOptions.None).Skip(1).Any(part => !part.TrimStart(' ', '\'', '"').StartsWith('#'));
 }
