@@ -99,6 +99,8 @@ public partial class WorkspaceView
                 if(current+textHere.Length>=offset)return pointer.GetPositionAtOffset(offset-current);
                 current+=textHere.Length;
             }
+            else if(pointer.GetPointerContext(LogicalDirection.Forward)==TextPointerContext.ElementStart&&pointer.GetAdjacentElement(LogicalDirection.Forward) is LineBreak)
+                current+=Environment.NewLine.Length;
             var next=pointer.GetNextContextPosition(LogicalDirection.Forward);
             if(next is null)break;
             pointer=next;
