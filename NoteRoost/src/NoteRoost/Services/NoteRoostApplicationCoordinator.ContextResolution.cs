@@ -110,12 +110,12 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             && target.FileObservation is not null)
         {
             // A later positive identity supersedes an earlier active-recovery
-            // miss for the same session (§6.7.3).
+            // miss for the same session.
             _recoveryAttempted.Remove(contextId);
             TryPersistFileContinuityAsync(contextId, target.FileObservation);
         }
 
-        // §6.7.3 active file recovery: on a change of the active Context (no
+        // Active file recovery: on a change of the active Context (no
         // window event needed), a File Context whose active candidate
         // resolution missed triggers one bounded native-id search of the
         // original drive/FileSystemId area. A found-and-verified path is
@@ -133,8 +133,8 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         }
     }
 
-    // File link health (§6.9.1): an automatic activation from trusted file
-    // evidence — an attachment's own file continuity (§6.9.8 maintenance) or a
+    // File link health: an automatic activation from trusted file
+    // evidence — an attachment's own file continuity or a
     // remembered-choice/temporary-undo resolution — is recorded so recovery can
     // show when each file link was last good and hold the missing-since timing
     // across restarts. Only genuine activations and fresh attention inferences
@@ -206,7 +206,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
 
     private static string FileLinkHealthKey(Guid contextId) => $"file-link-health:{contextId:D}";
 
-    /// File continuity (§6.7.3): a confirmed move/rename re-stamps the Context's
+    /// File continuity: a confirmed move/rename re-stamps the Context's
     /// durable evidence with the newly-proven current path, off the UI thread and
     /// once per Context at a time. A failed write leaves the previous evidence.
     private void TryPersistFileContinuityAsync(Guid contextId, FileIdentitySnapshot newEvidence)
@@ -244,7 +244,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         });
     }
 
-    /// File continuity out of active matching (§6.7.3): when this File
+    /// File continuity out of active matching: when this File
     /// Context's own remembered evidence is unusable, background-search the
     /// original drive/FileSystemId area ONCE for the native id and, on a
     /// verified find, persist the path through the same bounded-merge
