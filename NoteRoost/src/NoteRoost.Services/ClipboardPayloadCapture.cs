@@ -32,17 +32,17 @@ public static class ClipboardPayloadCapture
                 .Select(format => Bytes(source, format)).FirstOrDefault(value => value is { Length: > 0 });
             byte[] image = null;
             string imageMime = null;
-            foreach (var candidate in new[]
+            foreach (var (format, mime) in new[]
             {
                 ("PNG", "image/png"), ("image/png", "image/png"),
                 ("JFIF", "image/jpeg"), ("image/jpeg", "image/jpeg"),
                 ("GIF", "image/gif"), ("image/webp", "image/webp")
             })
             {
-                if (!formats.Contains(candidate.Item1, StringComparer.OrdinalIgnoreCase)) continue;
-                image = Bytes(source, candidate.Item1);
+                if (!formats.Contains(format, StringComparer.OrdinalIgnoreCase)) continue;
+                image = Bytes(source, format);
                 if (image is not { Length: > 0 }) continue;
-                imageMime = candidate.Item2;
+                imageMime = mime;
                 break;
             }
             if (image is null)
@@ -103,7 +103,7 @@ public static class ClipboardPayloadCapture
                 text = reader.ReadToEnd();
                 if (stream.CanSeek) stream.Position = start;
             }
-            return text is { } value2 && Encoding.UTF8.GetByteCount(value2) <= TextLimit ? value2 : null;
+            return text is not null && Encoding.UTF8.GetByteCount(text) <= TextLimit ? text : null;
         }
         catch (Exception ex) when (ClipboardFailure(ex)) { return null; }
     }

@@ -74,9 +74,9 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         {
             ReportAmbiguousAttachment(ae);
         }
-        catch (UnsafeContextResolutionException rr)
+        catch (UnsafeContextResolutionException ex)
         {
-            ReportResolutionRefusal(rr.Resolution);
+            ReportResolutionRefusal(ex.Resolution);
         }
         catch (Exception ex)
         {

@@ -59,11 +59,11 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
             RememberedContextState? remembered = rememberedChange is not null ? DecodeRemembered(rememberedChange.AppliedLink) : existing?.Remembered;
             _contexts[moved.Context.Id] = new ContextInfo(moved.Context, moved.Matchers, fileEvidence ?? existing?.FileEvidence, remembered) { Health = existing?.Health };
         }
-        ContextMatcher? filename = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.ProcessExecutable);
+        ContextMatcher? executable = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.ProcessExecutable);
         ContextMatcher? title = moved.Matchers.FirstOrDefault(matcher => matcher.Kind == MatcherKind.NormalizedWindowTitle);
         foreach (Roost.Core.Models.RoostNote note in moved.Notes)
             if (_notes.TryGetValue(note.Id, out GeneralNoteViewModel? viewModel))
-                viewModel.ConfigureContext(moved.ContextId, moved.Context?.DisplayName, filename?.Value, title?.Value);
+                viewModel.ConfigureContext(moved.ContextId, moved.Context?.DisplayName, executable?.Value, title?.Value);
         Home.Workspace.RelocateOpenNote(parent);
         foreach (Roost.Core.Models.RoostNote note in moved.Notes.Skip(1))
             await Home.Workspace.CloseNoteEverywhereAsync(note.Id).ConfigureAwait(true);

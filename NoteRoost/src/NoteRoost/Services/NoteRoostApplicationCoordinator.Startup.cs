@@ -332,7 +332,7 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
         var isLargeImport = lineCount >= LargeImportLineCountThreshold || fileSizeBytes >= LargeImportFileSizeBytesThreshold;
         if (isLargeImport && !_prompt.ConfirmLargeImport(Path.GetFileName(normalized), fileSizeBytes, lineCount))
             return;
-        using var preparingCursor = isLargeImport
+        using var preparingWindow = isLargeImport
             ? await _prompt.ShowPreparingNoteAsync().ConfigureAwait(true)
             : null;
 

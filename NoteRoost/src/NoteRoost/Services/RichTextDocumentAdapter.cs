@@ -701,7 +701,7 @@ public static partial class RichTextDocumentAdapter
             Italic = explicitStyle is FontStyle style && style == FontStyles.Italic,
             Underline = decorations?.Any(decoration => decoration.Location == TextDecorationLocation.Underline) == true,
             Strikethrough = decorations?.Any(decoration => decoration.Location == TextDecorationLocation.Strikethrough) == true,
-            ForegroundColor = !StructuredBlockProperties.GetAutomaticForeground(run) || background is SolidColorBrush foregroundBrush && foregroundBrush.Color.A > 0 ? ColorString(run.Foreground) : null,
+            ForegroundColor = !StructuredBlockProperties.GetAutomaticForeground(run) || background is SolidColorBrush backgroundBrush && backgroundBrush.Color.A > 0 ? ColorString(run.Foreground) : null,
             HighlightColor = background is Brush highlight ? ColorString(highlight) : null,
             Hyperlink = hyperlink
         };

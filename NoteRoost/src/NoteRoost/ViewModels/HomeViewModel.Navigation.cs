@@ -511,7 +511,7 @@ public sealed partial class HomeViewModel : ObservableObject
     private void RebuildWorkspaceContextNotes()
     {
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-        var owningContextGroup = Workspace.ActiveContext?.ContextId;
+        var activeContextId = Workspace.ActiveContext?.ContextId;
 
         int totalNotes = 0;
         int matchedCount = 0;
@@ -527,7 +527,7 @@ public sealed partial class HomeViewModel : ObservableObject
             {
                 var selectedNoteId = Workspace.ActiveTab?.NoteId;
                 var matches = Order(AllNotes.Where(note =>
-                    IsNormalSurfaceNote(note) && note.IsActive && note.ContextId == owningContextGroup && !note.IsEmbeddedNote)).ToArray();
+                    IsNormalSurfaceNote(note) && note.IsActive && note.ContextId == activeContextId && !note.IsEmbeddedNote)).ToArray();
                 totalNotes = AllNotes.Count;
                 matchedCount = matches.Length;
                 foreach (var note in matches)
@@ -539,9 +539,8 @@ public sealed partial class HomeViewModel : ObservableObject
             }
         }
 
-        var tOpId = LastNoteOpenOperationId ?? Guid.Empty;
-        NoteOpenTrace.Mark(tOpId, "general-context-list-rebuild", stopwatch.ElapsedMilliseconds,
-            ("contextId", owningContextGroup), ("allNotesCount", totalNotes),
+        NoteOpenTrace.Mark(LastNoteOpenOperationId ?? Guid.Empty, "general-context-list-rebuild", stopwatch.ElapsedMilliseconds,
+            ("contextId", activeContextId), ("allNotesCount", totalNotes),
             ("matchedCount", matchedCount),
             ("realizedRowCount", WorkspaceContextNotes.Count));
 

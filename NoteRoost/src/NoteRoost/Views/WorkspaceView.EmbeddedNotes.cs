@@ -22,7 +22,7 @@ public partial class WorkspaceView : UserControl
             return;
         }
 
-        System.Nullable<Guid> embeddedNoteId = FindEmbeddedNoteId(e.OriginalSource as DependencyObject, editor);
+        Guid? embeddedNoteId = FindEmbeddedNoteId(e.OriginalSource as DependencyObject, editor);
         if (embeddedNoteId.HasValue)
         {
             Guid childId = embeddedNoteId.GetValueOrDefault();
@@ -87,7 +87,7 @@ public partial class WorkspaceView : UserControl
 
         RichTextDocument document = RichTextDocumentAdapter.FromFlowDocument(ActiveEditor.Document);
         int index = FindModelBlockIndex(ActiveEditor);
-        System.Nullable<Guid> embeddedNoteId = null;
+        Guid? embeddedNoteId = null;
         if (index >= 0 && index < document.Blocks.Count && document.Blocks[index].Type == "subnoteReference")
         {
             embeddedNoteId = document.Blocks[index].Payload?.NoteId;

@@ -477,7 +477,7 @@ namespace NoteRoost.Views
             int startIndex = wholeDocument ? 0 : FindModelBlockIndex(editor, editor.Selection.Start);
             int endIndex = wholeDocument ? int.MaxValue : FindModelBlockIndex(editor, editor.Selection.End);
             if (startIndex < 0 || endIndex < 0) return;
-            int caretCharacterOffset = GetModelPosition(editor).Item2;
+            int caretCharacterOffset = GetModelPosition(editor).CaretOffset;
             _latestTextStyle.Queue(tab.NoteId, editor, style, startIndex, endIndex, caretCharacterOffset);
             _styleApplyTimer.Stop();
             _styleApplyTimer.Start();

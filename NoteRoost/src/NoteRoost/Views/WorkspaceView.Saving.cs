@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using DialogSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace NoteRoost.Views;
 
@@ -616,7 +615,7 @@ public partial class WorkspaceView : UserControl
     private WorkspaceTabViewModel? ActiveEditorTab =>
         ReferenceEquals(ActiveEditor, SecondaryEditor) ? _secondaryTab : _primaryTab;
 
-    private void OnPrimaryEditorSelectionChanged(object sender, RoutedEventArgs e)
+    private void OnEditorSelectionChanged(object sender, RoutedEventArgs e)
     {
         _ = e;
         if (sender is not RichTextBox editor)

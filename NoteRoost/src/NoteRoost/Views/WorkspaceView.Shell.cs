@@ -511,9 +511,9 @@ public partial class WorkspaceView
                     }
                     if (target is null)
                         return;
-                    // FluentWindowsApp.BeginRename has already posted a
+                    // GeneralNoteViewModel.BeginRename has already posted a
                     // requested primary focus when the other pane owned the
-                    // previous X-bound session. Do not let that stale request
+                    // previous rename session. Do not let that stale request
                     // steal the rename back from the chronological winner.
                     if (!ReferenceEquals(_shell?.ActiveTitleRenameNote, note))
                     {

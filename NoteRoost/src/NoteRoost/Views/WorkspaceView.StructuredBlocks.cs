@@ -315,11 +315,11 @@ public partial class WorkspaceView
         NoteRoost.Services.DialogTheme.Apply(dialog, ok);
         ok.Click += (_, _) =>
         {
-            var width = !string.IsNullOrWhiteSpace(widthBox.Text) &&
+            var widthInvalid = !string.IsNullOrWhiteSpace(widthBox.Text) &&
                         (!double.TryParse(widthBox.Text, System.Globalization.NumberStyles.Number,
                             System.Globalization.CultureInfo.CurrentCulture, out var parsed) ||
                          parsed is < 32 or > 4000);
-            if (width)
+            if (widthInvalid)
             {
                 MessageBox.Show(dialog, "Width must be blank or between 32 and 4000 pixels.", "Image Properties",
                     MessageBoxButton.OK, MessageBoxImage.Information);

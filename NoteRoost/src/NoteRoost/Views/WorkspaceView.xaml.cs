@@ -443,7 +443,7 @@ public partial class WorkspaceView : UserControl
         var editorHost = new Grid();
         PrimaryEditor = new RichTextBox { ContextMenu = editorContextMenu };
         PrimaryEditor.TextChanged += OnPrimaryEditorTextChanged;
-        PrimaryEditor.SelectionChanged += OnPrimaryEditorSelectionChanged;
+        PrimaryEditor.SelectionChanged += OnEditorSelectionChanged;
         PrimaryEditor.GotKeyboardFocus += OnPrimaryEditorGotKeyboardFocus;
         PrimaryEditor.PreviewKeyDown += OnEditorPreviewKeyDown;
         PrimaryEditor.PreviewMouseWheel += OnEditorPreviewMouseWheel;
@@ -502,7 +502,7 @@ public partial class WorkspaceView : UserControl
         SecondaryEditor.AddHandler(DropEvent, new DragEventHandler(OnEditorDrop), handledEventsToo: true);
         SecondaryEditor.AddHandler(DragOverEvent, new DragEventHandler(OnEditorDragOver), handledEventsToo: true);
         SecondaryEditor.TextChanged += OnSecondaryEditorTextChanged;
-        SecondaryEditor.SelectionChanged += OnPrimaryEditorSelectionChanged;
+        SecondaryEditor.SelectionChanged += OnEditorSelectionChanged;
         SecondaryEditor.GotKeyboardFocus += OnSecondaryEditorGotKeyboardFocus;
         SecondaryEditor.PreviewKeyDown += OnEditorPreviewKeyDown;
         SecondaryEditor.PreviewMouseWheel += OnEditorPreviewMouseWheel;

@@ -745,14 +745,14 @@ public sealed class WorkspaceShellViewModel : ObservableObject
     {
         foreach (var group in state.OpenTabIds.Where(lookup.ContainsKey).GroupBy(id => lookup[id].ContextId))
         {
-            var context = lookup[group.First()];
+            var firstNote = lookup[group.First()];
             yield return new WorkspaceContextSessionState
             {
-                ContextId = context.ContextId,
-                ContextKey = context.ContextId?.ToString("N") ?? "general",
-                DisplayName = ContextDisplayName(context),
+                ContextId = firstNote.ContextId,
+                ContextKey = firstNote.ContextId?.ToString("N") ?? "general",
+                DisplayName = ContextDisplayName(firstNote),
                 OpenTabIds = group.ToList(), ActiveTabId = group.Contains(state.ActiveTabId ?? Guid.Empty) ? state.ActiveTabId : group.First(),
-                SplitNoteId = state.SplitNoteId is { } splitId && lookup.TryGetValue(splitId, out var split) && split.ContextId == context.ContextId ? state.SplitNoteId : null,
+                SplitNoteId = state.SplitNoteId is { } splitId && lookup.TryGetValue(splitId, out var split) && split.ContextId == firstNote.ContextId ? state.SplitNoteId : null,
                 SplitRatio = state.SplitRatio, SidebarVisible = state.OutlineVisible, SidebarWidth = state.SidebarWidth
             };
         }

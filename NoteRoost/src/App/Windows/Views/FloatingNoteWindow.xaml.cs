@@ -484,10 +484,10 @@ public partial class FloatingNoteWindow : Window
             return IntPtr.Zero;
         }
 
-        var drag = DefWindowProc(hwnd, message, wParam, lParam);
-        if (drag != HtCaption)
+        var hitTest = DefWindowProc(hwnd, message, wParam, lParam);
+        if (hitTest != HtCaption)
         {
-            return drag;
+            return hitTest;
         }
 
         handled = true;
