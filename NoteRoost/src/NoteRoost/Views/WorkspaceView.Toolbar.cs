@@ -41,7 +41,7 @@ public partial class WorkspaceView : UserControl
 			UpdateUndoRedoState();
 			return;
 		}
-		tab.UpdateDocument(next, ReferenceEquals(editor, PrimaryEditor) ? (object)this : SecondaryEditor, NoteTextHistoryUpdate.Preserve);
+		tab.UpdateDocument(next, ReferenceEquals(editor, PrimaryEditor) ? this : SecondaryEditor, NoteTextHistoryUpdate.Preserve);
 		ReloadActiveEditor(next, first, request.CaretCharacterOffset);
 		overall.Stop();
 		CrashDiagnosticJournal.Record("workspace-style-request-applied", ("noteId", tab.NoteId), ("style", request.StyleId), ("superseded", request.SupersededCount), ("elapsedMs", overall.ElapsedMilliseconds), ("blockCount", next.Blocks.Count));
@@ -299,11 +299,10 @@ public partial class WorkspaceView : UserControl
 		if (tab is null) return false;
 		var current = RichTextDocumentAdapter.FromFlowDocument(editor.Document);
 		if (!(undo
-			? tab.Note.DocumentSession.TryUndo(tab.NoteId, current, out var undoResult, !editor.IsReadOnly)
-			: tab.Note.DocumentSession.TryRedo(tab.NoteId, current, out undoResult, !editor.IsReadOnly)) || undoResult is null) return false;
-		tab.UpdateDocument(undoResult.Document, this, NoteTextHistoryUpdate.Preserve);
-		await Task.CompletedTask;
-		ReloadActiveEditor(undoResult.Document, undoResult.CaretBlockIndex, undoResult.CaretCharacterOffset);
+			? tab.Note.DocumentSession.TryUndo(tab.NoteId, current, out var historyResult, !editor.IsReadOnly)
+			: tab.Note.DocumentSession.TryRedo(tab.NoteId, current, out historyResult, !editor.IsReadOnly)) || historyResult is null) return false;
+		tab.UpdateDocument(historyResult.Document, this, NoteTextHistoryUpdate.Preserve);
+		ReloadActiveEditor(historyResult.Document, historyResult.CaretBlockIndex, historyResult.CaretCharacterOffset);
 		return true;
 	}
 

@@ -631,7 +631,6 @@ public sealed class WorkspaceShellViewModel : ObservableObject
         if (ActiveContext is null || !Contexts.Contains(ActiveContext)) ActiveContext = Contexts.FirstOrDefault();
         else { OnPropertyChanged(nameof(Tabs)); OnPropertyChanged(nameof(ActiveTab)); OnPropertyChanged(nameof(SplitTab)); }
         OnPropertyChanged(nameof(IsVisible)); NotifyNavigationState(); StateChanged?.Invoke(this, EventArgs.Empty);
-        await Task.CompletedTask;
     }
 
     private async Task CloseContextAsync(WorkspaceContextSessionViewModel? context)
