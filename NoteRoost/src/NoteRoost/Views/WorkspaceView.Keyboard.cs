@@ -433,8 +433,8 @@ namespace NoteRoost.Views
                 case "Clear":
                     TextRange range = editor.Selection.IsEmpty ? new TextRange(editor.Document.ContentStart, editor.Document.ContentEnd) : new TextRange(editor.Selection.Start, editor.Selection.End);
                     range.ClearAllProperties();
-                    range.ApplyPropertyValue(TextElement.FontFamilyProperty, new FontFamily("Segoe UI Variable Text, Segoe UI"));
-                    range.ApplyPropertyValue(TextElement.FontSizeProperty, 14.67);
+                    range.ApplyPropertyValue(TextElement.FontFamilyProperty, new FontFamily(RichTextDocumentAdapter.DefaultFontFamily));
+                    range.ApplyPropertyValue(TextElement.FontSizeProperty, RichTextDocumentAdapter.DefaultFontSize);
                     break;
             }
             QueueActiveSave();
