@@ -47,9 +47,9 @@ namespace NoteRoost.ViewModels
         private bool _leftPaneUserExpanded = true;
         private bool _rightPaneUserExpanded = true;
         private bool _libraryRightPaneUserExpanded = true;
-        private double _leftPaneWidth = 150;
-        private double _workspaceRightPaneWidth = 160;
-        private double _libraryRightPaneWidth = 331;
+        private double _leftPaneWidth = LeftPaneDefaultWidth;
+        private double _workspaceRightPaneWidth = WorkspaceRightPaneDefaultWidth;
+        private double _libraryRightPaneWidth = LibraryRightPaneDefaultWidth;
         private HomePage _lastVisibleLibraryPage = HomePage.AttachedNotes;
         public ObservableCollection<LibraryNoteItemViewModel> GeneralNotesBrowse { get; } = new();
         public ObservableCollection<RecoveryNoteItemViewModel> RecoveryNotesBrowse { get; } = new();
@@ -58,7 +58,7 @@ namespace NoteRoost.ViewModels
         private Func<Guid, Task> _openRecoveryDecision = _ => Task.CompletedTask;
         public ObservableCollection<LibraryNoteItemViewModel> WorkspaceContextNotes { get; } = new();
 
-        private string _workspaceContextKey = "\0none";
+        private string _workspaceContextKey = NoWorkspaceContextKey;
 
         public HomeViewModel(
             Func<Task> createGeneralNote,

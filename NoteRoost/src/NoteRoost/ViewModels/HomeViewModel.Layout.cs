@@ -49,7 +49,7 @@ public sealed partial class HomeViewModel : ObservableObject
     /// <summary>
     /// True after two consecutive automatic-backup failures.
     /// </summary>
-    public bool ShowAutomaticBackupWarning => _automaticBackupFailureCount >= 2;
+    public bool ShowAutomaticBackupWarning => _automaticBackupFailureCount >= NoteRoost.Services.AutomaticBackupSettingsPresentation.FailureWarningThreshold;
 
     /// <summary>Generic settings copy; detailed error text belongs in existing safe diagnostics.</summary>
     public string AutomaticBackupWarningText =>
@@ -303,8 +303,8 @@ public sealed partial class HomeViewModel : ObservableObject
         IsLibraryMode
         && _availableWidth > 0
         && (_rightResponsiveSuppressed
-            || _availableWidth < _leftPaneWidth + 5d
-                + RightPaneWidth + 5d + CenterMinWidth);
+            || _availableWidth < _leftPaneWidth + PaneSplitterWidth
+                + RightPaneWidth + PaneSplitterWidth + CenterMinWidth);
 
     /// <summary>
     /// Incremented each time the pane layout state is raised.
@@ -321,12 +321,12 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             if (_availableWidth <= 0) return double.PositiveInfinity;
             double left = IsLeftPaneExpanded
-                ? _leftPaneWidth + 5d
+                ? _leftPaneWidth + PaneSplitterWidth
                 : PaneStripWidth;
             double right = !IsRightPaneVisible
                 ? 0
                 : IsRightPaneExpanded
-                    ? RightPaneWidth + 5d
+                    ? RightPaneWidth + PaneSplitterWidth
                     : IsRightStripVisible ? PaneStripWidth : 0;
             return _availableWidth - left - right;
         }
@@ -399,7 +399,7 @@ public sealed partial class HomeViewModel : ObservableObject
 
     public void SetLeftPaneWidth(double width)
     {
-        double clamped = Math.Clamp(width, 150d, 360d);
+        double clamped = Math.Clamp(width, LeftPaneMinWidth, LeftPaneMaxWidth);
         if (Math.Abs(clamped - _leftPaneWidth) < 0.5) return;
         _leftPaneWidth = clamped;
         OnPropertyChanged(nameof(LeftPaneWidth));
@@ -410,7 +410,7 @@ public sealed partial class HomeViewModel : ObservableObject
 
     public void SetRightPaneWidth(double width)
     {
-        double clamped = Math.Clamp(width, 160d, 360d);
+        double clamped = Math.Clamp(width, RightPaneMinWidth, RightPaneMaxWidth);
         if (UsesLibraryRightPaneWidth)
         {
             if (Math.Abs(clamped - _libraryRightPaneWidth) < 0.5 && _libraryRightPaneUserWidth != null)
@@ -461,11 +461,11 @@ public sealed partial class HomeViewModel : ObservableObject
     public void RestoreShellLayout(WorkspaceState state)
     {
         if (state.ShellLeftPaneWidth is { } left)
-            _leftPaneWidth = Math.Clamp(left, 150d, 360d);
+            _leftPaneWidth = Math.Clamp(left, LeftPaneMinWidth, LeftPaneMaxWidth);
         if (state.ShellRightPaneWidth is { } right)
-            _workspaceRightPaneWidth = Math.Clamp(right, 160d, 360d);
+            _workspaceRightPaneWidth = Math.Clamp(right, RightPaneMinWidth, RightPaneMaxWidth);
         _libraryRightPaneUserWidth = state.ShellLibraryRightPaneWidth is { } libraryRight
-            ? Math.Clamp(libraryRight, 160d, 360d)
+            ? Math.Clamp(libraryRight, RightPaneMinWidth, RightPaneMaxWidth)
             : null;
         _libraryRightPaneWidth = _libraryRightPaneUserWidth ?? LibraryRightPaneDefaultWidth;
         _leftPaneUserExpanded = state.ShellLeftPaneVisible;
@@ -495,13 +495,13 @@ public sealed partial class HomeViewModel : ObservableObject
         double Center(bool suppressLeft, bool suppressRight)
         {
             double left = leftWanted && !suppressLeft
-                ? _leftPaneWidth + 5d : PaneStripWidth;
+                ? _leftPaneWidth + PaneSplitterWidth : PaneStripWidth;
             // Unavailable right rails, and suppressed library previews, take no width at all
             // rather than a collapsed strip.
             double right = !IsRightPaneVisible
                 ? 0
                 : rightWanted && !suppressRight
-                    ? RightPaneWidth + 5d
+                    ? RightPaneWidth + PaneSplitterWidth
                     : IsLibraryMode && suppressRight ? 0 : PaneStripWidth;
             return width - left - right;
         }
