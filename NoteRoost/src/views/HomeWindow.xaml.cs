@@ -460,32 +460,32 @@ public partial class HomeWindow : Window
 
 		if (_home.IsLeftPaneExpanded)
 		{
-			LeftPaneColumn.MinWidth = 150;
-			LeftPaneColumn.MaxWidth = 360;
+			LeftPaneColumn.MinWidth = HomeViewModel.LeftPaneMinWidth;
+			LeftPaneColumn.MaxWidth = HomeViewModel.LeftPaneMaxWidth;
 			LeftPaneColumn.Width = new GridLength(_home.LeftPaneWidth);
-			LeftSplitterColumn.Width = new GridLength(5);
+			LeftSplitterColumn.Width = new GridLength(HomeViewModel.PaneSplitterWidth);
 		}
 		else
 		{
 			LeftPaneColumn.MinWidth = 0;
 			LeftPaneColumn.MaxWidth = double.PositiveInfinity;
-			LeftPaneColumn.Width = new GridLength(32);
+			LeftPaneColumn.Width = new GridLength(HomeViewModel.PaneStripWidth);
 			LeftSplitterColumn.Width = new GridLength(0);
 		}
 
 		if (_home.IsRightPaneExpanded)
 		{
-			RightPaneColumn.MinWidth = 160;
-			RightPaneColumn.MaxWidth = 360;
+			RightPaneColumn.MinWidth = HomeViewModel.RightPaneMinWidth;
+			RightPaneColumn.MaxWidth = HomeViewModel.RightPaneMaxWidth;
 			RightPaneColumn.Width = new GridLength(_home.RightPaneWidth);
-			RightSplitterColumn.Width = new GridLength(5);
+			RightSplitterColumn.Width = new GridLength(HomeViewModel.PaneSplitterWidth);
 		}
 		else
 		{
 			RightPaneColumn.MinWidth = 0;
 			RightPaneColumn.MaxWidth = double.PositiveInfinity;
 			RightPaneColumn.Width = new GridLength(
-				_home.IsRightStripVisible ? 32 : 0);
+				_home.IsRightStripVisible ? HomeViewModel.PaneStripWidth : 0);
 			RightSplitterColumn.Width = new GridLength(0);
 		}
 	}
