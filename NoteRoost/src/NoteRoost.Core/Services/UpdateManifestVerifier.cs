@@ -13,7 +13,7 @@ public sealed class UpdateManifestVerifier(IReadOnlyDictionary<string, byte[]> p
     public bool TryVerify(SignedUpdateManifest manifest, out string error)
     {
         if (manifest.Schema != SignedUpdateManifest.CurrentSchema) { error = "Unsupported update manifest schema."; return false; }
-        if (!string.Equals(manifest.Channel, "stable", StringComparison.Ordinal)) { error = "Unsupported update channel."; return false; }
+        if (!string.Equals(manifest.Channel, ProductionUpdateConfiguration.StableChannel, StringComparison.Ordinal)) { error = "Unsupported update channel."; return false; }
         if (!TryFourPartVersion(manifest.Version, out _)) { error = "Invalid update version."; return false; }
         if (manifest.PublishedUtc == default || manifest.Installer is null || manifest.Installer.SizeBytes < 1 ||
             !IsSha256(manifest.Installer.Sha256) || !IsSafeUrl(manifest.Installer.Url) ||
