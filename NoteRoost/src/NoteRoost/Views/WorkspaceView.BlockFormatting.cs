@@ -87,12 +87,11 @@ public partial class WorkspaceView
     var index = FindModelBlockIndex(editor);
     if (index < 0) return;
     var model = RichTextDocumentAdapter.FromFlowDocument(editor.Document);
-    var modelPosition = GetModelPosition(editor);
-    var (modelBlockIndex, caretOffset) = modelPosition;
+    var (modelBlockIndex, caretOffset) = GetModelPosition(editor);
     if (modelBlockIndex < 0 || modelBlockIndex >= model.Blocks.Count) return;
     mutation(model.Blocks[modelBlockIndex]);
-    tab.UpdateDocument(model, editor == PrimaryEditor ? this : (object)SecondaryEditor, NoteTextHistoryUpdate.Record);
-    ReloadActiveEditor(model, modelBlockIndex, modelPosition.CaretOffset);
+    tab.UpdateDocument(model, editor == PrimaryEditor ? this : SecondaryEditor, NoteTextHistoryUpdate.Record);
+    ReloadActiveEditor(model, modelBlockIndex, caretOffset);
   }
   private void OnBlockFormatClicked(object sender, RoutedEventArgs e)
   {
@@ -184,7 +183,7 @@ public partial class WorkspaceView
     }
 
     model.Blocks.Insert(modelIndex + 1, new RichTextBlock { Runs = [new RichTextRun()] });
-    tab.UpdateDocument(model, editor == PrimaryEditor ? this : (object)SecondaryEditor, NoteTextHistoryUpdate.Record);
+    tab.UpdateDocument(model, editor == PrimaryEditor ? this : SecondaryEditor, NoteTextHistoryUpdate.Record);
     _lastFocusedEditor = editor;
     ReloadActiveEditor(model, modelIndex + 1, 0);
     return true;
@@ -231,7 +230,7 @@ public partial class WorkspaceView
     continuation.Text = string.Empty;
     continuation.Hyperlink = null;
     model.Blocks.Insert(modelIndex + 1, new RichTextBlock { Runs = [continuation] });
-    tab.UpdateDocument(model, editor == PrimaryEditor ? this : (object)SecondaryEditor, NoteTextHistoryUpdate.Record);
+    tab.UpdateDocument(model, editor == PrimaryEditor ? this : SecondaryEditor, NoteTextHistoryUpdate.Record);
     _lastFocusedEditor = editor;
     ReloadActiveEditor(model, modelIndex + 1, 0);
     return true;
