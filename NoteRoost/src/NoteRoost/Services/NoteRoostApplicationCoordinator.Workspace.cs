@@ -590,8 +590,8 @@ public sealed partial class NoteRoostApplicationCoordinator : IAsyncDisposable
                     operationId ?? Guid.Empty,
                     "sibling-context-rebuild",
                     0L,
-                    ("breadcrumbCount", (object)tab.Breadcrumbs.Count),
-                    ("siblingCount", (object)tab.Subnotes.Count));
+                    ("breadcrumbCount", tab.Breadcrumbs.Count),
+                    ("siblingCount", tab.Subnotes.Count));
             });
         }
         catch (Exception exception)
