@@ -571,7 +571,7 @@ public partial class WorkspaceView
                     PrimaryEditor.Focus();
             }, DispatcherPriority.Input);
         }
-        Dispatcher.BeginInvoke((Action)processShellNotification);
+        Dispatcher.BeginInvoke(processShellNotification);
     }
     private void RefreshFromShell()
     {
