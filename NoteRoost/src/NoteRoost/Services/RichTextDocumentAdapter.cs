@@ -590,11 +590,10 @@ public static partial class RichTextDocumentAdapter
         };
         AutomationProperties.SetName(checkbox, isChecked ? "Completed checklist item" : "Incomplete checklist item");
         checkbox.SetResourceReference(FrameworkElement.StyleProperty, "ChecklistCheckBoxStyle");
-        var inline = new InlineUIContainer(checkbox)
+        return new InlineUIContainer(checkbox)
         {
             BaselineAlignment = BaselineAlignment.Center
         };
-        return inline;
     }
 
     private static Paragraph ToParagraph(RichTextBlock block, bool includeIndent = true)

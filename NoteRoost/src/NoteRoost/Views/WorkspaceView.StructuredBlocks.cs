@@ -350,8 +350,7 @@ public partial class WorkspaceView
 
     private void OnInsertTableClicked(object sender, RoutedEventArgs e)
     {
-        var dimensions = ShowTableDialog();
-        if (dimensions is not { } table)
+        if (ShowTableDialog() is not { } table)
             return;
         InsertStructuredBlock(RichDocumentOperations.CreateTable(
             table.Rows, table.Columns, table.HasHeaderRow));

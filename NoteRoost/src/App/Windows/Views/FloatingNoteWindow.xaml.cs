@@ -437,8 +437,7 @@ public partial class FloatingNoteWindow : Window
     {
         // Let the bindings settle after the toggle before restoring the
         // bounds; at most one pass is queued at a time.
-        var pending = _pendingPresentation;
-        if (pending is { Status: DispatcherOperationStatus.Pending })
+        if (_pendingPresentation is { Status: DispatcherOperationStatus.Pending })
         {
             return;
         }
