@@ -41,9 +41,7 @@ public sealed class SqliteRoostDataStore : IRoostDataStore
                 return;
 
             await _database.InitializeAsync(cancellationToken).ConfigureAwait(false);
-            var importer = new LegacyJsonImporter(_database);
-            var result = await importer.ImportIfNeededAsync(cancellationToken).ConfigureAwait(false);
-            LastLegacyImportResult = result;
+            LastLegacyImportResult = await new LegacyJsonImporter(_database).ImportIfNeededAsync(cancellationToken).ConfigureAwait(false);
             _initialized = true;
         }
         finally
