@@ -67,7 +67,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnSecondarySessionChanged(object? sender, NoteDocumentSessionChangedEventArgs e)
     {
-        _ = sender;
         Dispatcher.BeginInvoke(new Action(() =>
         {
             if (e.Kind == NoteDocumentSessionChangeKind.ContentChanged && !ReferenceEquals(e.Source, SecondaryEditor))
@@ -82,7 +81,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnActiveTabPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        _ = sender;
         if (e.PropertyName is nameof(WorkspaceTabViewModel.IsReadOnly) or nameof(WorkspaceTabViewModel.ReadOnlyMessage))
         {
             Dispatcher.BeginInvoke(new Action(UpdateOwnership));
@@ -108,8 +106,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnPrimaryEditorGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        _ = sender;
-        _ = e;
         DisableFindSelectionStyling();
         _lastFocusedEditor = PrimaryEditor;
         _shell?.SetFocusedPane(_primaryTab);
@@ -125,8 +121,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnSecondaryEditorGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        _ = sender;
-        _ = e;
         _lastFocusedEditor = SecondaryEditor;
         _shell?.SetFocusedPane(_secondaryTab);
         if (_secondaryTab is { IsReadOnly: false })
@@ -141,7 +135,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnPrimaryEditorTextChanged(object sender, TextChangedEventArgs e)
     {
-        _ = sender;
         if (_loadingPrimary || PrimaryEditor.IsReadOnly)
         {
             return;
@@ -159,7 +152,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnSecondaryEditorTextChanged(object sender, TextChangedEventArgs e)
     {
-        _ = sender;
         if (_loadingSecondary || SecondaryEditor.IsReadOnly)
         {
             return;
@@ -282,8 +274,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnPrimarySaveTimer(object? sender, EventArgs e)
     {
-        _ = sender;
-        _ = e;
         _primarySaveTimer.Stop();
         if (RestartSaveTimerIfEarly(primary: true))
         {
@@ -294,8 +284,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnSecondarySaveTimer(object? sender, EventArgs e)
     {
-        _ = sender;
-        _ = e;
         _secondarySaveTimer.Stop();
         if (RestartSaveTimerIfEarly(primary: false))
         {
@@ -617,7 +605,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnEditorSelectionChanged(object sender, RoutedEventArgs e)
     {
-        _ = e;
         if (sender is not RichTextBox editor)
         {
             return;
@@ -677,8 +664,6 @@ public partial class WorkspaceView : UserControl
 
     private void OnCaretRefreshTimer(object? sender, EventArgs e)
     {
-        _ = sender;
-        _ = e;
         _caretRefreshTimer.Stop();
         var editor = ActiveEditor;
         var tab = ActiveEditorTab;
@@ -691,7 +676,6 @@ public partial class WorkspaceView : UserControl
 
     private async void OnWorkspacePreviewKeyDown(object sender, KeyEventArgs e)
     {
-        _ = sender;
         var modifiers = Keyboard.Modifiers;
         // Enter in the focused Find panel steps through matches; Shift steps backwards.
         if (FindPanel.Visibility == Visibility.Visible && FindPanel.IsKeyboardFocusWithin &&
