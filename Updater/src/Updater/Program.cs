@@ -47,7 +47,7 @@ internal static class Program
             // immediately before elevation. Version/hash metadata alone is not
             // sufficient to establish that the file was signed by ClingNote.
             var manifest = new SignedUpdateManifest(
-                SignedUpdateManifest.CurrentSchema, "stable", update.Version, DateTimeOffset.UnixEpoch,
+                SignedUpdateManifest.CurrentSchema, ProductionUpdateConfiguration.StableChannel, update.Version, DateTimeOffset.UnixEpoch,
                 new UpdateInstaller("https://updates.invalid/installer",
                     update.Sha256, update.SizeBytes), null, "local", "");
             var readiness = new InstallerReadinessService(
