@@ -29,6 +29,8 @@ public sealed class WorkspaceTabViewModel : ObservableObject
     private readonly bool _forcedReadOnly;
     private RichTextDocument? _previewDocument;
     private readonly Guid? _readContextId;
+    private readonly PropertyChangedEventHandler _onNotePropertyChanged;
+    private readonly EventHandler<NoteDocumentSessionChangedEventArgs> _onDocumentSessionChanged;
 
     /// <summary>A tab of <paramref name="kind"/> shown in the context <paramref name="contextId"/> rather than the note's own.</summary>
     public WorkspaceTabViewModel(WorkspaceShellViewModel shell, GeneralNoteViewModel note, WorkspaceTabKind kind, Guid? contextId)
@@ -42,7 +44,7 @@ public sealed class WorkspaceTabViewModel : ObservableObject
     public WorkspaceTabViewModel(GeneralNoteViewModel note)
     {
         Note = note;
-        note.PropertyChanged += (_, args) =>
+        note.PropertyChanged += _onNotePropertyChanged = (_, args) =>
         {
             if (args.PropertyName is nameof(Title) or nameof(DisplayTitle) or nameof(GeneralNoteViewModel.IsExternalFileDirty))
             {
@@ -59,7 +61,7 @@ public sealed class WorkspaceTabViewModel : ObservableObject
             }
         };
 
-        note.DocumentSession.Changed += (_, args) =>
+        note.DocumentSession.Changed += _onDocumentSessionChanged = (_, args) =>
         {
             SaveState = args.SaveState;
             UpdateDisplaySaveState(args.SaveState);
@@ -154,6 +156,13 @@ public sealed class WorkspaceTabViewModel : ObservableObject
         _derivedDocument = LoadDocument();
         _derivedDocumentRevision = revision;
         return _derivedDocument;
+    }
+
+    /// <summary>Stops following the note when the tab is closed, so the closed tab no longer refreshes and can be freed.</summary>
+    internal void Detach()
+    {
+        Note.PropertyChanged -= _onNotePropertyChanged;
+        Note.DocumentSession.Changed -= _onDocumentSessionChanged;
     }
 
     internal bool HasLoadedMetadata => _hasLoadedMetadata;

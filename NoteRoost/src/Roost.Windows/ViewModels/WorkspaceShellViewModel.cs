@@ -287,6 +287,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
                 throw new InvalidOperationException("The secondary Workspace note must be owned by the primary standalone note.");
             var previous = ActiveContext.SplitTab;
             ActiveContext.SplitTab = value;
+            previous?.Detach();
             if (value is null && ReferenceEquals(_focusedPaneTab, previous)) { _focusedPaneTab = ActiveTab; OnPropertyChanged(nameof(FocusedTab)); }
             OnPropertyChanged(); OnPropertyChanged(nameof(HasSplit)); StateChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -555,6 +556,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
         if (index < 0) return;
         if (ReferenceEquals(ActiveTab, tab)) SplitTab = null;
         Tabs.RemoveAt(index);
+        tab.Detach();
         if (ReferenceEquals(SplitTab, tab)) SplitTab = null;
         if (ReferenceEquals(ActiveTab, tab)) ActiveTab = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];
         if (ActiveContext is { Tabs.Count: 0, SplitTab: null } emptyContext)
@@ -576,6 +578,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
     private async Task CloseAllAsync()
     {
         foreach (var tab in Contexts.SelectMany(context => context.Tabs.Append(context.SplitTab)).OfType<WorkspaceTabViewModel>().DistinctBy(tab => tab.NoteId).ToArray()) await _flush(tab).ConfigureAwait(true);
+        foreach (var tab in Contexts.SelectMany(context => context.Tabs.Append(context.SplitTab)).OfType<WorkspaceTabViewModel>()) tab.Detach();
         Contexts.Clear(); ActiveContext = null; OnPropertyChanged(nameof(IsVisible)); NotifyNavigationState(); StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
@@ -622,10 +625,11 @@ public sealed class WorkspaceShellViewModel : ObservableObject
         {
             foreach (var tab in context.Tabs.Where(tab => tab.NoteId == noteId).ToArray())
             {
-                if (ReferenceEquals(context.ActiveTab, tab)) { context.SplitTab = null; context.ActiveTab = context.Tabs.FirstOrDefault(item => item.NoteId != noteId); }
+                if (ReferenceEquals(context.ActiveTab, tab)) { context.SplitTab?.Detach(); context.SplitTab = null; context.ActiveTab = context.Tabs.FirstOrDefault(item => item.NoteId != noteId); }
                 context.Tabs.Remove(tab);
+                tab.Detach();
             }
-            if (context.SplitTab?.NoteId == noteId) context.SplitTab = null;
+            if (context.SplitTab?.NoteId == noteId) { context.SplitTab.Detach(); context.SplitTab = null; }
             if (context.Tabs.Count == 0 && context.SplitTab is null) Contexts.Remove(context);
         }
         if (ActiveContext is null || !Contexts.Contains(ActiveContext)) ActiveContext = Contexts.FirstOrDefault();
@@ -653,6 +657,7 @@ public sealed class WorkspaceShellViewModel : ObservableObject
         {
             var index = Contexts.IndexOf(context);
             Contexts.Remove(context);
+            foreach (var tab in context.Tabs.Append(context.SplitTab).OfType<WorkspaceTabViewModel>()) tab.Detach();
             ActiveContext = Contexts.Where(item => !item.IsHidden).OrderByDescending(item => item.LastActivated).FirstOrDefault()
                 ?? Contexts.ElementAtOrDefault(Math.Min(index, Math.Max(0, Contexts.Count - 1)));
         }
